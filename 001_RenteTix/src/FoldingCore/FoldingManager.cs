@@ -1,0 +1,675 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Media;
+using System.Windows;
+using RenteTix;
+using BackgroundParsing;
+using ChangeTracking;
+using Document;
+using Folding;
+using Markers;
+using Markers2;
+using TextEditing;
+using TextRendering;
+
+namespace FoldingCore
+{
+    internal abstract class FoldingManager : BackgroundParser, IFolding
+    {
+        protected TextBox editor;
+        protected char[] foldingCharacters;
+        protected LinkedMarker firstSegment;
+        private bool _IsTextChanging;
+        private SortedList<int, FoldingSection> _ExpandedBlocks = new SortedList<int, FoldingSection>();
+        private int _LastLineNumber = -1;
+        private LinkedMarker _LastSpan;
+        private FoldingSection _LastNestedBlock;
+        private Brush _CollapsedFolderBackground;
+        private Brush _CollapsedFolderForeground;
+        private Brush _CollapsedFolderBorderBrush;
+
+        /// <summary>
+        /// Builds an instance of a FoldingManager derived class.
+        /// </summary>
+        /// <param name="textBox"></param>
+        /// <returns></returns>
+        public static FoldingManager Create(TextBox textBox)
+        {
+            return new DummyFoldingManager(textBox);
+        }
+
+        /// <summary>
+        /// Gets a value indicating if this is a dummy folder class.
+        /// </summary>
+        internal virtual bool IsDummy
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        protected abstract bool Parse(ref LinkedMarker firstOpSpan);
+
+        public FoldingManager(TextBox textBox)
+        {
+            editor = textBox;
+        }
+
+        protected TextAreaPresenter GetTextView()
+        {
+            return editor.GetTextArea();
+        }
+
+        protected TextBuffer GetLineTree()
+        {
+            return editor.GetDocumentLines();
+        }
+
+        /// <summary>
+        /// Provides the FoldingLineType corresponding to a line.
+        /// </summary>
+        /// <param name="offset"></param>
+        internal FoldingLineType FindFoldingLine(int offset, int eolOffset, ref LinkedMarker startSpan)
+        {
+            FoldingSection startLineSpan = null;
+            ClosingMarker nextSpan = null;
+            FoldingSection lastBlock = null;
+            if (_LastSpan == null || _LastLineNumber > offset)
+            {
+                startSpan = firstSegment;
+            }
+            else
+            {
+                startSpan = _LastSpan;
+                lastBlock = _LastNestedBlock;
+            }
+            while (startSpan != null)
+            {
+                _LastLineNumber = startSpan.GetOffset();
+                _LastSpan = startSpan;
+                _LastNestedBlock = lastBlock;
+                FoldingSection curBlock = startSpan as FoldingSection;
+                if (curBlock != null && curBlock.GetOffset() + curBlock.Length < offset)
+                {
+                    startSpan = curBlock.GetClosingMarker();
+                    continue;
+                }
+                if (lastBlock == null && curBlock != null && offset >= curBlock.GetOffset() && 
+                    offset < curBlock.GetOffset() + curBlock.Length)
+                {
+                    lastBlock = curBlock;
+                }
+                if (startSpan.GetOffset() >= offset && startSpan.GetOffset() < eolOffset)
+                {
+                    startLineSpan = curBlock;
+                    nextSpan = startSpan as ClosingMarker;
+                }
+                else if (startSpan.GetOffset() > eolOffset)
+                {
+                    break;
+                }
+                if (startLineSpan != null)
+                {
+                    break;
+                }
+                startSpan = startSpan.GetNextMarker();
+            }
+
+            if (startLineSpan != null)
+            {
+                startSpan = startLineSpan;
+                if (startLineSpan.GetActive())
+                {
+                    return FoldingLineType.StartClosed;
+                }
+                
+                return FoldingLineType.StartOpen;
+            }
+            if (nextSpan != null)
+            {
+                startSpan = nextSpan;
+                if (nextSpan.OpenMarker == lastBlock)
+                {
+                    _LastNestedBlock = null;
+                }
+                return FoldingLineType.End;
+            }
+            else if (lastBlock != null)
+            {
+                startSpan = lastBlock;
+                return FoldingLineType.Included;
+            }
+
+            startSpan = null;
+            return FoldingLineType.None;
+        }
+
+        /// <summary>
+        /// Finds the collapsed folding covering an offset.
+        /// </summary>
+        public bool TryGetFoldingAt(int offset, out FoldingSection openBlock, out int length)
+        {
+            openBlock = null;
+            length = 0;
+            LinkedMarker span = firstSegment;
+            while (span != null)
+            {
+                if (span.GetOffset() > offset)
+                {
+                    return false;
+                }
+                else
+                {
+                    openBlock = span as FoldingSection;
+                    if (openBlock != null)
+                    {
+                        if (openBlock.GetActive() && openBlock.GetOffset() <= offset && 
+                            openBlock.GetOffset() + openBlock.Length > offset)
+                        {
+                            length = openBlock.GetOffset() + openBlock.Length - offset;
+                            return true;
+                        }
+                        if (offset > openBlock.GetOffset() + openBlock.Length)
+                        {
+                            span = openBlock.GetClosingMarker();
+                            continue;
+                        }
+                    }
+                }
+                span = span.GetNextMarker();
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Finds the registered collapsed folding covering an offset.
+        /// </summary>
+        internal bool TryGetCachedFolding(int offset, out FoldingSection openBlock, out int length)
+        {
+            openBlock = null;
+            length = 0;
+            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            {
+                FoldingSection curBlock = kv.Value;
+                if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.Length >= offset)
+                {
+                    openBlock = curBlock;
+                    length = offset - curBlock.GetOffset();
+                    return true;
+                }
+                else if (curBlock.GetOffset() > offset)
+                {
+                    return false;
+                }
+            }// foreach span node in the foldings
+            return false;
+        }
+
+        private void ReconcileExpansions()
+        {
+            for (DocumentLine curLine = GetLineTree().GetFirstLine(); curLine != null; curLine = curLine.GetNextLine())
+            {
+                curLine.ClearOutOfScopeReference();
+            }
+        }
+
+        private void RecollapseBlocks()
+        {
+            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            {
+                CollapseChildren(kv.Key, kv.Value);
+            }
+        }
+
+        private void CollapseChildren(int startOffset, FoldingSection curNestedBlock)
+        {
+            DocumentLine startLine = GetLineTree().GetLine(startOffset);
+            startLine.SetFoldingRegion(curNestedBlock);
+            DocumentLine nextLine = startLine.GetNextLine();
+            for (; nextLine != null && nextLine.GetOffset() < startOffset + curNestedBlock.Length;
+                nextLine = nextLine.GetNextLine())
+            {
+                curNestedBlock.EncapsulateChildSpan(nextLine);
+                nextLine.AddMarker(curNestedBlock);
+            }
+        }
+
+        private void ReleaseBlock(FoldingSection block)
+        {
+            block.UpdateAdjustment();
+        }
+
+        /// <summary>
+        /// Clears the foldings and parses the text again.
+        /// </summary>
+        internal virtual void Clear()
+        {
+            if (_IsTextChanging)
+            {
+                return;
+            }
+            _ExpandedBlocks.Clear();
+            ReconcileExpansions();
+            firstSegment = null;
+            ParseForFoldedSpan(editor.Dispatcher);
+            ResetFoldingBrushes();
+        }
+
+        private void RemoveOpSpan(LinkedMarker e)
+        {
+            if (e.GetPreviousMarker() != null)
+            {
+                e.GetPreviousMarker().SetNextMarker(e.GetNextMarker());
+            }
+            if (e.GetNextMarker() != null)
+            {
+                e.GetNextMarker().SetPreviousMarker(e.GetPreviousMarker());
+            }
+            if (ReferenceEquals(e, firstSegment))
+            {
+                firstSegment = e.GetNextMarker();
+            }
+        }
+
+        /// <summary>
+        /// Updates the foldings after a change of the document.
+        /// </summary>
+        /// <param name="e"></param>
+        internal virtual void OnDocumentChanged(ChangeEventArgs e)
+        {
+            if (e.Length == 0)
+            {
+                return;
+            }
+
+            FoldingSection lastBlock = null;
+            int innerOffset = 0;
+            if (TryGetFoldingAt(e.Offset, out lastBlock, out innerOffset))
+            {
+                lastBlock.Expand();
+            }
+            for (LinkedMarker curSpan = firstSegment; curSpan != null; curSpan = curSpan.GetNextMarker())
+            {
+                if (curSpan.GetOffset() > e.Offset)
+                {
+                    curSpan.MoveOffset(e.Length);
+                    if (curSpan.GetOffset() < 0 || curSpan.GetOffset() < e.Offset)
+                    {
+                        FoldingSection ofB = null;
+                        if (curSpan is FoldingSection)
+                        {
+                            ofB = curSpan as FoldingSection;
+                            if (ofB.GetClosingMarker() != null)
+                            {
+                                ofB.GetClosingMarker().SetOpenMarker(null);
+                                RemoveOpSpan(ofB.GetClosingMarker());
+                            }
+                        }
+                        else if (curSpan is ClosingMarker)
+                        {
+                            ClosingMarker busyB = curSpan as ClosingMarker;
+                            if (busyB.OpenMarker != null)
+                            {
+                                ofB = busyB.OpenMarker;
+                                ofB.SetClosingMarker(null);
+                                RemoveOpSpan(ofB);
+                            }
+                        }
+
+                        RemoveOpSpan(curSpan);
+                        if (ofB != null && ofB.GetActive())
+                        {
+                            int offsetB = curSpan.GetOffset() - e.Length;
+                            ofB.UpdateAdjustment();
+                            _ExpandedBlocks.Remove(offsetB);
+                        }
+                    }
+                }
+            }
+
+            LinkedList<FoldingSection> lost = new LinkedList<FoldingSection>();
+            foreach (KeyValuePair<int, FoldingSection> fls in _ExpandedBlocks)
+            {
+                lost.AddLast(fls.Value);
+            }
+            _ExpandedBlocks.Clear();
+            for (LinkedListNode<FoldingSection> oCur2 = lost.First; oCur2 != null; oCur2 = oCur2.Next)
+            {
+                _ExpandedBlocks.Add(oCur2.Value.GetOffset(), oCur2.Value);
+            }
+
+            // update the foldings
+            if (foldingCharacters != null)
+            {
+                if (e.InsertText == null || e.InsertText.IndexOfAny(foldingCharacters) > -1)
+                {
+                    ParseForFoldedSpan(editor.Dispatcher);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Parses the foldings and restores the collapsed state of the known blocks.
+        /// </summary>
+        protected override object UpdateFoldings(object e)
+        {
+            LinkedMarker firstOpSpan = null;
+            if (Parse(ref firstOpSpan))
+            {
+                firstSegment = firstOpSpan;
+                _LastSpan = null;
+                _LastLineNumber = -1;
+                SortedList<int, FoldingSection> compr = new SortedList<int, FoldingSection>();
+                for (LinkedMarker curSpan = firstSegment; curSpan != null; curSpan = curSpan.GetNextMarker())
+                {
+                    FoldingSection expandedFold = curSpan as FoldingSection;
+                    if (expandedFold != null)
+                    {
+                        if (_ExpandedBlocks.ContainsKey(curSpan.GetOffset()))
+                        {
+                            expandedFold.SetActive(true);
+                            compr.Add(expandedFold.GetOffset(), expandedFold);
+                        }
+                        else if (expandedFold.GetActive() && !_ExpandedBlocks.ContainsKey(expandedFold.GetOffset()))
+                        {
+                            compr.Add(expandedFold.GetOffset(), expandedFold);
+                        }
+                    }
+                }
+                ReconcileExpansions();
+                _ExpandedBlocks = compr;
+                RecollapseBlocks();
+                if (GetTextView() != null)
+                {
+                    _IsTextChanging = true;
+                    GetTextView().RedrawVisibleLines();
+                    _IsTextChanging = false;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Registers a collapsed block.
+        /// </summary>
+        internal void AddFolding(FoldingSection oToAdd)
+        {
+            _ExpandedBlocks.Add(oToAdd.GetOffset(), oToAdd);
+            CollapseChildren(oToAdd.GetOffset(), oToAdd);
+            if (GetTextView() != null)
+            {
+                ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
+                DocumentLine cline = GetLineTree().GetLine(oToAdd.GetOffset());
+                cline.SetNeedsRefresh(true);
+                GetTextView().RefreshAtOffset(tcea);
+            }
+        }
+
+        /// <summary>
+        /// Unregisters a collapsed block.
+        /// </summary>
+        internal void RemoveFolding(FoldingSection oToAdd)
+        {
+            ReleaseBlock(oToAdd);
+            _ExpandedBlocks.Remove(oToAdd.GetOffset());
+            if (GetTextView() != null)
+            {
+                ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
+                DocumentLine cline = GetLineTree().GetLine(oToAdd.GetOffset());
+                cline.SetNeedsRefresh(true);
+                GetTextView().RefreshAtOffset(tcea);
+            }
+        }
+
+        /// <summary>
+        /// Gets the number of the collapsed blocks
+        /// </summary>
+        internal int FoldingCount
+        {
+            get
+            {
+                return _ExpandedBlocks.Count;
+            }
+        }
+
+        /// <summary>
+        /// Collapses all blocks.
+        /// </summary>
+        public void CollapseAll()
+        {
+            for (LinkedMarker e = firstSegment; e != null; e = e.GetNextMarker())
+            {
+                if (e is FoldingSection && !e.GetActive())
+                {
+                    e.SetActive(true);
+                    _ExpandedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                }
+            }// foreach span node in the foldings
+            RecollapseBlocks();
+            if (GetTextView() != null  && firstSegment != null)
+            {
+                _IsTextChanging = true;
+                GetTextView().Caret.MoveTo(0);
+                GetTextView().RefreshAll();
+                _IsTextChanging = false;
+            }
+        }
+
+        /// <summary>
+        /// Expands all blocks.
+        /// </summary>
+        public void ExpandAll()
+        {
+            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            {
+                FoldingSection e1 = kv.Value;
+                e1.SetActive(false);
+            }// foreach span node in the foldings
+            _ExpandedBlocks.Clear();
+            ReconcileExpansions();
+            if (GetTextView() != null && firstSegment != null)
+            {
+                _IsTextChanging = true;
+                GetTextView().Caret.MoveTo(0);
+                GetTextView().RefreshAll();
+                _IsTextChanging = false;
+            }
+        }
+
+        private FoldingSection GetNestedBlockAtPosition(int offset)
+        {
+            LinkedMarker curSpan = firstSegment;
+            FoldingSection e1 = null;
+            FoldingSection cNearest = null;
+            while (curSpan != null && curSpan.GetOffset() < offset)
+            {
+                e1 = curSpan as FoldingSection;
+                if (e1 != null && e1.GetClosingMarker() != null)
+                {
+                    if (e1.GetOffset() + e1.Length < offset)
+                    {
+                        curSpan = e1.GetClosingMarker();
+                        e1 = null;
+                        continue;
+                    }
+                    else if (e1.GetOffset() <= offset && e1.GetOffset() + e1.Length >= offset)
+                    {
+                        if (e1.GetNextMarker() != null && e1.GetNextMarker().GetOffset() > offset)
+                        {
+                            break;
+                        }
+                        else
+                        {
+                            cNearest = e1;
+                        }
+                    }
+                }
+                e1 = null;
+                curSpan = curSpan.GetNextMarker();
+            }
+            if (e1 == null)
+            {
+                e1 = cNearest;
+            }
+            return e1;
+        }
+
+        /// <summary>
+        /// Collapses selected collapsible block
+        /// </summary>
+        public void CollapseAt(int offset)
+        {
+            FoldingSection selectedCollapsible = GetNestedBlockAtPosition(offset);
+            if (selectedCollapsible != null && GetTextView() != null)
+            {
+                if (!selectedCollapsible.GetActive())
+                {
+                    selectedCollapsible.Collapse();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Expands selected collapsed block
+        /// </summary>
+        public void ExpandAt(int offset)
+        {
+            FoldingSection selectedCollapsible = null;
+            int innerOffset = 0;
+            TryGetFoldingAt(offset, out selectedCollapsible, out innerOffset);
+            if (selectedCollapsible != null && GetTextView() != null)
+            {
+                if (selectedCollapsible.GetActive())
+                {
+                    selectedCollapsible.Expand();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Collapses the blocks nested at or below the given level
+        /// </summary>
+        public void CollapseFromLevel(int level)
+        {
+            LinkedMarker e = firstSegment;
+            int curLevel = 0;
+            while (e != null)
+            {
+                if (e is FoldingSection)
+                {
+                    if (curLevel >= level && !e.GetActive())
+                    {
+                        e.SetActive(true);
+                        _ExpandedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                    }
+                    curLevel++;
+                }
+                else if (e is ClosingMarker)
+                {
+                    curLevel--;
+                }
+                e = e.GetNextMarker();
+            }
+            ReconcileExpansions();
+            RecollapseBlocks();
+            if (GetTextView() != null && firstSegment != null)
+            {
+                _IsTextChanging = true;
+                GetTextView().Caret.MoveTo(0);
+                GetTextView().RefreshAll();
+                _IsTextChanging = false;
+            }
+        }
+
+        /// <summary>
+        /// Checks whether a collapsible block exists at the given offset
+        /// </summary>
+        public bool CanCollapseAt(int offset)
+        {
+            return GetNestedBlockAtPosition(offset) != null;
+        }
+
+        /// <summary>
+        /// Toggles the collapsed state of the block starting on the given line.
+        /// </summary>
+        /// <param name="e"></param>
+        /// <returns></returns>
+        public bool ToggleFolderStatusAtLine(TextBoxLine e)
+        {
+            LinkedMarker element = null;
+            FoldingLineType flType = FindFoldingLine(e.StartOffset, e.StartOffset + e.ExpandedLength, ref element);
+            FoldingSection colSpan = element as FoldingSection;
+            if (colSpan != null)
+            {
+                if (flType == FoldingLineType.StartClosed || flType == FoldingLineType.StartOpen)
+                {
+                    colSpan.ChangeState();
+                    ChangeEventArgs tcea = new ChangeEventArgs(colSpan.GetOffset());
+                    DocumentLine cline = GetLineTree().GetLine(colSpan.GetOffset());
+                    cline.SetNeedsRefresh(true);
+                    GetTextView().RefreshAtOffset(tcea);
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        internal Brush GetCollapsedFolderBackground()
+        {
+            if (_CollapsedFolderBackground == null && GetTextView() != null)
+            {
+                _CollapsedFolderBackground = GetTextView().FindResource(new ComponentResourceKey(typeof(TextBox), TextBoxElement.CollapsedFolderBackground)) as Brush;
+
+            }
+            return _CollapsedFolderBackground;
+        }
+
+        internal Brush GetCollapsedFolderForeground()
+        {
+            if (_CollapsedFolderForeground == null && GetTextView() != null)
+            {
+                _CollapsedFolderForeground = GetTextView().FindResource(new ComponentResourceKey(typeof(TextBox), TextBoxElement.CollapsedFolderForeground)) as Brush;
+
+            }
+            return _CollapsedFolderForeground;
+        }
+
+        internal Brush GetCollapsedFolderBorderBrush()
+        {
+            if (_CollapsedFolderBorderBrush == null && GetTextView() != null)
+            {
+                _CollapsedFolderBorderBrush = GetTextView().FindResource(new ComponentResourceKey(typeof(TextBox), TextBoxElement.CollapsedFolderBorderBrush)) as Brush;
+
+            }
+            return _CollapsedFolderBorderBrush;
+        }
+
+        private void ResetFoldingBrushes()
+        {
+            _CollapsedFolderBackground = null;
+            _CollapsedFolderBorderBrush = null;
+            _CollapsedFolderForeground = null;
+        }
+
+        private class DummyFoldingManager : FoldingManager
+        {
+            public DummyFoldingManager(TextBox textBox) : base(textBox)
+            { }
+
+            protected override bool Parse(ref LinkedMarker startNew)
+            {
+                return false;
+            }
+
+            internal override bool IsDummy
+            {
+                get
+                {
+                    return true;
+                }
+            }
+        }
+
+    }
+}

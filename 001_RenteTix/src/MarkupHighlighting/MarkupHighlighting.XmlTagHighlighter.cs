@@ -1,0 +1,587 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using RenteTix;
+
+namespace MarkupHighlighting
+{
+    internal class XmlTagHighlighter : MarkupHighlighterBase
+    {
+        private static readonly string BlockStart = "<!--";
+
+        private static readonly string BlockEnd = "]]>";
+        public XmlTagHighlighter(RenteTix.TextBox textBox)
+            : base(textBox)
+        {
+            this.CommentStart = "<!--";
+            this.CommentEnd = "-->";
+            this.EscapedChar = "\"";
+        }
+
+        private bool _isCommentChar(int index)
+        {
+            if (IsStartCommentChar(index))
+            {
+                return false;
+            }
+            if (IsEndCommentChar(index))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        private static bool _isValidElementChar(char ch)
+        {
+            if ((char.IsLetterOrDigit(ch)) || ch == '_' || ch == ':' || ch == '-' || (ch >= '\u0300' && ch <= '\u036F'))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        protected override List<TextRange> GetCommentRanges()
+        {
+            List<TextRange> constList = base.GetCommentRanges();
+            if (TextBox == null || TextBox.GetDocumentLines() == null || TextBox.GetDocumentLines().Length() == 0)
+            {
+                return constList;
+            }
+            int index = 0;
+            int indexEnd = 0;
+            while (index < ViewText().Length())
+            {
+                index = ViewText().IndexOf(BlockStart, index);
+                if (index == -1)
+                {
+                    break;
+                }
+                indexEnd = ViewText().IndexOf(BlockEnd, index + BlockStart.Length);
+                if (indexEnd == -1)
+                {
+                    indexEnd = ViewText().Length();
+                }
+                indexEnd = Math.Min(ViewText().Length(), indexEnd + BlockEnd.Length);
+                constList.Add(TextRange.Build(index, indexEnd));
+                index = indexEnd;
+            }
+            return constList;
+        }
+
+        public override List<TextRange> GetTagRanges(int offset)
+        {
+            List<TextRange> constList = new List<TextRange>();
+            char prev = '\0';
+            if (offset < ViewText().Length())
+            {
+                prev = ViewText().CharAt(offset);
+            }
+            char curr;
+            int a, aEnd, bStart, cStart, cEnd;
+            switch (prev)
+            {
+                case '<':
+                case '>':
+                case '\"':
+                    offset++;
+                    break;
+                case '=':
+                    break;
+                case '/':
+                    offset++;
+                    if (prev == '>')
+                    {
+                        offset++;
+                    }
+                    else
+                    {
+                        offset--;
+                    }
+                    break;
+            }
+            prev = '\0';
+            if (offset < ViewText().Length())
+            {
+                prev = ViewText().CharAt(offset);
+            }
+            curr = '\0';
+            if (1 <= offset && offset <= ViewText().Length())
+            {
+                curr = ViewText().CharAt(offset - 1);
+            }
+            switch (curr)
+            {
+                case '<':
+                    if (!(prev == '!' || _isCommentChar(offset)))
+                    {
+                        return constList;
+                    }
+                    break;
+                case '>':
+                    if (!_isCommentChar(offset))
+                    {
+                        return constList;
+                    }
+                    break;
+                case '\"':
+                    break;
+                default:
+                    return constList;
+            }
+            switch (curr)
+            {
+                case '<':
+                    if (offset < ViewText().Length() && ViewText().CharAt(offset) == '/')
+                    {
+                        a = offset + 1;
+                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++)
+                        {
+                        }
+                        if (a != ViewText().Length())
+                        {
+                            bStart = a - offset - 1;
+                            string b = string.Empty;
+                            if (bStart > 0)
+                            {
+                                b = ViewText().Substring(offset + 1, bStart);
+                            }
+                            if (!string.IsNullOrEmpty(b))
+                            {
+                                a = offset - 1;
+                                aEnd = -1;
+                                int aLength = 0;
+                                cStart = a;
+                                int cLength = bStart + 3;
+                                cEnd = -1;
+                                int cEndLength = 0;
+                                a = a - 2;
+                                int lc = 0;
+                                char currChar;
+                                while (a >= 0)
+                                {
+                                    currChar = ViewText().CharAt(a);
+                                    if (currChar == '>')
+                                    {
+                                        lc++;
+                                    }
+                                    else if (currChar == '<')
+                                    {
+                                        if (a < ViewText().Length() - bStart + 1 && ViewText().IndexOf(a + 1, b, false) == 0)
+                                        {
+                                            aEnd = a;
+                                            a = a + bStart + 1;
+                                            if (a < ViewText().Length() && ViewText().CharAt(a) == '>')
+                                            {
+                                                aLength = bStart + 2;
+                                            }
+                                            else
+                                            {
+                                                while (a < ViewText().Length() && ViewText().CharAt(a) != '>')
+                                                {
+                                                    _forward(ref a);
+                                                }
+
+                                                if (a < ViewText().Length())
+                                                {
+                                                    cEnd = a;
+                                                    cEndLength = 1;
+                                                }
+
+                                                aLength = bStart + 1;
+                                            }
+
+                                            break;
+                                        }
+                                        lc--;
+                                    }
+                                    else if (currChar == '<')
+                                    {
+                                        lc--;
+                                    }
+                                    _backward(ref a);
+                                }
+                                if (aEnd == -1 || cStart == -1 || aLength <= 0 || cLength <= 0)
+                                {
+                                    break;
+                                }
+
+                                constList.Add(new TextRange(aEnd, aLength));
+                                if (cEnd != -1 && cEndLength > 0)
+                                {
+                                    constList.Add(new TextRange(cEnd, cEndLength));
+                                }
+                                constList.Add(new TextRange(cStart, cLength));
+                            }
+                        }
+                    }
+                    else if (offset + 3 < ViewText().Length() && ViewText().IndexOf(offset - 1, "<!--", false) == 0)
+                    {
+                        int index = offset;
+                        _forward(ref index);
+                        constList.Add(new TextRange(offset - 1, 4));
+                        constList.Add(new TextRange(index - 3, 3));
+                    }
+                    else
+                    {
+                        a = offset;
+                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++)
+                        {
+                        }
+                        bStart = a - offset;
+                        string l = string.Empty;
+                        if (bStart > 0)
+                        {
+                            l = ViewText().Substring(offset, bStart);
+                        }
+                        cStart = -1;
+                        int cLength = 0;
+                        cEnd = -1;
+                        int cEndLength = 0;
+                        if (!string.IsNullOrEmpty(l))
+                        {
+                            int lc = 0;
+                            while (a < ViewText().Length())
+                            {
+                                char currChar = ViewText().CharAt(a);
+                                if (currChar == '\"')
+                                {
+                                    while (a < ViewText().Length() && ViewText().CharAt(a) != '\"')
+                                    {
+                                        _forward(ref a);
+                                    }
+                                }
+                                else if (currChar == '>' && cStart == -1)
+                                {
+                                    cStart = a;
+                                    cLength = 1;
+                                }
+                                else if (currChar == '>')
+                                {
+                                    lc--;
+                                }
+                                else
+                                {
+                                    if (currChar == '/' && cStart == -1 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '>')
+                                    {
+                                        cStart = a;
+                                        cLength = 2;
+                                        break;
+                                    }
+                                    else
+                                    {
+                                        if (currChar == '<')
+                                        {
+                                            if (lc == 0 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '/' && ViewText().IndexOf(a + 2, l + ">", false) == 0)
+                                            {
+                                                cEnd = a;
+                                                cEndLength = l.Length + 3;
+                                                break;
+                                            }
+                                            lc++;
+                                        }
+                                    }
+                                }
+                                _forward(ref a);
+                            }
+                            if (cStart > -1 && cLength > 0)
+                            {
+                                if (cLength > 1 || (cEnd > -1 && cEndLength > 0))
+                                {
+                                    if (offset + bStart == cStart)
+                                    {
+                                        constList.Add(new TextRange(offset - 1, bStart + 2));
+                                    }
+                                    else
+                                    {
+                                        constList.Add(new TextRange(offset - 1, bStart + 1));
+                                        constList.Add(new TextRange(cStart, cLength));
+                                    }
+                                    if (cEnd > -1 && cEndLength > 0)
+                                    {
+                                        constList.Add(new TextRange(cEnd, cEndLength));
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                    break;
+                case '>':
+                    if (ViewText().IndexOf(offset - 3, "-->", false) == 0)
+                    {
+                        int index = offset - 3;
+                        _backward(ref index);
+                        constList.Add(new TextRange(index + 1, 4));
+                        constList.Add(new TextRange(offset - 3, 3));
+                        break;
+                    }
+                    a = offset - 2;
+                    for (; a >= 0 && _isValidElementChar(ViewText().CharAt(a)); a--)
+                    {
+                    }
+
+                    bool b1 = (a >= 0 && offset - a > 2 && ViewText().CharAt(a) != '<');
+                    if (b1) 
+                    {
+                        bStart = offset - 2 - a;
+                        string l = string.Empty;
+                        if (bStart > 0)
+                        {
+                            l = ViewText().Substring(a + 1, bStart);
+                        }
+                        bool b = (ViewText().CharAt(a) == '/' && a > 0 && ViewText().CharAt(a - 1) == '<');
+                        if (string.IsNullOrEmpty(l) || !b)
+                        {
+                            break;
+                        }
+                        aEnd = -1;
+                        int aLength = 0;
+                        cStart = a - 1;
+                        int cLength = bStart + 3;
+                        cEnd = -1;
+                        int cEndLength = 0;
+                        a = a - 2;
+                        int lc = 0;
+                        char currChar;
+                        while (a >= 0)
+                        {
+                            currChar = ViewText().CharAt(a);
+                            if (currChar == '>')
+                            {
+                                lc++;
+                            }
+                            else if (currChar == '<')
+                            {
+                                if (a < ViewText().Length() - bStart + 1 && ViewText().IndexOf(a + 1, l, false) == 0 && a + bStart + 1 < ViewText().Length())
+                                {
+                                    if (ViewText().CharAt(a + bStart + 1) == ' ' || ViewText().CharAt(a + bStart + 1) == '>')
+                                    {
+                                        aEnd = a;
+                                        a = a + bStart + 1;
+                                        if (a < ViewText().Length() && ViewText().CharAt(a) == '>')
+                                        {
+                                            aLength = bStart + 2;
+                                        }
+                                        else
+                                        {
+                                            while (a < ViewText().Length() && ViewText().CharAt(a) != '>')
+                                            {
+                                                _forward(ref a);
+                                            }
+
+                                            if (a < ViewText().Length())
+                                            {
+                                                cEnd = a;
+                                                cEndLength = 1;
+                                            }
+
+                                            aLength = bStart + 1;
+                                        }
+
+                                        break;
+                                    }
+                                }
+                                lc--;
+                            }
+                            else if (currChar == '<')
+                            {
+                                lc--;
+                            }
+                            _backward(ref a);
+                        }
+                        if (aEnd == -1 || cStart == -1 || aLength <= 0 || cLength <= 0)
+                        {
+                            break;
+                        }
+
+                        constList.Add(new TextRange(aEnd, aLength));
+                        if (cEnd != -1 && cEndLength > 0)
+                        {
+                            constList.Add(new TextRange(cEnd, cEndLength));
+                        }
+                        constList.Add(new TextRange(cStart, cLength));
+                        break;
+                    }
+
+                    while (a >= 0 && ViewText().CharAt(a) != '<')
+                    {
+                        _backward(ref a);
+                    }
+                    if (a >= 0)
+                    {
+                        _forward(ref a);
+                        offset = a;
+                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++) ;
+                        bStart = a - offset;
+                        string l = string.Empty;
+                        if (bStart > 0)
+                        {
+                            l = ViewText().Substring(offset, bStart);
+                        }
+                        cStart = -1;
+                        int cLength = 0;
+                        cEnd = -1;
+                        int cEndLength = 0;
+                        if (!string.IsNullOrEmpty(l))
+                        {
+                            int lc = 0;
+                            while (a < ViewText().Length())
+                            {
+                                char currChar = ViewText().CharAt(a);
+                                if (currChar == '\"')
+                                {
+                                    while (a < ViewText().Length() && ViewText().CharAt(a) != '\"')
+                                    {
+                                        _forward(ref a);
+                                    }
+                                }
+                                else if (currChar == '>' && cStart == -1)
+                                {
+                                    cStart = a;
+                                    cLength = 1;
+                                }
+                                else if (currChar == '>')
+                                {
+                                    lc--;
+                                }
+                                else
+                                {
+                                    if (currChar == '/' && cStart == -1 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '>')
+                                    {
+                                        cStart = a;
+                                        cLength = 2;
+                                        break;
+                                    }
+                                    else
+                                    {
+                                        if (currChar == '<')
+                                        {
+                                            if (lc == 0 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '/' && ViewText().IndexOf(a + 2, l + ">", false) == 0)
+                                            {
+                                                cEnd = a;
+                                                cEndLength = l.Length + 3;
+                                                break;
+                                            }
+                                            lc++;
+                                        }
+                                    }
+                                }
+                                _forward(ref a);
+                            }
+                            if (cStart > -1 && cLength > 0)
+                            {
+                                if (cLength > 1 || (cEnd > -1 && cEndLength > 0))
+                                {
+                                    if (offset + bStart == cStart)
+                                    {
+                                        constList.Add(new TextRange(offset - 1, bStart + 2));
+                                    }
+                                    else
+                                    {
+                                        constList.Add(new TextRange(offset - 1, bStart + 1));
+                                        constList.Add(new TextRange(cStart, cLength));
+                                    }
+                                    if (cEnd > -1 && cEndLength > 0)
+                                    {
+                                        constList.Add(new TextRange(cEnd, cEndLength));
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                    break;
+                case '\"':
+                    int newOffsetFrom = offset - 1;
+                    int newOffsetToCount = 0;
+                    for (; newOffsetFrom >= 0; newOffsetFrom--)
+                    {
+                        char currChar = ViewText().CharAt(newOffsetFrom);
+                        if (currChar == '\"')
+                        {
+                            newOffsetToCount++;
+                        }
+                        if (currChar == '<')
+                        {
+                            break;
+                        }
+                        else
+                        {
+                            if (currChar == '>')
+                            {
+                                newOffsetFrom = -1;
+                                break;
+                            }
+                        }
+                    }
+                    if (newOffsetFrom != -1)
+                    {
+                        bool isStarted = false;
+                        int r = 0;
+                        Math.DivRem(newOffsetToCount, 2, out r);
+                        if (r == 1)
+                        {
+                            isStarted = true;
+                        }
+                        if (isStarted)
+                        {
+                            newOffsetFrom = offset;
+                            int newOffsetTo = newOffsetFrom;
+                            for (; newOffsetFrom < ViewText().Length(); newOffsetFrom++)
+                            {
+                                char ch = ViewText().CharAt(newOffsetFrom);
+                                if (ch == '\"')
+                                {
+                                    newOffsetTo = newOffsetFrom;
+                                    break;
+                                }
+                                else
+                                {
+                                    if (ch == '<' ||
+                                       ch == '>')
+                                    {
+                                        break;
+                                    }
+                                }
+                            }
+                            if (newOffsetTo > offset)
+                            {
+                                constList.Add(new TextRange(offset - 1, 1));
+                                constList.Add(new TextRange(newOffsetTo, 1));
+                            }
+                        }
+                        else
+                        {
+                            newOffsetFrom = offset - 2;
+                            int newOffsetTo = newOffsetFrom;
+                            for (; newOffsetFrom > 0; newOffsetFrom--)
+                            {
+                                char ch = ViewText().CharAt(newOffsetFrom);
+                                if (ch == '\"')
+                                {
+                                    newOffsetTo = newOffsetFrom;
+                                    break;
+                                }
+                                else
+                                {
+                                    if (ch == '<' ||
+                                       ch == '>')
+                                    {
+                                        break;
+                                    }
+                                }
+                            }
+                            if (newOffsetTo < offset)
+                            {
+                                constList.Add(new TextRange(newOffsetTo, 1));
+                                constList.Add(new TextRange(offset - 1, 1));
+                            }
+                        }
+                    }
+                    break;
+            }
+            return constList;
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace RenteTix
+{
+    public interface IClipboard
+    {
+        void Copy();
+        void Cut();
+        void Paste();
+    }
+}

@@ -1,0 +1,11 @@
+using RenteTix.Formatting;
+
+namespace RenteTix
+{
+    public interface IFormatting
+    {
+        void ApplyFormat(int offset, int lenght, TextRunFormat customFormat);
+        void ClearFormats(int lineIndex);
+        void ClearAllFormats();
+    }
+}

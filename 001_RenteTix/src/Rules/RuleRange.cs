@@ -1,0 +1,32 @@
+namespace Rules {
+    internal class RuleRange {
+        private H1S7EJQYnq1UF3KnqyK.RuleExtents extents = new H1S7EJQYnq1UF3KnqyK.RuleExtents();
+
+        /// <summary>
+        /// Initializes new instance of this class
+        /// </summary>
+        /// <param name="ruleExtents"></param>
+        public RuleRange(H1S7EJQYnq1UF3KnqyK.RuleExtents ruleExtents) {
+            extents = ruleExtents;
+        }
+        private RuleRange() {
+        }
+        internal H1S7EJQYnq1UF3KnqyK.RuleExtents GetExtents() {
+            return extents;
+        }
+        internal RuleRange Duplicate() {
+            RuleRange newContext = new RuleRange();
+            newContext.extents = new H1S7EJQYnq1UF3KnqyK.RuleExtents(extents);
+            return newContext;
+        }
+
+        public static bool operator ==(RuleRange item1, RuleRange item2) {
+            return (item1.extents.GetStart() == item2.extents.GetStart()) &&
+                (item1.GetExtents().GetEnd() == item2.GetExtents().GetEnd());
+        }
+
+        public static bool operator !=(RuleRange item1, RuleRange item2) {
+            return !(item1 == item2);
+        }
+    }
+}

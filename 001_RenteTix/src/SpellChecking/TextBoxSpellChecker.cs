@@ -1,0 +1,1051 @@
+using System;
+
+namespace SpellChecking
+{
+    internal class TextBoxSpellChecker : BackgroundParser
+    {
+        private bool isMerging;
+        private RenteTix.TextBox textBox;
+        private Rules.RuleRange pendingRange;
+        private System.Collections.Generic.Dictionary<RenteTix.LanguageModes, LanguageDictionary> dictionaries =
+            new System.Collections.Generic.Dictionary<RenteTix.LanguageModes, LanguageDictionary>();
+        private System.Collections.Generic.Dictionary<Document.DocumentLine, ParagraphState> paragraphStates =
+            new System.Collections.Generic.Dictionary<Document.DocumentLine, ParagraphState>();
+        private int parsedLineIndex = -1;
+        private System.Collections.Generic.Dictionary<string, RunProperties> ruleCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.Dictionary<string, RunProperties> beginCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.Dictionary<string, RunProperties> endCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.Dictionary<string, RunProperties> defaultCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.Dictionary<string, RunProperties> wordCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.Dictionary<string, RunProperties> firstWordCache =
+            new System.Collections.Generic.Dictionary<string, RunProperties>();
+        private System.Collections.Generic.LinkedListNode<FormattedSegment> cachedSegment;
+        private Document.DocumentLine cachedLine;
+        private int cachedSegmentOffset;
+        internal TextBoxSpellChecker(RenteTix.TextBox textBox)
+        {
+            this.textBox = textBox;
+        }
+
+        private LanguageDictionary LoadDictionary(string name)
+        {
+            try
+            {
+                RenteTix.LanguageModes mode = (RenteTix.LanguageModes)Enum.Parse(typeof(RenteTix.LanguageModes), name, true);
+                return this.LoadDictionary(mode);
+            }
+            catch
+            {
+                throw new SpellCheckException(
+                    string.Format(TextCodec.DecodeBase64(""), name));
+            }
+        }
+
+        private LanguageDictionary LoadDictionary(RenteTix.LanguageModes mode)
+        {
+            System.Windows.Data.XmlDataProvider provider = this.GetPresenter().TryFindResource(new System.Windows.ComponentResourceKey(
+                typeof(RenteTix.TextBox), 
+                mode)) as System.Windows.Data.XmlDataProvider;
+            if (provider == null)
+            {
+                return null;
+            }
+
+            System.Xml.XmlDocument document = provider.Document;
+            if (document == null)
+            {
+                throw new SpellCheckException(string.Format(
+                    TextCodec.DecodeBase64(
+                        
+                        "VQBuAGEAYgBsAGUAIAB0AG8AIABnAGUAdAAgAHgAbQBsACAAZABvAGMAdQBtAGUAbgB0ACAAbwBiAGoAZQBjAHQAIABmAHIAbwBtACAAZABlAGYAaQBuAGkAdABpAG8AbgAgACcAewAwAH0AJwA="),
+                    mode));
+            }
+
+            this.dictionaries[mode] = new LanguageDictionary(document);
+            return this.dictionaries[mode];
+        }
+
+        internal void MergeDictionaries()
+        {
+            if (this.isMerging)
+            {
+                return;
+            }
+
+            this.isMerging = true;
+            System.Collections.Generic.List<LanguageDictionary> list = 
+                new System.Collections.Generic.List<LanguageDictionary>(this.dictionaries.Values);
+            foreach (LanguageDictionary dictionary in list)
+            {
+                if (dictionary.pDLRQl5Ms != null)
+                {
+                    LanguageDictionary baseDictionary = this.LoadDictionary(dictionary.pDLRQl5Ms);
+                    if (baseDictionary != null)
+                    {
+                        foreach (SpellingEntry entry in 
+                            baseDictionary.aDKccKEco.Values)
+                        {
+                            if (entry.UmwnKUEwQ() != null)
+                            {
+                                if (dictionary.aDKccKEco.ContainsKey(entry.UmwnKUEwQ()))
+                                {
+                                    dictionary.aDKccKEco[entry.UmwnKUEwQ()].ldymJHCLT(entry);
+                                }
+                                else
+                                {
+                                    dictionary.aDKccKEco.Add(entry.UmwnKUEwQ(), entry);
+                                }
+                            }
+                        }
+
+                        baseDictionary.go = true;
+                    }
+                }
+            }
+
+            this.isMerging = false;
+        }
+
+        internal RenteTix.LanguageModes GetLanguageMode()
+        {
+            return this.textBox.LanguageMode;
+        }
+
+        internal SpellingEntry FindWordEntry(string name)
+        {
+            if (this.dictionaries[this.GetLanguageMode()] != null && this.dictionaries[this.GetLanguageMode()].aDKccKEco.ContainsKey(name))
+            {
+                return this.dictionaries[this.GetLanguageMode()].aDKccKEco[name];
+            }
+
+            if (Enum.IsDefined(typeof(RenteTix.LanguageModes), name))
+            {
+                return this.LoadDictionary((RenteTix.LanguageModes)Enum.Parse(typeof(RenteTix.LanguageModes), name)).qDhQE0cq9();
+            }
+
+            foreach (LanguageDictionary dictionary in this.dictionaries.Values)
+            {
+                if (dictionary != null && dictionary.aDKccKEco.ContainsKey(name))
+                {
+                    return dictionary.aDKccKEco[name];
+                }
+            }
+
+            throw new ArgumentException(string.Format(TextCodec.DecodeBase64(""), name));
+        }
+
+        private TextRendering.TextAreaPresenter GetPresenter()
+        {
+            return this.textBox.GetTextArea();
+        }
+
+        private TextEditing.TextBuffer GetBuffer()
+        {
+            return this.textBox.GetDocumentLines();
+        }
+
+        private int FindWordEnd(SpellingEntry entry, RenteTix.TextRange textRange)
+        {
+            if (textRange.Length == 0)
+            {
+                return -1;
+            }
+
+            int offset = textRange.Offset;
+            int character = this.GetPresenter().Document().GetCharAt(offset);
+            if (character < 256 && character >= 0 && entry.RYYfVl9n2[character])
+            {
+                while (offset < textRange.End)
+                {
+                    if (character != this.GetPresenter().Document().GetCharAt(offset))
+                    {
+                        break;
+                    }
+
+                    offset++;
+                }
+
+                return offset;
+            }
+
+            int delimiter = this.GetBuffer().FindAnyInRange(entry.ed(), textRange);
+            if (delimiter == -1)
+            {
+                return textRange.End;
+            }
+
+            return delimiter;
+        }
+
+        private RenteTix.TextRange MatchBegin(SyntaxRules.HighlightRule rule, RenteTix.TextRange range)
+        {
+            if (rule.Pattern() == null && rule.Expression() == null)
+            {
+                return null;
+            }
+
+            if (rule.Expression() == null)
+            {
+                if (rule.Pattern().Length > range.Length)
+                {
+                    return null;
+                }
+
+                int result = 0;
+                result = this.GetBuffer().MatchTextAt(range.Offset, rule.Pattern(), rule.IgnoreCase());
+                if (result == 0)
+                {
+                    return new RenteTix.TextRange(range.Offset, rule.Pattern().Length);
+                }
+            }
+            else
+            {
+                System.Text.RegularExpressions.Match match = rule.Expression().Match(this.GetBuffer().GetTextInRange(range));
+                if (match.Success && match.Index == 0)
+                {
+                    return new RenteTix.TextRange(range.Offset, match.Groups[match.Groups.Count - 1].Length);
+                }
+            }
+
+            return null;
+        }
+
+        private RenteTix.TextRange FindEnd(SyntaxRules.HighlightRule rule, RenteTix.TextRange range)
+        {
+            int lineBreak = -1;
+            if (rule.EndsAtLineBreak())
+            {
+                lineBreak = this.GetBuffer().FindLineBreakIn(range.Offset, range.Length);
+            }
+
+            if (rule.EndPattern() == null && rule.EndExpression() == null)
+            {
+                return new RenteTix.TextRange((lineBreak > -1) ? lineBreak : range.End, 0);
+            }
+
+            if (rule.EndExpression() == null)
+            {
+                int endOffset = this.GetBuffer().SearchForward(rule.EndPattern(), range, rule.IgnoreCase());
+                if (endOffset > -1 && rule.Pattern() != null)
+                {
+                    int depth;
+                    if (rule.Expression() != null)
+                    {
+                        RenteTix.TextRange beginMatch = this.GetBuffer().MatchRegex(rule.Expression(), range);
+                        int beginOffset = beginMatch.Offset;
+                        if (rule.IsExclusive())
+                        {
+                            while (beginOffset > -1 && endOffset > beginOffset)
+                            {
+                                depth = 0;
+                                while (beginOffset > -1 && endOffset > beginOffset)
+                                {
+                                    depth++;
+                                    beginMatch = this.GetBuffer().MatchRegex(rule.Expression(), RenteTix.TextRange.Build(beginOffset + beginMatch.Length, range.End));
+                                    beginOffset = beginMatch.Offset;
+                                }
+                                while (endOffset > -1 && depth > 0)
+                                {
+                                    endOffset = this.GetBuffer().SearchForward(rule.EndPattern(), RenteTix.TextRange.Build(endOffset + rule.EndPattern().Length, range.End), rule.IgnoreCase());
+                                    depth--;
+                                }
+                            }
+                        }
+                        else if (beginOffset > -1 && endOffset > beginOffset)
+                        {
+                            endOffset = beginOffset;
+                        }
+                    }
+                    else
+                    {
+                        if (string.Compare(rule.Pattern(), rule.EndPattern(), rule.IgnoreCase()) != 0)
+                        {
+                            int beginOffset = this.GetBuffer().SearchForward(rule.Pattern(), range, rule.IgnoreCase());
+                            if (rule.IsExclusive())
+                            {
+                                while (beginOffset > -1 && endOffset > beginOffset)
+                                {
+                                    depth = 0;
+                                    while (beginOffset > -1 && endOffset > beginOffset)
+                                    {
+                                        depth++;
+                                        beginOffset = this.GetBuffer().SearchForward(rule.Pattern(), RenteTix.TextRange.Build(beginOffset + rule.Pattern().Length, range.End), rule.IgnoreCase());
+                                    }
+
+                                    while (endOffset > -1 && depth > 0)
+                                    {
+                                        endOffset = this.GetBuffer().SearchForward(rule.EndPattern(), RenteTix.TextRange.Build(endOffset + rule.EndPattern().Length, range.End), rule.IgnoreCase());
+                                        depth--;
+                                    }
+                                }
+                            }
+                            else if (beginOffset > -1 && endOffset > beginOffset)
+                            {
+                                endOffset = beginOffset;
+                            }
+                        }
+                    }
+                }
+
+                if (endOffset > -1 && (lineBreak == -1 || (lineBreak > -1 && endOffset < lineBreak)))
+                {
+                    return new RenteTix.TextRange(endOffset, rule.EndPattern().Length);
+                }
+            }
+            else
+            {
+                RenteTix.TextRange endMatch = this.GetBuffer().MatchRegex(rule.EndExpression(), range);
+                int endOffset = endMatch.Offset;
+                if (endOffset > -1 && rule.Pattern() != null)
+                {
+                    int depth;
+                    if (rule.Expression() != null && string.Compare(rule.Expression().ToString(), rule.EndExpression().ToString(), false) != 0)
+                    {
+                        RenteTix.TextRange beginMatch = this.GetBuffer().MatchRegex(rule.Expression(), range);
+                        int beginOffset = beginMatch.Offset;
+                        if (rule.IsExclusive())
+                        {
+                            while (beginOffset > -1 && endOffset > beginOffset)
+                            {
+                                depth = 0;
+                                while (beginOffset > -1 && endOffset > beginOffset)
+                                {
+                                    depth++;
+                                    beginMatch = this.GetBuffer().MatchRegex(rule.Expression(), RenteTix.TextRange.Build(beginOffset + beginMatch.Length, range.End));
+                                    beginOffset = beginMatch.Offset;
+                                }
+
+                                while (endOffset > -1 && depth > 0)
+                                {
+                                    endMatch = this.GetBuffer().MatchRegex(rule.EndExpression(), RenteTix.TextRange.Build(endOffset + endMatch.Length, range.End));
+                                    endOffset = endMatch.Offset;
+                                    depth--;
+                                }
+                            }
+                        }
+                        else if (beginOffset > -1 && endOffset > beginOffset)
+                        {
+                            endOffset = beginOffset;
+                        }
+                    }
+                    else
+                    {
+                        int beginOffset = this.GetBuffer().SearchForward(rule.Pattern(), range, rule.IgnoreCase());
+                        if (rule.IsExclusive())
+                        {
+                            while (beginOffset > -1 && endOffset > beginOffset)
+                            {
+                                depth = 0;
+                                while (beginOffset > -1 && endOffset > beginOffset)
+                                {
+                                    depth++;
+                                    beginOffset = this.GetBuffer().SearchForward(rule.Pattern(), RenteTix.TextRange.Build(beginOffset + rule.Pattern().Length, range.End), rule.IgnoreCase());
+                                }
+
+                                while (endOffset > -1 && depth > 0)
+                                {
+                                    endMatch = this.GetBuffer().MatchRegex(rule.EndExpression(), RenteTix.TextRange.Build(endOffset + endMatch.Length, range.End));
+                                    endOffset = endMatch.Offset;
+                                    depth--;
+                                }
+                            }
+                        }
+                        else if (beginOffset > -1 && endOffset > beginOffset)
+                        {
+                            endOffset = beginOffset;
+                        }
+                    }
+                }
+
+                if (endOffset > -1 && (lineBreak == -1 || (lineBreak > -1 && endOffset < lineBreak)))
+                {
+                    return endMatch;
+                }
+            }
+
+            if (lineBreak > -1)
+            {
+                return new RenteTix.TextRange(lineBreak, 0);
+            }
+
+            return new RenteTix.TextRange(range.End, 0);
+        }
+
+        internal void RebuildSpellCheck()
+        {
+            this.dictionaries.Clear();
+            if (this.GetLanguageMode() == RenteTix.LanguageModes.None)
+            {
+                return;
+            }
+
+            LanguageDictionary dictionary = this.LoadDictionary(this.GetLanguageMode());
+            if (dictionary == null)
+            {
+                return;
+            }
+
+            this.MergeDictionaries();
+            this.paragraphStates.Clear();
+            this.ClearCaches();
+            RuleExtents extents =
+                new RuleExtents();
+            extents.qDhQE0cq9(
+                new RunEntry(dictionary.qDhQE0cq9()));
+            Rules.RuleRange ruleRange =
+                new Rules.RuleRange(extents);
+            Document.DocumentLine line = this.GetBuffer().GetFirstLine();
+            this.parsedLineIndex = -1;
+            while (line != null)
+            {
+                ParagraphState item = 
+                    new ParagraphState(line, ruleRange);
+                this.paragraphStates.Add(line, item);
+                line.SetNeedsRefresh(true);
+                ruleRange = this.ParseParagraph(item);
+                line = line.GetNextLine();
+                this.parsedLineIndex++;
+                if (this.parsedLineIndex > 1000 && line != null)
+                {
+                    this.pendingRange = ruleRange;
+                    this.aDKccKEco(this.textBox.Dispatcher);
+                    break;
+                }
+            }
+
+            if (line == null)
+            {
+                this.parsedLineIndex = -1;
+            }
+        }
+
+        internal InvalidatedSpan InvalidateRange(ChangeEventArgs args)
+        {
+            if (this.GetLanguageMode() == RenteTix.LanguageModes.None)
+            {
+                return null;
+            }
+
+            if (args.Length == 0)
+            {
+                return null;
+            }
+
+            int lineIndex = this.GetBuffer().FindLineIndex(args.Offset);
+            if (this.paragraphStates.Count == 0)
+            {
+                this.RebuildSpellCheck();
+            }
+
+            if (!this.IsSuspended())
+            {
+                if (lineIndex < this.parsedLineIndex)
+                {
+                    this.parsedLineIndex = lineIndex - 1;
+                    for (Document.DocumentLine line = args.ir; line != null; line = line.GetNextLine())
+                    {
+                        if (!this.paragraphStates.ContainsKey(line))
+                        {
+                            break;
+                        }
+
+                        this.paragraphStates.Remove(line);
+                    }
+                }
+
+                this.fs();
+                this.RemoveDeletedLines(args);
+                return null;
+            }
+
+            if (this.paragraphStates.ContainsKey(args.ir))
+            {
+                this.RemoveDeletedLines(args);
+                Rules.RuleRange ruleRange = this.paragraphStates[args.ir].pDLRQl5Ms;
+                this.paragraphStates.Remove(args.ir);
+                Document.DocumentLine line = this.GetBuffer().GetLines()[lineIndex];
+                int lastIndex = lineIndex;
+                while (line != null)
+                {
+                    ParagraphState paragraph;
+                    if (!this.paragraphStates.TryGetValue(line, out paragraph))
+                    {
+                        paragraph = new ParagraphState(line, ruleRange);
+                        this.paragraphStates.Add(line, paragraph);
+                        line.SetNeedsRefresh(true);
+                    }
+                    else
+                    {
+                        if (ruleRange == paragraph.pDLRQl5Ms)
+                        {
+                            break;
+                        }
+
+                        paragraph = new ParagraphState(line, ruleRange);
+                        this.paragraphStates[line] = paragraph;
+                        line.SetNeedsRefresh(true);
+                    }
+
+                    ruleRange = this.ParseParagraph(paragraph);
+                    line = line.GetNextLine();
+                    lastIndex++;
+                }
+
+                return new InvalidatedSpan(lineIndex, lastIndex - lineIndex - 1);
+            }
+
+            this.RebuildSpellCheck();
+            return null;
+        }
+
+        private void RemoveDeletedLines(ChangeEventArgs args)
+        {
+            if (args.ODmcshD9j != null && args.ODmcshD9j.Count > 0)
+            {
+                for (System.Collections.Generic.LinkedListNode<Document.DocumentLine> linkedListNode = args.ODmcshD9j.First;
+                     linkedListNode != null;
+                     linkedListNode = linkedListNode.Next)
+                {
+                    this.paragraphStates.Remove(linkedListNode.Value);
+                }
+            }
+        }
+
+        protected override object DoWork(object state)
+        {
+            if (this.IsSuspended())
+            {
+                return null;
+            }
+
+            Rules.RuleRange ruleRange = this.pendingRange;
+            Document.DocumentLine line;
+            if (this.parsedLineIndex == -1)
+            {
+                line = this.GetBuffer().GetFirstLine();
+            }
+            else
+            {
+                line = this.GetBuffer().GetLines()[this.parsedLineIndex].GetNextLine();
+            }
+
+            while (line != null && !this.fr)
+            {
+                ParagraphState item = new ParagraphState(line, ruleRange);
+                this.paragraphStates.Add(line, item);
+                line.SetNeedsRefresh(true);
+                ruleRange = this.ParseParagraph(item);
+                line = line.GetNextLine();
+                this.parsedLineIndex++;
+            }
+
+            this.parsedLineIndex = -1;
+            return null;
+        }
+
+        protected override bool IsSuspended()
+        {
+            return this.parsedLineIndex == -1 || this.GetLanguageMode() == RenteTix.LanguageModes.None;
+        }
+
+        private Rules.RuleRange ParseParagraph(ParagraphState paragraph)
+        {
+            paragraph.fo.GetOffset();
+            Rules.RuleRange ruleRange = paragraph.pDLRQl5Ms.Duplicate();
+            RuleExtents states = ruleRange.GetExtents();
+            paragraph.aDKccKEco();
+            this.HighlightRange(paragraph, RenteTix.TextRange.Build(paragraph.fo.GetOffset(), paragraph.fo.GetEndOffset()), states);
+            return new Rules.RuleRange(states);
+        }
+
+        private void HighlightRange(ParagraphState paragraph, RenteTix.TextRange range, RuleExtents states)
+        {
+            SpellingEntry entry = states.aDKccKEco().qDhQE0cq9;
+            SyntaxRules.HighlightRule rule = states.aDKccKEco().gl;
+            int offset = range.Offset;
+            int start = offset;
+            if (range.End == paragraph.fo.GetEndOffset())
+            {
+                while (offset < range.End && rule != null)
+                {
+                    RenteTix.TextRange endRange = this.FindEnd(rule, range);
+                    if (endRange.Length <= 0)
+                    {
+                        break;
+                    }
+
+                    this.HighlightRange(paragraph, RenteTix.TextRange.Build(offset, endRange.Offset), states);
+                    if (rule.EndSpan() != null)
+                    {
+                        paragraph.fq(new FormattedSegment(endRange.Length, this.GetEndProperties(rule, states)));
+                    }
+                    else
+                    {
+                        paragraph.fq(new FormattedSegment(endRange.Length, this.GetRuleProperties(rule, states)));
+                    }
+
+                    states.fe();
+                    range = RenteTix.TextRange.Build(endRange.End, range.End);
+                    entry = states.aDKccKEco().qDhQE0cq9;
+                    rule = states.aDKccKEco().gl;
+                    offset = range.Offset;
+                    start = offset;
+                }
+            }
+
+            if (entry == null && offset < range.End)
+            {
+                paragraph.fq(new FormattedSegment(range.Length, this.GetDefaultProperties(states)));
+                return;
+            }
+
+            while (offset < range.End)
+            {
+                range = RenteTix.TextRange.Build(offset, range.End);
+                RenteTix.TextRange beginRange = null;
+                foreach (SyntaxRules.HighlightRule childRule in entry.HCMGBLTFE)
+                {
+                    beginRange = this.MatchBegin(childRule, range);
+                    if (beginRange != null)
+                    {
+                        RenteTix.TextRange endRange = this.FindEnd(childRule, RenteTix.TextRange.Build(beginRange.End, range.End));
+                        if (string.IsNullOrEmpty(childRule.RuleSet()))
+                        {
+                            states.qDhQE0cq9(new RunEntry(childRule));
+                        }
+                        else
+                        {
+                            states.qDhQE0cq9(new RunEntry(this.FindWordEntry(childRule.RuleSet()), childRule));
+                        }
+
+                        if (childRule.BeginSpan() != null)
+                        {
+                            paragraph.fq(new FormattedSegment(beginRange.Length, this.GetBeginProperties(childRule, states)));
+                        }
+                        else
+                        {
+                            paragraph.fq(new FormattedSegment(beginRange.Length, this.GetRuleProperties(childRule, states)));
+                        }
+
+                        if (endRange.Offset > beginRange.End)
+                        {
+                            if (string.IsNullOrEmpty(childRule.RuleSet()))
+                            {
+                                paragraph.fq(new FormattedSegment(endRange.Offset - beginRange.End, this.GetRuleProperties(childRule, states)));
+                            }
+                            else
+                            {
+                                this.HighlightRange(paragraph, RenteTix.TextRange.Build(beginRange.End, endRange.Offset), states);
+                            }
+                        }
+
+                        if (endRange.Length > 0)
+                        {
+                            if (childRule.EndSpan() != null)
+                            {
+                                paragraph.fq(new FormattedSegment(endRange.Length, this.GetEndProperties(childRule, states)));
+                            }
+                            else
+                            {
+                                paragraph.fq(new FormattedSegment(endRange.Length, this.GetRuleProperties(childRule, states)));
+                            }
+                        }
+
+                        if (endRange.Length > 0 || (childRule.EndsAtLineBreak() && endRange.Offset == paragraph.fo.GetEndOffset()))
+                        {
+                            states.fe();
+                        }
+
+                        offset = endRange.End;
+                        break;
+                    }
+                }
+
+                if (beginRange != null)
+                {
+                    continue;
+                }
+
+                int character = this.GetPresenter().Document().GetCharAt(range.Offset);
+                if (character < 256 && character >= 0 && entry.RYYfVl9n2[character])
+                {
+                    string text = new string(new char[]
+                    {
+                        this.GetPresenter().Document().GetCharAt(range.Offset)
+                    });
+                    if (entry.dTZdWJKan().ContainsKey(text))
+                    {
+                        paragraph.fq(new FormattedSegment(1, this.GetKeywordProperties(text, entry, states)));
+                        offset = range.Offset + 1;
+                        continue;
+                    }
+                }
+
+                int wordEnd = this.FindWordEnd(entry, range);
+                if (wordEnd > offset)
+                {
+                    string word = this.GetBuffer().GetSubstring(offset, wordEnd - offset);
+                    if (entry.dTZdWJKan().ContainsKey(word))
+                    {
+                        paragraph.fq(new FormattedSegment(word.Length, this.GetKeywordProperties(word, entry, states)));
+                        offset = wordEnd;
+                        continue;
+                    }
+                }
+
+                if (offset == start && offset > paragraph.fo.GetOffset() && entry.frx8Lla9i() != null)
+                {
+                    paragraph.fq(new FormattedSegment(wordEnd - offset, this.GetFirstWordProperties(entry, states)));
+                }
+                else
+                {
+                    paragraph.fq(new FormattedSegment(wordEnd - offset, this.GetDefaultProperties(states)));
+                }
+
+                offset = wordEnd;
+            }
+        }
+
+        private void ClearCaches()
+        {
+            this.ruleCache.Clear();
+            this.beginCache.Clear();
+            this.endCache.Clear();
+            this.defaultCache.Clear();
+            this.wordCache.Clear();
+            this.firstWordCache.Clear();
+        }
+
+        private RunProperties GetDefaultProperties(RuleExtents states)
+        {
+            RunProperties properties;
+            if (this.defaultCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateDefaultProperties(states);
+            this.defaultCache[states.pDLRQl5Ms()] = properties;
+            return properties;
+        }
+
+        private RunProperties GetRuleProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        {
+            RunProperties properties;
+            if (this.ruleCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateProperties(statement.PrimarySpan(), states);
+            this.ruleCache[states.pDLRQl5Ms()] = properties;
+            return properties;
+        }
+
+        private RunProperties GetBeginProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        {
+            RunProperties properties;
+            if (this.beginCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateProperties(statement.BeginSpan(), states);
+            this.beginCache[states.pDLRQl5Ms()] = properties;
+            return properties;
+        }
+
+        private RunProperties GetEndProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        {
+            RunProperties properties;
+            if (this.endCache.TryGetValue(states.pDLRQl5Ms() + statement.Name(), out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateProperties(statement.EndSpan(), states);
+            this.endCache[states.pDLRQl5Ms() + statement.Name()] = properties;
+            return properties;
+        }
+
+        private RunProperties GetKeywordProperties(string text, SpellingEntry value, RuleExtents states)
+        {
+            string key = states.pDLRQl5Ms() + text;
+            RunProperties properties;
+            if (this.ruleCache.TryGetValue(key, out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateProperties(value.dTZdWJKan()[text], states);
+            this.ruleCache[key] = properties;
+            return properties;
+        }
+
+        private RunProperties GetFirstWordProperties(SpellingEntry value, RuleExtents states)
+        {
+            RunProperties properties;
+            if (this.firstWordCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            {
+                return properties;
+            }
+
+            properties = this.CreateProperties(value.frx8Lla9i(), states);
+            this.firstWordCache[states.pDLRQl5Ms()] = properties;
+            return properties;
+        }
+
+        private RunProperties CreateDefaultProperties(RuleExtents states)
+        {
+            return this.CreateProperties(null, states);
+        }
+
+        private RunProperties CreateProperties(Styling2.TextStyle value, RuleExtents states)
+        {
+            System.Windows.FontStyle fontStyle = System.Windows.FontStyles.Normal;
+            if (value != null && !value.InheritsStyle)
+            {
+                fontStyle = value.Style;
+            }
+            else
+            {
+                bool found = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && !run.gl.PrimarySpan().InheritsStyle)
+                    {
+                        fontStyle = run.gl.PrimarySpan().Style;
+                        found = true;
+                        break;
+                    }
+                }
+
+                if (!found)
+                {
+                    fontStyle = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Style;
+                }
+            }
+
+            System.Windows.FontWeight fontWeight = System.Windows.FontWeights.Normal;
+            if (value != null && !value.InheritsWeight)
+            {
+                fontWeight = value.Weight;
+            }
+            else
+            {
+                bool found2 = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && !run.gl.PrimarySpan().InheritsWeight)
+                    {
+                        fontWeight = run.gl.PrimarySpan().Weight;
+                        found2 = true;
+                        break;
+                    }
+                }
+
+                if (!found2)
+                {
+                    fontWeight = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Weight;
+                }
+            }
+
+            System.Windows.FontStretch fontStretch = System.Windows.FontStretches.Normal;
+            if (value != null && !value.IsActive)
+            {
+                fontStretch = value.Stretch;
+            }
+            else
+            {
+                bool found3 = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && !run.gl.PrimarySpan().IsActive)
+                    {
+                        fontStretch = run.gl.PrimarySpan().Stretch;
+                        found3 = true;
+                        break;
+                    }
+                }
+
+                if (!found3)
+                {
+                    fontStretch = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Stretch;
+                }
+            }
+
+            System.Windows.Media.Brush brush = null;
+            if (value != null && value.SecondaryBrush != null)
+            {
+                brush = value.SecondaryBrush;
+            }
+            else
+            {
+                bool found4 = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && run.gl.PrimarySpan().SecondaryBrush != null)
+                    {
+                        brush = run.gl.PrimarySpan().SecondaryBrush;
+                        found4 = true;
+                        break;
+                    }
+                }
+
+                if (!found4)
+                {
+                    brush = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.BackgroundBrush;
+                }
+            }
+
+            System.Windows.Media.Brush foreground = null;
+            if (value != null && value.PrimaryBrush != null)
+            {
+                foreground = value.PrimaryBrush;
+            }
+            else
+            {
+                bool found5 = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && run.gl.PrimarySpan().PrimaryBrush != null)
+                    {
+                        foreground = run.gl.PrimarySpan().PrimaryBrush;
+                        found5 = true;
+                        break;
+                    }
+                }
+
+                if (!found5)
+                {
+                    foreground = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.ForegroundBrush;
+                }
+            }
+
+            string fontFamily = null;
+            if (value != null && !string.IsNullOrEmpty(value.Label))
+            {
+                fontFamily = value.Label;
+            }
+            else
+            {
+                bool found6 = false;
+                foreach (RunEntry run in states)
+                {
+                    if (run.gl != null && !string.IsNullOrEmpty(run.gl.PrimarySpan().Label))
+                    {
+                        fontFamily = run.gl.PrimarySpan().Label;
+                        found6 = true;
+                        break;
+                    }
+                }
+
+                if (!found6)
+                {
+                    fontFamily = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.FontFamily.Source;
+                }
+            }
+
+            return new RunProperties(new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily(fontFamily), fontStyle, fontWeight, fontStretch), 
+                this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.FontRenderingEmSize, 
+                this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.FontHintingEmSize, 
+                this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.TextDecorations, 
+                foreground, 
+                brush, 
+                this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.BaselineAlignment, 
+                this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.CultureInfo
+                );
+        }
+
+        internal System.Windows.Media.TextFormatting.TextCharacters GetTextCharacters(Document.DocumentLine line, int offset)
+        {
+            if (this.cachedLine == line)
+            {
+                if (offset == this.cachedSegmentOffset + this.cachedSegment.Value.qDhQE0cq9)
+                {
+                    this.cachedSegment = this.cachedSegment.Next;
+                    this.cachedSegmentOffset = offset;
+                    return new System.Windows.Media.TextFormatting.TextCharacters(
+                        this.GetBuffer().GetSubstring(offset, this.cachedSegment.Value.qDhQE0cq9), 0, this.cachedSegment.Value.qDhQE0cq9,
+                        this.cachedSegment.Value.gq);
+                }
+
+                if (offset < this.cachedSegmentOffset + this.cachedSegment.Value.qDhQE0cq9)
+                {
+                    int length = this.cachedSegment.Value.qDhQE0cq9 + this.cachedSegmentOffset - offset;
+                    return new System.Windows.Media.TextFormatting.TextCharacters(this.GetBuffer().GetSubstring(offset, length), 0,
+                        length, this.cachedSegment.Value.gq);
+                }
+            }
+
+            while (true)
+            {
+                ParagraphState paragraph;
+                if (!this.paragraphStates.TryGetValue(line, out paragraph))
+                {
+                    if (!this.fs())
+                    {
+                        return new System.Windows.Media.TextFormatting.TextCharacters(
+                            this.GetBuffer().GetSubstring(offset, line.GetEndOffset() - offset), this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties);
+                    }
+                }
+                else
+                {
+                    int segmentStart = line.GetOffset();
+                    System.Collections.Generic.LinkedListNode<FormattedSegment> linkedListNode = paragraph.fp.First;
+                    while (linkedListNode != null)
+                    {
+                        if (segmentStart + linkedListNode.Value.qDhQE0cq9 > offset)
+                        {
+                            this.cachedLine = line;
+                            this.cachedSegment = linkedListNode;
+                            this.cachedSegmentOffset = offset;
+                            int length = segmentStart + linkedListNode.Value.qDhQE0cq9 - offset;
+                            return new System.Windows.Media.TextFormatting.TextCharacters(this.GetBuffer().GetSubstring(offset, length), 0, length,
+                                linkedListNode.Value.gq);
+                        }
+
+                        segmentStart += linkedListNode.Value.qDhQE0cq9;
+                        linkedListNode = linkedListNode.Next;
+                    }
+
+                    Document.DocumentLine nextLine = this.GetBuffer().chsy8mpQe(offset);
+                    if (nextLine == line)
+                    {
+                        break;
+                    }
+
+                    line = nextLine;
+                }
+            }
+
+            throw new ArgumentException(TextCodec.DecodeBase64("dABlAHgAdABTAG8AdQByAGMAZQBDAGgAYQByAGEAYwB0AGUAcgBJAG4AZABlAHgA"));
+        }
+
+        internal void ResetCachedRun()
+        {
+            this.cachedLine = null;
+        }
+
+        internal System.Windows.Media.Brush GetBackgroundBrush(Document.DocumentLine line)
+        {
+            if (this.GetLanguageMode() == RenteTix.LanguageModes.None)
+            {
+                return null;
+            }
+
+            ParagraphState paragraph;
+            if (this.paragraphStates.TryGetValue(line, out paragraph))
+            {
+                return paragraph.qDhQE0cq9();
+            }
+
+            return null;
+        }
+    }
+}

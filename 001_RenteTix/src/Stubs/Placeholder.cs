@@ -1,0 +1,4 @@
+namespace Stubs {
+    internal sealed class Placeholder {
+    }
+}
