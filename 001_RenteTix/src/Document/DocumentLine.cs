@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using Navigation;
+using Folding3;
+using Markers3;
 
 namespace Document
 {
@@ -191,7 +193,7 @@ namespace Document
         {
             foreach (FoldingSection item in other.markers)
             {
-                item.ReplaceLine(other, this);
+                item.ReplaceFoldedLine(other, this);
             }
             markers = other.markers;
         }
@@ -351,7 +353,7 @@ namespace Document
                 {
                     return index;
                 }
-                if (position.Offset() == lineStart + item.Length && (position.Direction() == CaretAffinity.Next || position.Direction() == CaretAffinity.None))
+                if (position.Offset() == lineStart + item.Length && (position.Direction() == CaretAffinity.Trailing || position.Direction() == CaretAffinity.None))
                 {
                     return index;
                 }

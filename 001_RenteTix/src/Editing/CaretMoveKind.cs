@@ -2,9 +2,8 @@ namespace Editing
 {
     enum CaretMoveKind
     {
-        Push = 0,
-        Merge = 1,
-        Verify = 2,
-        Notify = 3
+        Reset = 0,
+        Extend = 1,
+        ExtendBlock = 2
     }
 }

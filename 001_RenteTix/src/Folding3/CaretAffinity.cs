@@ -2,8 +2,8 @@ namespace Folding3
 {
     enum CaretAffinity
     {
-        Collapse = 0,
-        Expand = 1,
-        Toggle = 2
+        None = 0,
+        Leading = 1,
+        Trailing = 2
     }
 }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using Styling;
-using xT7qwMQjPmTa8YFK4tp;
 
 namespace Formatting
 {

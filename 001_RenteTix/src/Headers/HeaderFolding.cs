@@ -1,7 +1,7 @@
 using RenteTix;
 using FoldingCore;
 using Markers2;
-using ZowCn4QfUVcDbUonbq3;
+using Markers3;
 
 namespace Headers
 {

@@ -2,7 +2,7 @@ using System;
 namespace Navigation {
     internal class Cursor2 : ICloneable {
         private int offset;
-        private c.CaretAffinity direction;
+        private Folding3.CaretAffinity direction;
 
         // Constructors
         /// <summary>
@@ -12,7 +12,7 @@ namespace Navigation {
         public Cursor2(int offset) {
             this.offset = offset;
         }
-        public Cursor2(int offset, c.CaretAffinity direction) {
+        public Cursor2(int offset, Folding3.CaretAffinity direction) {
             this.offset = offset;
             this.direction = direction;
         }
@@ -26,7 +26,7 @@ namespace Navigation {
         /// Property Direction
         ///     Returns the direction
         /// </summary>
-        internal c.CaretAffinity Direction() { return direction; }
+        internal Folding3.CaretAffinity Direction() { return direction; }
 
         internal void Advance(int offset) {
             this.offset += offset;

@@ -2,9 +2,9 @@ using System;
 using System.Globalization;
 using System.Windows.Media.TextFormatting;
 using Document;
-using TPXySnY37cCCStnUVn;
-using xT7qwMQjPmTa8YFK4tp;
-using ZowCn4QfUVcDbUonbq3;
+using Formatting;
+using TextModifier = Document.TextModifier;
+using Markers3;
 
 namespace Rendering
 {
@@ -30,7 +30,7 @@ namespace Rendering
 
     public override TextSpan<CultureSpecificCharacterBufferRange> GetPrecedingText(int offset)
     {
-      CharacterBufferRange characterBufferRange = new CharacterBufferRange(textBox.GetDocumentLines().ABMZhkyRK(0, offset), 0, offset);
+      CharacterBufferRange characterBufferRange = new CharacterBufferRange(textBox.GetDocumentLines().GetSubstring(0, offset), 0, offset);
       return new TextSpan<CultureSpecificCharacterBufferRange>(offset, new CultureSpecificCharacterBufferRange(CultureInfo.CurrentUICulture, characterBufferRange));
     }
 
@@ -44,10 +44,10 @@ namespace Rendering
       int offset = line.GetOffset() + index;
       if (offset < 0)
         throw new ArgumentOutOfRangeException(TextCodec.DecodeBase64("dABlAHgAdABTAG8AdQByAGMAZQBDAGgAYQByAGEAYwB0AGUAcgBJAG4AZABlAHgA"), TextCodec.DecodeBase64("VgBhAGwAdQBlACAAbQB1AHMAdAAgAGIAZQAgAGcAcgBlAGEAdABlAHIAIAB0AGgAYQBuACAAMAAuAA=="));
-      if (offset >= textBox.GetDocumentLines().HUkQcDmO8N())
+      if (offset >= textBox.GetDocumentLines().GetTextLength())
       {
         cachedRun = null;
-        textBox.GetInputHandler().ew();
+        textBox.GetInputHandler().ResetCachedRun();
         return new TextEndOfParagraph(1);
       }
       if (textBox.GetFolding() != null && !noFolding)
@@ -56,36 +56,36 @@ namespace Rendering
         int startIndex;
         if (textBox.GetFolding().TryGetFoldingAt(offset, out folding, out startIndex))
         {
-          textBox.GetInputHandler().ew();
-          return folding.G5WyARb48(startIndex, textBox.GetTextArea().qF8QrhfR8O().DefaultTextRunProperties, textBox.GetTextArea().qF8QrhfR8O().FlowDirection, textBox.GetFolding().GetCollapsedFolderBackground(), textBox.GetFolding().GetCollapsedFolderForeground(), textBox.GetFolding().GetCollapsedFolderBorderBrush());
+          textBox.GetInputHandler().ResetCachedRun();
+          return folding.GetCharacters(startIndex, textBox.GetTextArea().GetTextLayoutContext().DefaultTextRunProperties, textBox.GetTextArea().GetTextLayoutContext().FlowDirection, textBox.GetFolding().GetCollapsedFolderBackground(), textBox.GetFolding().GetCollapsedFolderForeground(), textBox.GetFolding().GetCollapsedFolderBorderBrush());
         }
       }
-      if (offset < textBox.GetDocumentLines().HUkQcDmO8N() - 1 && textBox.GetDocumentLines().xjXBhgd9J(offset) == '\r' && textBox.GetDocumentLines().xjXBhgd9J(offset + 1) == '\n')
+      if (offset < textBox.GetDocumentLines().GetTextLength() - 1 && textBox.GetDocumentLines().GetCharAt(offset) == '\r' && textBox.GetDocumentLines().GetCharAt(offset + 1) == '\n')
       {
         cachedRun = null;
-        textBox.GetInputHandler().ew();
+        textBox.GetInputHandler().ResetCachedRun();
         return new TextEndOfLine(2);
       }
-      if (textBox.GetDocumentLines().xjXBhgd9J(offset) == '\r' || textBox.GetDocumentLines().xjXBhgd9J(offset) == '\n')
+      if (textBox.GetDocumentLines().GetCharAt(offset) == '\r' || textBox.GetDocumentLines().GetCharAt(offset) == '\n')
       {
-        textBox.GetInputHandler().ew();
+        textBox.GetInputHandler().ResetCachedRun();
         return new TextEndOfLine(1);
       }
       TextCharacters run = null;
       int runLength = 0;
       if (textBox.LanguageMode == 0)
       {
-        run = new TextCharacters(textBox.GetDocumentLines().ABMZhkyRK(offset, this.line.GetEndOffset() - offset), textBox.GetTextArea().qF8QrhfR8O().DefaultTextRunProperties);
+        run = new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, this.line.GetEndOffset() - offset), textBox.GetTextArea().GetTextLayoutContext().DefaultTextRunProperties);
         runLength = run.Length;
       }
       else if (cachedRun != null && cachedRunEnd > offset)
       {
         runLength = cachedRunEnd - offset;
-        run = new TextCharacters(textBox.GetDocumentLines().ABMZhkyRK(offset, runLength), cachedRun.Properties);
+        run = new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, runLength), cachedRun.Properties);
       }
       else
       {
-        run = textBox.GetInputHandler().UmwnKUEwQ(line, offset);
+        run = textBox.GetInputHandler().GetTextCharacters(line, offset);
         cachedRun = run;
         runLength = run.Length;
         cachedRunEnd = offset + runLength;
@@ -93,22 +93,22 @@ namespace Rendering
       TextModifier modifier = this.line.FindSpanAt(index);
       if (modifier != null && run != null)
       {
-        textBox.GetInputHandler().ew();
-        RunProperties runProperties = modifier.qDhQE0cq9(run.Properties);
-        return new TextCharacters(textBox.GetDocumentLines().ABMZhkyRK(offset, Math.Min(modifier.TAsp7Mh1o() - index + 1, runLength)), (TextRunProperties) runProperties);
+        textBox.GetInputHandler().ResetCachedRun();
+        RunProperties runProperties = modifier.ApplyFormat(run.Properties);
+        return new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, Math.Min(modifier.GetEnd() - index + 1, runLength)), (TextRunProperties) runProperties);
       }
       TextModifier nextModifier = this.line.FindFirstSpanAfter(index);
       if (nextModifier != null && run != null)
       {
-        textBox.GetInputHandler().ew();
-        return new TextCharacters(textBox.GetDocumentLines().ABMZhkyRK(offset, Math.Min(nextModifier.G5WyARb48() - index, runLength)), run.Properties);
+        textBox.GetInputHandler().ResetCachedRun();
+        return new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, Math.Min(nextModifier.GetStart() - index, runLength)), run.Properties);
       }
       return run;
     }
 
     private char GetCharAt(int offset)
     {
-      return textBox.GetDocumentLines().xjXBhgd9J(offset);
+      return textBox.GetDocumentLines().GetCharAt(offset);
     }
   }
 }

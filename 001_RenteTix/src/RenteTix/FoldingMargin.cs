@@ -10,9 +10,9 @@ namespace RenteTix
     [Localizability(LocalizationCategory.None, Readability = Readability.Unreadable)]
     public class FoldingMargin : TextBoxMarginBase
     {
-        public static readonly DependencyProperty BackgroundProperty = DependencyProperty.Register("", typeof(Brush), typeof(FoldingMargin), new FrameworkPropertyMetadata(Brushes.White));
+        public static readonly DependencyProperty BackgroundProperty = DependencyProperty.Register("Background", typeof(Brush), typeof(FoldingMargin), new FrameworkPropertyMetadata(Brushes.White));
 
-        public static readonly DependencyProperty SymbolStrokeProperty = DependencyProperty.Register("", typeof(Brush), typeof(FoldingMargin), new FrameworkPropertyMetadata(Brushes.Gray));
+        public static readonly DependencyProperty SymbolStrokeProperty = DependencyProperty.Register("SymbolStroke", typeof(Brush), typeof(FoldingMargin), new FrameworkPropertyMetadata(Brushes.Gray));
 
         public Brush Background
         {

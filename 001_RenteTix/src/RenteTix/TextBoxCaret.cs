@@ -11,6 +11,8 @@ using System.Windows.Automation;
 
 
 using System.Windows.Threading;
+using Editing;
+using TextPositions;
 
 namespace RenteTix
 {
@@ -38,12 +40,12 @@ namespace RenteTix
          , typeof(TextBoxCaret)
          , new FrameworkPropertyMetadata(SystemColors.WindowTextBrush ,FrameworkPropertyMetadataOptions.AffectsRender)
 );
-          LineWidthProperty = DependencyProperty.Register(TextCodec.DecodeBase64("")
+          LineWidthProperty = DependencyProperty.Register(TextCodec.DecodeBase64("TABpAG4AZQBXAGkAZAB0AGgA")
          , typeof(Double)
          , typeof(TextBoxCaret)
          , new FrameworkPropertyMetadata(1.0 ,FrameworkPropertyMetadataOptions.AffectsRender)
 );
-          FillProperty = DependencyProperty.Register(TextCodec.DecodeBase64("")
+          FillProperty = DependencyProperty.Register(TextCodec.DecodeBase64("RgBpAGwAbAA=")
          , typeof(Brush)
          , typeof(TextBoxCaret)
          , new FrameworkPropertyMetadata((Brush)null ,FrameworkPropertyMetadataOptions.AffectsRender)
@@ -61,14 +63,14 @@ namespace RenteTix
 
    private void UpdateSelection(CaretMoveKind kind)
     {
-          this.UpdateSelection(kind ,new Point());
+          this.UpdateSelection(kind ,presenter.GetPointFromOffset(this.GetCaretPosition ()));
     }
 
    private void UpdateSelection(CaretMoveKind kind ,Point point)
     {
           switch(kind)
          {
-                case CaretMoveKind.MoveCaret:
+                case CaretMoveKind.Reset:
                      textSelection.CollapseTo(this.GetCaretPosition ());
                      break;
                 case CaretMoveKind.Extend:
@@ -113,16 +115,16 @@ namespace RenteTix
 
    private void EnsureValidPosition()
     {
-          if(!presenter.Document ().IsValidOffset(this.GetCaretPosition ().Offset ()))
+          if(!presenter.Document ().IsValidPosition(this.GetCaretPosition ().Offset ()))
          {
                 System.Int32 next = this.GetCaretPosition ().Offset () + 1;
-                if(presenter.Document ().IsValidOffset(next))
+                if(presenter.Document ().IsValidPosition(next))
                {
                        this.SetCaretPosition(new Navigation.Cursor2(next));
                 }
                 else
                {
-                       SetCaretPosition(new Navigation.Cursor2(presenter.Document ().GetLength ()));
+                       SetCaretPosition(new Navigation.Cursor2(presenter.Document ().GetTextLength()));
                 }
           }
     }
@@ -147,7 +149,7 @@ namespace RenteTix
           this.InvalidateVisual ();
     }
 
-   internal void MoveCaretToLineStart(CaretMoveKind kind)
+   internal void MoveCaretRight(CaretMoveKind kind)
     {
           SetCaretPosition(presenter.GetNextCaretOffset(this.GetCaretPosition ()));
           desiredColumn = presenter.ToTextLocation(this.GetCaretPosition ()).Column;
@@ -157,7 +159,7 @@ namespace RenteTix
           this.InvalidateVisual ();
     }
 
-   internal void MoveCaretToLineEnd(CaretMoveKind kind)
+   internal void MoveCaretLeft(CaretMoveKind kind)
     {
           SetCaretPosition(presenter.GetPreviousCaretOffset(this.GetCaretPosition ()));
           desiredColumn = presenter.ToTextLocation(this.GetCaretPosition ()).Column;
@@ -170,7 +172,7 @@ namespace RenteTix
    internal void MoveCaretDown(CaretMoveKind kind)
     {
           OffsetRange current = presenter.ToTextLocation(this.GetCaretPosition ());
-          OffsetRange target = presenter.GetRangeAfter(new OffsetRange(current.Segment.LineIndex ,current.Segment.GetIndex () ,desiredColumn));
+          OffsetRange target = presenter.GetRangeAfter(new OffsetRange(current.Position.LogicalIndex ,current.Position.GetVisualIndex() ,desiredColumn));
           if(target != null)
          {
                 SetCaretPosition(presenter.ToOffset(target));
@@ -184,7 +186,7 @@ namespace RenteTix
    internal void MoveCaretUp(CaretMoveKind kind)
     {
           OffsetRange current = presenter.ToTextLocation(this.GetCaretPosition ());
-          OffsetRange target = presenter.GetRangeBefore(new OffsetRange(current.Segment.LineIndex ,current.Segment.GetIndex () ,desiredColumn));
+          OffsetRange target = presenter.GetRangeBefore(new OffsetRange(current.Position.LogicalIndex ,current.Position.GetVisualIndex() ,desiredColumn));
           if(target != null)
          {
                 SetCaretPosition(presenter.ToOffset(target));
@@ -203,11 +205,11 @@ namespace RenteTix
                 return;
           }
           OffsetRange current = presenter.ToTextLocation(this.GetCaretPosition ());
-          OffsetRange target = presenter.GetRangeBefore(new OffsetRange(current.Segment.LineIndex ,current.Segment.GetIndex () ,desiredColumn));
+          OffsetRange target = presenter.GetRangeBefore(new OffsetRange(current.Position.LogicalIndex ,current.Position.GetVisualIndex() ,desiredColumn));
           lines--;
           while(target != null && lines > 0)
          {
-                target = presenter.GetRangeBefore(new OffsetRange(target.Segment.LineIndex ,target.Segment.GetIndex () ,desiredColumn));
+                target = presenter.GetRangeBefore(new OffsetRange(target.Position.LogicalIndex ,target.Position.GetVisualIndex() ,desiredColumn));
                 lines--;
           }
           if(target == null)
@@ -232,16 +234,16 @@ namespace RenteTix
                 return;
           }
           OffsetRange current = presenter.ToTextLocation(this.GetCaretPosition ());
-          OffsetRange target = presenter.GetRangeAfter(new OffsetRange(current.Segment.LineIndex ,current.Segment.GetIndex () ,desiredColumn));
+          OffsetRange target = presenter.GetRangeAfter(new OffsetRange(current.Position.LogicalIndex ,current.Position.GetVisualIndex() ,desiredColumn));
           lines--;
           while(target != null && lines > 0)
          {
-                target = presenter.GetRangeAfter(new OffsetRange(target.Segment.LineIndex ,target.Segment.GetIndex () ,desiredColumn));
+                target = presenter.GetRangeAfter(new OffsetRange(target.Position.LogicalIndex ,target.Position.GetVisualIndex() ,desiredColumn));
                 lines--;
           }
           if(target == null)
          {
-                target = new OffsetRange(presenter.Document ().GetLines ().Count - 1 ,presenter.Document ().GetLines ()[presenter.Document ().GetLines ().Count - 1].GetSegments ().Count - 1 ,desiredColumn);
+                target = new OffsetRange(presenter.Document ().GetLines ().Count - 1 ,presenter.Document ().GetLines ()[presenter.Document ().GetLines ().Count - 1].GetTextLines().Count - 1 ,desiredColumn);
           }
           if(target != null)
          {
@@ -253,7 +255,7 @@ namespace RenteTix
           }
     }
 
-   internal void MoveCaretToDocumentStart(CaretMoveKind kind)
+   internal void MoveCaretToPageStart(CaretMoveKind kind)
     {
           OffsetRange target = new OffsetRange(presenter.GetCaretPosition () ,desiredColumn);
           if(target != null)
@@ -266,7 +268,7 @@ namespace RenteTix
           }
     }
 
-   internal void MoveCaretToDocumentEnd(CaretMoveKind kind)
+   internal void MoveCaretToPageEnd(CaretMoveKind kind)
     {
           OffsetRange target = new OffsetRange(presenter.GetViewportEnd () ,desiredColumn);
           target = presenter.GetRangeBefore(target);
@@ -330,7 +332,7 @@ namespace RenteTix
                 System.Windows.Point point = presenter.GetPointFromOffset(this.GetCaretPosition ());
                 if(point.X >= 0)
                {
-                       System.Double height = presenter.GetSegmentHeight(location.Segment);
+                       System.Double height = presenter.GetSegmentHeight(location.Position);
                        System.Double lineWidth = LineWidth;
                        System.Windows.Media.Pen pen = new System.Windows.Media.Pen(Stroke ,lineWidth);
                        System.Windows.Media.GuidelineSet guidelines = new System.Windows.Media.GuidelineSet();
@@ -419,7 +421,7 @@ namespace RenteTix
           offset = Math.Max(offset ,0);
           if(presenter != null)
          {
-                offset = Math.Min(offset ,presenter.Document ().GetLength ());
+                offset = Math.Min(offset ,presenter.Document ().GetTextLength());
          }
 else  {
                 offset = 0;
@@ -439,7 +441,7 @@ else  {
    {
           get
          {
-                return presenter.Document ().GetLineIndex(this.GetCaretPosition ().Offset ());
+                return presenter.Document ().FindLineIndex(this.GetCaretPosition ().Offset ());
           }
     }
 

@@ -19,7 +19,7 @@ namespace RenteTix
             _TextBox = textBox;
             _Offset = offset;
 
-            _IsValid = _TextBox.GetDocumentLines().IsValidOffset(offset);
+            _IsValid = _TextBox.GetDocumentLines().IsValidPosition(offset);
             if (!_IsValid)
             {
                 throw new ArgumentOutOfRangeException("", TextCodec.DecodeBase64("VQBuAGEAYgBsAGUAIAB0AG8AIABiAHUAaQBsAGQAIABhACAAVABlAHgAdABQAG8AcwBpAHQAaQBvAG4AIAB3AGgAaQB0ACAAYQBuACAAaQBuAHYAYQBsAGkAZAAgAHQAZQB4AHQAIABvAGYAZgBzAGUAdAAuAA=="));

@@ -1,22 +1,22 @@
 namespace Rules {
     internal class RuleRange {
-        private H1S7EJQYnq1UF3KnqyK.RuleExtents extents = new H1S7EJQYnq1UF3KnqyK.RuleExtents();
+        private SpellChecking.RuleExtents extents = new SpellChecking.RuleExtents();
 
         /// <summary>
         /// Initializes new instance of this class
         /// </summary>
         /// <param name="ruleExtents"></param>
-        public RuleRange(H1S7EJQYnq1UF3KnqyK.RuleExtents ruleExtents) {
+        public RuleRange(SpellChecking.RuleExtents ruleExtents) {
             extents = ruleExtents;
         }
         private RuleRange() {
         }
-        internal H1S7EJQYnq1UF3KnqyK.RuleExtents GetExtents() {
+        internal SpellChecking.RuleExtents GetExtents() {
             return extents;
         }
         internal RuleRange Duplicate() {
             RuleRange newContext = new RuleRange();
-            newContext.extents = new H1S7EJQYnq1UF3KnqyK.RuleExtents(extents);
+            newContext.extents = new SpellChecking.RuleExtents(extents);
             return newContext;
         }
 

@@ -18,7 +18,7 @@ namespace TextEditing
 
         private StringBuilder content = new StringBuilder();
         private List<DocumentLine> lines = new List<DocumentLine>();
-        private LinkedList<xKKfwTQBsWCEJaiGlCA.MarkChange> textTransformations = new LinkedList<xKKfwTQBsWCEJaiGlCA.MarkChange>();
+        private LinkedList<Positions.MarkChange> textTransformations = new LinkedList<Positions.MarkChange>();
 
         private int modifiedLength;
 
@@ -196,20 +196,20 @@ namespace TextEditing
         #region Text Transformations Offset Calculation
         internal int GetMarkedLength(int offset)
         {
-            LinkedListNode<xKKfwTQBsWCEJaiGlCA.MarkChange> current = textTransformations.First;
+            LinkedListNode<Positions.MarkChange> current = textTransformations.First;
 
             int currOffset = 0;
             while (current != null)
             {
-                if (offset >= current.Value.lCbwUujBR)
-                    currOffset += current.Value.im();
+                if (offset >= current.Value.LineIndex)
+                    currOffset += current.Value.RelativeOffset();
             }
             return currOffset;
         }
         #endregion
 
         #region Text manipulation
-        private YxwGyDQCWpjsL1jepKJ.ChangeEventArgs InsertText(int offset, string text)
+        private TextChanges.ChangeEventArgs InsertText(int offset, string text)
         {
             // check position
             if (offset < 0 || offset > GetTextLength())
@@ -272,7 +272,7 @@ namespace TextEditing
             newLine.SetNestingDepth(curLine.GetNestingDepth());
             newLine.SetIsCached(curLine.GetIsCached());
 
-            if ((parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).chsy8mpQe())
+            if ((parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
             {
                 newLine.DecreaseNestingDepth(textLength);
                 SubtractModifiedLength(textLength);
@@ -293,33 +293,33 @@ namespace TextEditing
                 else
                     lines.Add(GetLine(lines[i - 1], null, lines[i - 1].GetOffset() + lines[i - 1].GetTotalLength()));
 
-                if (!(parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).chsy8mpQe())
+                if (!(parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
                 {
                     DocumentLine addedLine = lines[i];
                     addedLine.SetNestingDepth(addedLine.GetNestingDepth() + 1);
                 }
             }
 
-            return new YxwGyDQCWpjsL1jepKJ.ChangeEventArgs(offset, text.Length, text, curLine);
+            return new TextChanges.ChangeEventArgs(offset, text.Length, text, curLine);
         }
 
 
 
-        internal YxwGyDQCWpjsL1jepKJ.ChangeEventArgs InsertTextWithUndo(int offset, string text)
+        internal TextChanges.ChangeEventArgs InsertTextWithUndo(int offset, string text)
         {
-            YxwGyDQCWpjsL1jepKJ.ChangeEventArgs insertedText = InsertText(offset, text);
+            TextChanges.ChangeEventArgs insertedText = InsertText(offset, text);
 
             if (insertedText != null)
             {
-                pwbLy0FrafHRihNsxCc.F5GrZqFKSebiZhmIReg tmp = new pwbLy0FrafHRihNsxCc.F5GrZqFKSebiZhmIReg(insertedText.dScQXFrw8, insertedText.Offset);
-                (parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).lCbwUujBR(tmp);
+                UndoOperations.InsertOperation tmp = new UndoOperations.InsertOperation(insertedText.EditText, insertedText.Offset);
+                (parent.UndoManager as UndoSupport.IUndoManager2).Record(tmp);
             }
 
             return insertedText;
         }
 
 
-        private YxwGyDQCWpjsL1jepKJ.ChangeEventArgs RemoveText(int offset, int length)
+        private TextChanges.ChangeEventArgs RemoveText(int offset, int length)
         {
             // check if nothing to delete
             if (length == 0)
@@ -374,7 +374,7 @@ namespace TextEditing
             newLine.SetNestingDepth(curLine.GetNestingDepth());
             newLine.SetIsCached(curLine.GetIsCached());
 
-            if ((parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).chsy8mpQe())
+            if ((parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
             {
                 newLine.DecreaseNestingDepth(length);
                 SubtractModifiedLength(length);
@@ -384,44 +384,44 @@ namespace TextEditing
                 newLine.IncreaseNestingDepth(length);
                 AddModifiedLength(length);
             }
-            return new YxwGyDQCWpjsL1jepKJ.ChangeEventArgs(offset, -length, deleted, curLine, removedLines);
+            return new TextChanges.ChangeEventArgs(offset, -length, deleted, curLine, removedLines);
         }
 
-        internal YxwGyDQCWpjsL1jepKJ.ChangeEventArgs RemoveTextWithUndo(int offset, int length)
+        internal TextChanges.ChangeEventArgs RemoveTextWithUndo(int offset, int length)
         {
-            YxwGyDQCWpjsL1jepKJ.ChangeEventArgs retval = RemoveText(offset, length);
+            TextChanges.ChangeEventArgs retval = RemoveText(offset, length);
             if (retval != null)
             {
-                S0saFUFLymgMxqGxwmd.SelectionState tmp = new S0saFUFLymgMxqGxwmd.SelectionState(retval.dScQXFrw8, retval.Offset);
-                (parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).lCbwUujBR(tmp);
+                UndoOperations.SelectionState tmp = new UndoOperations.SelectionState(retval.EditText, retval.Offset);
+                (parent.UndoManager as UndoSupport.IUndoManager2).Record(tmp);
             }
 
             return retval;
         }
 
-        internal void ReplaceText(int offset, int length, string text, out YxwGyDQCWpjsL1jepKJ.ChangeEventArgs inserted, out YxwGyDQCWpjsL1jepKJ.ChangeEventArgs deleted)
+        internal void ReplaceText(int offset, int length, string text, out TextChanges.ChangeEventArgs inserted, out TextChanges.ChangeEventArgs deleted)
         {
             if (length == -1)
                 length = text.Length;
 
             deleted = RemoveText(offset, length); // first: delete
-            S0saFUFLymgMxqGxwmd.SelectionState rtDelete = null;
+            UndoOperations.SelectionState rtDelete = null;
             if (deleted != null)
-                rtDelete = new S0saFUFLymgMxqGxwmd.SelectionState(deleted.dScQXFrw8, deleted.Offset);
+                rtDelete = new UndoOperations.SelectionState(deleted.EditText, deleted.Offset);
             if (parent.GetTextArea() != null && deleted != null)
-                parent.GetTextArea().ODmcshD9j(deleted);
+                parent.GetTextArea().RefreshAtOffset(deleted);
 
             inserted = InsertText(offset, text); // second: insert
 
-            pwbLy0FrafHRihNsxCc.F5GrZqFKSebiZhmIReg rtInserted = null;
+            UndoOperations.InsertOperation rtInserted = null;
             if (inserted != null)
-                rtInserted = new pwbLy0FrafHRihNsxCc.F5GrZqFKSebiZhmIReg(inserted.dScQXFrw8, inserted.Offset);
+                rtInserted = new UndoOperations.InsertOperation(inserted.EditText, inserted.Offset);
             if (parent.GetTextArea() != null)
-                parent.GetTextArea().ODmcshD9j(inserted);
+                parent.GetTextArea().RefreshAtOffset(inserted);
 
 
-            UaxwxEFuwsHoHJ0V5Br.UndoAction action = new UaxwxEFuwsHoHJ0V5Br.UndoAction(rtInserted, rtDelete);
-            (parent.UndoManager as xaDWvhFdcdhxwnfpNPZ.IUndoManager2).lCbwUujBR(action);
+            UndoOperations.UndoAction action = new UndoOperations.UndoAction(rtInserted, rtDelete);
+            (parent.UndoManager as UndoSupport.IUndoManager2).Record(action);
         }
 
         internal string GetIndentAsTabs(int lineIndex, int tabSize)
@@ -1071,7 +1071,7 @@ namespace TextEditing
                 OnModifiedChanged();
             }
             if (parent.GetTextArea() != null)
-                parent.GetTextArea().chsy8mpQe();
+                parent.GetTextArea().MarkVisibleLines();
         }
 
         internal void SetChangeMarks()
@@ -1090,7 +1090,7 @@ namespace TextEditing
                 OnModifiedChanged();
             }
             if (parent.GetTextArea() != null)
-                parent.GetTextArea().chsy8mpQe();
+                parent.GetTextArea().MarkVisibleLines();
         }
 
         internal bool IsModified()

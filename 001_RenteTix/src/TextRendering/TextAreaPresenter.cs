@@ -3,6 +3,11 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using Document;
+using Editing;
+using Folding3;
+using Markers3;
+using TextChanges;
+using TextPositions;
 
 namespace TextRendering {
   internal class TextAreaPresenter : FrameworkElement, RenteTix.ITextArea,
@@ -84,7 +89,7 @@ namespace TextRendering {
       }
 
       if (textBox.GetInputHandler() != null) {
-        textBox.GetInputHandler().Reset();
+        textBox.GetInputHandler().RebuildSpellCheck();
       }
 
       ReflowLines();
@@ -100,7 +105,7 @@ namespace TextRendering {
       }
 
       Document().FindLineIndex(e.Offset);
-      this.OwnerTextBox().GetInputHandler().OnTextChanged(e);
+      this.OwnerTextBox().GetInputHandler().InvalidateRange(e);
 
       if (FoldingManagerAccessor() != null) {
         FoldingManagerAccessor().OnDocumentChanged(e);
@@ -111,7 +116,7 @@ namespace TextRendering {
 
       DocumentLine line = Document().GetLineAt(e.Offset);
       DocumentLine changedLine = line;
-      int oldLineCount = e.PreviousLine != null ? e.PreviousLine.GetTextLines().Count : 0;
+      int oldLineCount = e.ChangedLine != null ? e.ChangedLine.GetTextLines().Count : 0;
       int resetCount = 0;
       for (; line != null; line = line.GetNextLine()) {
         if (!line.TryReset(availableWidth)) {
@@ -330,7 +335,7 @@ namespace TextRendering {
       if (OwnerTextBox().TextWrapping == TextWrapping.NoWrap) {
         double result = 0;
 
-        if (FoldingManagerAccessor() != null && FoldingManagerAccessor().FoldingCount() > 0) {
+        if (FoldingManagerAccessor() != null && FoldingManagerAccessor().FoldingCount > 0) {
           DocumentLine line = Document().GetFirstLine();
           double lineHeight = GetLineHeight();
           int j = 0;
@@ -756,7 +761,7 @@ namespace TextRendering {
           double lineHeight = 0;
 
           if (documentLine.GetTextLines().Count > 0) {
-            Brush background = OwnerTextBox().GetInputHandler().GetLineBackground(documentLine);
+            Brush background = OwnerTextBox().GetInputHandler().GetBackgroundBrush(documentLine);
 
             num = k == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
             for (int j = num; j < documentLine.GetTextLines().Count; j++) {
@@ -1515,7 +1520,7 @@ namespace TextRendering {
       double height = 0;
 
       if (OwnerTextBox().TextWrapping == System.Windows.TextWrapping.NoWrap) {
-        if (FoldingManagerAccessor() != null && FoldingManagerAccessor().FoldingCount() > 0) {
+        if (FoldingManagerAccessor() != null && FoldingManagerAccessor().FoldingCount > 0) {
           DocumentLine line = Document().GetFirstLine();
           double h = GetLineHeight();
           height = GetLineHeight();
