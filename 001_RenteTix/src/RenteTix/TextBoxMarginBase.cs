@@ -27,7 +27,7 @@ namespace RenteTix
         {
             if (!System.Windows.Interop.BrowserInteropHelper.IsBrowserHosted)
             {
-                Cursor cursor = new Cursor(ResourceHelper.AssemblyResources.GetStream(System.Reflection.Assembly.GetExecutingAssembly(), TextCodec.DecodeBase64("UgBlAHMAbwB1AHIAYwBlAHMALwBSAGkAZwBoAHQAQQByAHIAbwB3AEEAZQByAG8ALgBjAHUAcgA=")));
+                Cursor cursor = new Cursor(ResourceHelper.AssemblyResources.GetStream(System.Reflection.Assembly.GetExecutingAssembly(), TextCodec.DecodeBase64("UgBlAHMAbwB1AHIAYwBlAHMALwBNAGEAcgBnAGkAbgAuAGMAdQByAA==")));
                 FrameworkElement.CursorProperty.OverrideMetadata(typeof(TextBoxMarginBase), new FrameworkPropertyMetadata(cursor));
             }
             else
