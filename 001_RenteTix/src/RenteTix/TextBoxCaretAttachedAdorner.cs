@@ -46,75 +46,75 @@ namespace RenteTix
         {
             InvalidateVisual();
         }
-        private void DrawRangeHighlight(TextRange range, DrawingContext drawingContext, Brush fill, Brush border)
+        internal static void DrawRangeHighlight(TextRendering.TextAreaPresenter textView, TextRange range, DrawingContext drawingContext, Brush fill, Brush border)
         {
             Navigation.Cursor2 startOffset = new Navigation.Cursor2(range.Offset);
             Navigation.Cursor2 endOffset = new Navigation.Cursor2(range.End);
-            rSQusFFXvhHIYC7OVSy.OffsetRange startLocation = textView.ToTextLocation(startOffset);
-            rSQusFFXvhHIYC7OVSy.OffsetRange endLocation = textView.ToTextLocation(endOffset);
-            rSQusFFXvhHIYC7OVSy.OffsetRange current = startLocation;
+            TextPositions.OffsetRange startLocation = textView.ToTextLocation(startOffset);
+            TextPositions.OffsetRange endLocation = textView.ToTextLocation(endOffset);
+            TextPositions.OffsetRange current = startLocation;
             Navigation.Cursor2 currentOffset = startOffset;
             List<Point> topLefts = new List<Point>();
             List<Point> bottomRights = new List<Point>();
-            if (startLocation.dScQXFrw8 <= textView.GetViewportEnd() && endLocation.dScQXFrw8 >= textView.GetCaretPosition())
+            if (startLocation.Position <= textView.GetViewportEnd() && endLocation.Position >= textView.GetCaretPosition())
             {
-                if (startLocation.dScQXFrw8 < textView.GetCaretPosition())
+                if (startLocation.Position < textView.GetCaretPosition())
                 {
-                    startLocation = new rSQusFFXvhHIYC7OVSy.OffsetRange(textView.GetCaretPosition(), 0);
+                    startLocation = new TextPositions.OffsetRange(textView.GetCaretPosition(), 0);
                     startOffset = textView.ToOffset(startLocation);
                     current = startLocation;
                     currentOffset = startOffset;
                 }
-                if (endLocation.dScQXFrw8 > textView.GetViewportEnd())
+                if (endLocation.Position > textView.GetViewportEnd())
                 {
-                    endLocation = new rSQusFFXvhHIYC7OVSy.OffsetRange(textView.GetViewportEnd(), textView.Document().mcHH7edW8()[textView.GetViewportEnd().lCbwUujBR].GetEndOffsetOfLine(textView.GetViewportEnd().dScQXFrw8()));
+                    endLocation = new TextPositions.OffsetRange(textView.GetViewportEnd(), textView.Document().GetLines()[textView.GetViewportEnd().LogicalIndex].GetEndOffsetOfLine(textView.GetViewportEnd().GetVisualIndex()));
                     endOffset = textView.ToOffset(endLocation);
                 }
-                while (current.dScQXFrw8 <= endLocation.dScQXFrw8)
+                while (current.Position <= endLocation.Position)
                 {
-                    if (current.dScQXFrw8 >= textView.GetCaretPosition() && current.dScQXFrw8 <= textView.GetViewportEnd())
+                    if (current.Position >= textView.GetCaretPosition() && current.Position <= textView.GetViewportEnd())
                     {
-                        Document.DocumentLine line = textView.Document().mcHH7edW8()[current.dScQXFrw8.lCbwUujBR];
+                        Document.DocumentLine line = textView.Document().GetLines()[current.Position.LogicalIndex];
                         Point topLeft = textView.GetPointFromOffset(currentOffset);
                         Point bottomRight = new Point(topLeft.X, topLeft.Y);
-                        if (current.dScQXFrw8 == startLocation.dScQXFrw8)
+                        if (current.Position == startLocation.Position)
                         {
-                            if (current.dScQXFrw8 == endLocation.dScQXFrw8)
+                            if (current.Position == endLocation.Position)
                             {
                                 Point endPoint = textView.GetPointFromOffset(endOffset);
-                                bottomRight.Offset(endPoint.X - topLeft.X, textView.GetSegmentHeight(current.dScQXFrw8));
+                                bottomRight.Offset(endPoint.X - topLeft.X, textView.GetSegmentHeight(current.Position));
                             }
-                            else if (line.i8Jk8AGMP()[current.dScQXFrw8.dScQXFrw8()].NewlineLength > 0)
+                            else if (line.GetTextLines()[current.Position.GetVisualIndex()].NewlineLength > 0)
                             {
-                                Point lineEndPoint = textView.GetPointFromOffset(new Navigation.Cursor2(line.GetEndOffsetOfLine(current.dScQXFrw8.dScQXFrw8()), c.CaretAffinity.Leading));
-                                bottomRight.Offset(lineEndPoint.X - topLeft.X + textView.GetCharWidth(), textView.GetSegmentHeight(current.dScQXFrw8));
+                                Point lineEndPoint = textView.GetPointFromOffset(new Navigation.Cursor2(line.GetEndOffsetOfLine(current.Position.GetVisualIndex()), Folding3.CaretAffinity.Leading));
+                                bottomRight.Offset(lineEndPoint.X - topLeft.X + textView.GetCharWidth(), textView.GetSegmentHeight(current.Position));
                             }
                             else
                             {
-                                Point lineEndPoint = textView.GetPointFromOffset(new Navigation.Cursor2(line.GetEndOffsetOfLine(current.dScQXFrw8.dScQXFrw8()), c.CaretAffinity.Trailing));
-                                bottomRight.Offset(lineEndPoint.X - topLeft.X, textView.GetSegmentHeight(current.dScQXFrw8));
+                                Point lineEndPoint = textView.GetPointFromOffset(new Navigation.Cursor2(line.GetEndOffsetOfLine(current.Position.GetVisualIndex()), Folding3.CaretAffinity.Trailing));
+                                bottomRight.Offset(lineEndPoint.X - topLeft.X, textView.GetSegmentHeight(current.Position));
                             }
                         }
-                        else if (current.dScQXFrw8 < endLocation.dScQXFrw8)
+                        else if (current.Position < endLocation.Position)
                         {
-                            if (line.i8Jk8AGMP()[current.dScQXFrw8.dScQXFrw8()].NewlineLength > 0)
+                            if (line.GetTextLines()[current.Position.GetVisualIndex()].NewlineLength > 0)
                             {
-                                bottomRight.Offset(line.i8Jk8AGMP()[current.dScQXFrw8.dScQXFrw8()].WidthIncludingTrailingWhitespace + textView.GetCharWidth(), textView.GetSegmentHeight(current.dScQXFrw8));
+                                bottomRight.Offset(line.GetTextLines()[current.Position.GetVisualIndex()].WidthIncludingTrailingWhitespace + textView.GetCharWidth(), textView.GetSegmentHeight(current.Position));
                             }
                             else
                             {
-                                bottomRight.Offset(line.i8Jk8AGMP()[current.dScQXFrw8.dScQXFrw8()].WidthIncludingTrailingWhitespace, textView.GetSegmentHeight(current.dScQXFrw8));
+                                bottomRight.Offset(line.GetTextLines()[current.Position.GetVisualIndex()].WidthIncludingTrailingWhitespace, textView.GetSegmentHeight(current.Position));
                             }
                         }
-                        else if (current.dScQXFrw8 == endLocation.dScQXFrw8)
+                        else if (current.Position == endLocation.Position)
                         {
                             Point endPoint = textView.GetPointFromOffset(endOffset);
-                            bottomRight.Offset(endPoint.X - topLeft.X, textView.GetSegmentHeight(current.dScQXFrw8));
+                            bottomRight.Offset(endPoint.X - topLeft.X, textView.GetSegmentHeight(current.Position));
                         }
                         topLefts.Add(topLeft);
                         bottomRights.Add(bottomRight);
                     }
-                    current = textView.GetRangeAfter(new rSQusFFXvhHIYC7OVSy.OffsetRange(current.dScQXFrw8, 0));
+                    current = textView.GetRangeAfter(new TextPositions.OffsetRange(current.Position, 0));
                     if (current == null) break;
                     currentOffset = textView.ToOffset(current);
                 }
@@ -173,27 +173,27 @@ namespace RenteTix
         {
             if (textView != null)
             {
-                if (textView.Selection() != null && textView.Selection().ABMZhkyRK() == 0)
+                if (textView.Selection() != null && textView.Selection().TextLength == 0)
                 {
-                    if (textView.OwnerTextBox().A8l6Qglwp() != null && textView.Caret() != null)
+                    if (textView.OwnerTextBox().GetTagHighlighter() != null && textView.Caret() != null)
                     {
-                        List<TextRange> ranges = textView.OwnerTextBox().A8l6Qglwp().Hm1FjL4wjd(textView.Caret().Index);
+                        List<TextRange> ranges = textView.OwnerTextBox().GetTagHighlighter().GetRanges(textView.Caret().Index);
                         Brush background = BracketHighlightBackground;
                         Brush border = BracketHighlightBorderBrush;
                         foreach (TextRange range in ranges)
                         {
-                            DrawRangeHighlight(range, drawingContext, background, border);
+                            DrawRangeHighlight(textView, range, drawingContext, background, border);
                         }
                     }
                     if (textView.OwnerTextBox().IsCurrentLineHighlighted && textView.Caret() != null)
                     {
-                        rSQusFFXvhHIYC7OVSy.OffsetRange caretLocation = textView.ToTextLocation(textView.Caret().oWhOjgUtI());
-                        Point caretPoint = textView.GetPointFromOffset(textView.Caret().oWhOjgUtI());
-                        if (caretPoint.X >= 0 && caretLocation.dScQXFrw8 >= textView.GetCaretPosition() && caretLocation.dScQXFrw8 <= textView.GetViewportEnd())
+                        TextPositions.OffsetRange caretLocation = textView.ToTextLocation(textView.Caret().GetCaretPosition());
+                        Point caretPoint = textView.GetPointFromOffset(textView.Caret().GetCaretPosition());
+                        if (caretPoint.X >= 0 && caretLocation.Position >= textView.GetCaretPosition() && caretLocation.Position <= textView.GetViewportEnd())
                         {
                             drawingContext.DrawRectangle(
                                     CurrentLineBackground, null,
-                                    new Rect(0, caretPoint.Y, textView.RenderSize.Width, textView.GetSegmentHeight(caretLocation.dScQXFrw8)));
+                                    new Rect(0, caretPoint.Y, textView.RenderSize.Width, textView.GetSegmentHeight(caretLocation.Position)));
                         }
                     }
                 }
