@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using d8XDQOFfowI7olpSSVM;
+using UndoSupport;
 using UndoOperations;
-using uAqvxTF3aW7vwUSiAst;
 
 namespace UndoSupport
 {
