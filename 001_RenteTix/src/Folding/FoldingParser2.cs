@@ -3,7 +3,7 @@ using RenteTix;
 using FoldingCore;
 using Markers;
 using Markers2;
-using ZowCn4QfUVcDbUonbq3;
+using Markers3;
 
 namespace Folding
 {
@@ -17,24 +17,24 @@ namespace Folding
 
     protected override bool Parse(ref LinkedMarker firstFolder)
     {
-      TextRange textRange = TextRange.Build(0, this.GetLineTree().HUkQcDmO8N());
+      TextRange textRange = TextRange.Build(0, this.GetLineTree().GetTextLength());
       int offset = textRange.Offset;
       Stack<FoldingSection> folderStack = new Stack<FoldingSection>();
       LinkedMarker lastFolder = firstFolder;
       int depth = 0;
-      while (offset < this.GetLineTree().HUkQcDmO8N() && !this.fr)
+      while (offset < this.GetLineTree().GetTextLength() && !this.cancelRequested)
       {
-        char current = this.GetLineTree().xjXBhgd9J(offset);
-        if (offset < this.GetLineTree().HUkQcDmO8N() - 1)
+        char current = this.GetLineTree().GetCharAt(offset);
+        if (offset < this.GetLineTree().GetTextLength() - 1)
         {
-          char next = this.GetLineTree().xjXBhgd9J(offset + 1);
+          char next = this.GetLineTree().GetCharAt(offset + 1);
           if (current == '/' && next == '/')
           {
-            offset = this.GetLineTree().JAWfYrhR7(offset + 2);
+            offset = this.GetLineTree().FindLineBreakFrom(offset + 2);
             if (offset == -1)
-              break;
+              offset = this.GetLineTree().GetTextLength();
             ++offset;
-            if (offset < this.GetLineTree().HUkQcDmO8N() - 1 && current == '\n')
+            if (offset < this.GetLineTree().GetTextLength() - 1 && current == '\n')
               ++offset;
             continue;
           }
@@ -42,8 +42,8 @@ namespace Folding
           {
             if (depth <= 2)
             {
-              int lineEnd = this.GetLineTree().JAWfYrhR7(offset + 2);
-              string section = this.GetLineTree().Hm15L4wjd(TextRange.Build(offset + 2, lineEnd > -1 ? lineEnd : this.GetLineTree().HUkQcDmO8N()));
+              int lineEnd = this.GetLineTree().FindLineBreakFrom(offset + 2);
+              string section = this.GetLineTree().GetTextInRange(TextRange.Build(offset + 2, lineEnd > -1 ? lineEnd : this.GetLineTree().GetTextLength()));
               FoldingSection header;
               if (firstFolder == null)
               {
@@ -58,7 +58,7 @@ namespace Folding
               folderStack.Push(header);
             }
             offset += 2;
-            int commentEnd = this.GetLineTree().ie(TextCodec.DecodeBase64("KgAvAA=="), offset);
+            int commentEnd = this.GetLineTree().FindIndex(TextCodec.DecodeBase64("KgAvAA=="), offset);
             if (commentEnd == -1)
               break;
             if (depth <= 2 && folderStack.Count > 0)
@@ -77,7 +77,7 @@ namespace Folding
         }
         if (current == '"')
         {
-          offset = this.GetLineTree().PioRvRUQa(new []
+          offset = this.GetLineTree().FindAnyFrom(new []
           {
             '"',
             '\r',
@@ -86,18 +86,18 @@ namespace Folding
           if (offset == -1)
             break;
           ++offset;
-          if (offset < this.GetLineTree().HUkQcDmO8N() - 1 && this.GetLineTree().xjXBhgd9J(offset) == '\n')
+          if (offset < this.GetLineTree().GetTextLength() - 1 && this.GetLineTree().GetCharAt(offset) == '\n')
             ++offset;
         }
         else
         {
           if (current == '\'')
           {
-            if (offset < this.GetLineTree().HUkQcDmO8N() - 1 && this.GetLineTree().xjXBhgd9J(offset + 1) != '\\')
+            if (offset < this.GetLineTree().GetTextLength() - 1 && this.GetLineTree().GetCharAt(offset + 1) != '\\')
               offset += 2;
             else
               offset += 3;
-            if (offset >= this.GetLineTree().HUkQcDmO8N() || this.GetLineTree().xjXBhgd9J(offset) != '\'')
+            if (offset >= this.GetLineTree().GetTextLength() || this.GetLineTree().GetCharAt(offset) != '\'')
               break;
           }
           if (current == '{')
@@ -107,7 +107,7 @@ namespace Folding
               int start;
               for (start = offset - 1; start > 0; --start)
               {
-                char previous = this.GetLineTree().xjXBhgd9J(start);
+                char previous = this.GetLineTree().GetCharAt(start);
                 if (previous != ' ' && previous != '\n' && previous != '\r')
                   break;
               }
@@ -140,7 +140,7 @@ namespace Folding
               }
             }
           }
-          offset = this.GetLineTree().BCqADobtW(new []
+          offset = this.GetLineTree().FindAnyInRange(new []
           {
             '{',
             '}',
@@ -149,10 +149,10 @@ namespace Folding
             '\''
           }, TextRange.Build(offset + 1, textRange.End));
           if (offset == -1)
-            offset = this.GetLineTree().HUkQcDmO8N();
+            offset = this.GetLineTree().GetTextLength();
         }
       }
-      if (this.fr || offset < this.GetLineTree().HUkQcDmO8N() || folderStack.Count > 0)
+      if (this.cancelRequested || offset < this.GetLineTree().GetTextLength() || folderStack.Count > 0)
         return false;
       return true;
     }

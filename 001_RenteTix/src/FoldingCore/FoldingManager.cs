@@ -4,11 +4,12 @@ using System.Windows.Media;
 using System.Windows;
 using RenteTix;
 using BackgroundParsing;
-using ChangeTracking;
+using TextChanges;
 using Document;
 using Folding;
 using Markers;
 using Markers2;
+using Markers3;
 using TextEditing;
 using TextRendering;
 
@@ -35,6 +36,10 @@ namespace FoldingCore
         /// <returns></returns>
         public static FoldingManager Create(TextBox textBox)
         {
+            if (textBox.LanguageMode == LanguageModes.CSharp || textBox.LanguageMode == LanguageModes.Java || textBox.LanguageMode == LanguageModes.JavaScript)
+            {
+                return new FoldingParser2(textBox);
+            }
             return new DummyFoldingManager(textBox);
         }
 
@@ -90,13 +95,13 @@ namespace FoldingCore
                 _LastSpan = startSpan;
                 _LastNestedBlock = lastBlock;
                 FoldingSection curBlock = startSpan as FoldingSection;
-                if (curBlock != null && curBlock.GetOffset() + curBlock.Length < offset)
+                if (curBlock != null && curBlock.GetOffset() + curBlock.DistanceToParent() < offset)
                 {
-                    startSpan = curBlock.GetClosingMarker();
+                    startSpan = curBlock.ParentMarker();
                     continue;
                 }
                 if (lastBlock == null && curBlock != null && offset >= curBlock.GetOffset() && 
-                    offset < curBlock.GetOffset() + curBlock.Length)
+                    offset < curBlock.GetOffset() + curBlock.DistanceToParent())
                 {
                     lastBlock = curBlock;
                 }
@@ -165,14 +170,14 @@ namespace FoldingCore
                     if (openBlock != null)
                     {
                         if (openBlock.GetActive() && openBlock.GetOffset() <= offset && 
-                            openBlock.GetOffset() + openBlock.Length > offset)
+                            openBlock.GetOffset() + openBlock.DistanceToParent() > offset)
                         {
-                            length = openBlock.GetOffset() + openBlock.Length - offset;
+                            length = openBlock.GetOffset() + openBlock.DistanceToParent() - offset;
                             return true;
                         }
-                        if (offset > openBlock.GetOffset() + openBlock.Length)
+                        if (offset > openBlock.GetOffset() + openBlock.DistanceToParent())
                         {
-                            span = openBlock.GetClosingMarker();
+                            span = openBlock.ParentMarker();
                             continue;
                         }
                     }
@@ -192,7 +197,7 @@ namespace FoldingCore
             foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
             {
                 FoldingSection curBlock = kv.Value;
-                if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.Length >= offset)
+                if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
                 {
                     openBlock = curBlock;
                     length = offset - curBlock.GetOffset();
@@ -210,7 +215,7 @@ namespace FoldingCore
         {
             for (DocumentLine curLine = GetLineTree().GetFirstLine(); curLine != null; curLine = curLine.GetNextLine())
             {
-                curLine.ClearOutOfScopeReference();
+                curLine.ClearMarkers();
             }
         }
 
@@ -224,20 +229,20 @@ namespace FoldingCore
 
         private void CollapseChildren(int startOffset, FoldingSection curNestedBlock)
         {
-            DocumentLine startLine = GetLineTree().GetLine(startOffset);
+            DocumentLine startLine = GetLineTree().GetLineAt(startOffset);
             startLine.SetFoldingRegion(curNestedBlock);
             DocumentLine nextLine = startLine.GetNextLine();
-            for (; nextLine != null && nextLine.GetOffset() < startOffset + curNestedBlock.Length;
+            for (; nextLine != null && nextLine.GetOffset() < startOffset + curNestedBlock.DistanceToParent();
                 nextLine = nextLine.GetNextLine())
             {
-                curNestedBlock.EncapsulateChildSpan(nextLine);
+                curNestedBlock.AddFoldedLine(nextLine);
                 nextLine.AddMarker(curNestedBlock);
             }
         }
 
         private void ReleaseBlock(FoldingSection block)
         {
-            block.UpdateAdjustment();
+            block.RelinkFoldedLines();
         }
 
         /// <summary>
@@ -252,6 +257,7 @@ namespace FoldingCore
             _ExpandedBlocks.Clear();
             ReconcileExpansions();
             firstSegment = null;
+            _LastSpan = null;
             ParseForFoldedSpan(editor.Dispatcher);
             ResetFoldingBrushes();
         }
@@ -300,10 +306,10 @@ namespace FoldingCore
                         if (curSpan is FoldingSection)
                         {
                             ofB = curSpan as FoldingSection;
-                            if (ofB.GetClosingMarker() != null)
+                            if (ofB.ParentMarker() != null)
                             {
-                                ofB.GetClosingMarker().SetOpenMarker(null);
-                                RemoveOpSpan(ofB.GetClosingMarker());
+                                ofB.ParentMarker().SetOpenMarker(null);
+                                RemoveOpSpan(ofB.ParentMarker());
                             }
                         }
                         else if (curSpan is ClosingMarker)
@@ -312,7 +318,7 @@ namespace FoldingCore
                             if (busyB.OpenMarker != null)
                             {
                                 ofB = busyB.OpenMarker;
-                                ofB.SetClosingMarker(null);
+                                ofB.SetParentMarker(null);
                                 RemoveOpSpan(ofB);
                             }
                         }
@@ -321,7 +327,7 @@ namespace FoldingCore
                         if (ofB != null && ofB.GetActive())
                         {
                             int offsetB = curSpan.GetOffset() - e.Length;
-                            ofB.UpdateAdjustment();
+                            ofB.RelinkFoldedLines();
                             _ExpandedBlocks.Remove(offsetB);
                         }
                     }
@@ -342,7 +348,7 @@ namespace FoldingCore
             // update the foldings
             if (foldingCharacters != null)
             {
-                if (e.InsertText == null || e.InsertText.IndexOfAny(foldingCharacters) > -1)
+                if (e.EditText == null || e.EditText.IndexOfAny(foldingCharacters) > -1)
                 {
                     ParseForFoldedSpan(editor.Dispatcher);
                 }
@@ -352,7 +358,7 @@ namespace FoldingCore
         /// <summary>
         /// Parses the foldings and restores the collapsed state of the known blocks.
         /// </summary>
-        protected override object UpdateFoldings(object e)
+        protected override object DoWork(object e)
         {
             LinkedMarker firstOpSpan = null;
             if (Parse(ref firstOpSpan))
@@ -383,7 +389,7 @@ namespace FoldingCore
                 if (GetTextView() != null)
                 {
                     _IsTextChanging = true;
-                    GetTextView().RedrawVisibleLines();
+                    GetTextView().MarkVisibleLines();
                     _IsTextChanging = false;
                 }
             }
@@ -400,7 +406,7 @@ namespace FoldingCore
             if (GetTextView() != null)
             {
                 ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
-                DocumentLine cline = GetLineTree().GetLine(oToAdd.GetOffset());
+                DocumentLine cline = GetLineTree().GetLineAt(oToAdd.GetOffset());
                 cline.SetNeedsRefresh(true);
                 GetTextView().RefreshAtOffset(tcea);
             }
@@ -416,7 +422,7 @@ namespace FoldingCore
             if (GetTextView() != null)
             {
                 ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
-                DocumentLine cline = GetLineTree().GetLine(oToAdd.GetOffset());
+                DocumentLine cline = GetLineTree().GetLineAt(oToAdd.GetOffset());
                 cline.SetNeedsRefresh(true);
                 GetTextView().RefreshAtOffset(tcea);
             }
@@ -450,7 +456,7 @@ namespace FoldingCore
             if (GetTextView() != null  && firstSegment != null)
             {
                 _IsTextChanging = true;
-                GetTextView().Caret.MoveTo(0);
+                GetTextView().Caret().MoveTo(0);
                 GetTextView().RefreshAll();
                 _IsTextChanging = false;
             }
@@ -471,7 +477,7 @@ namespace FoldingCore
             if (GetTextView() != null && firstSegment != null)
             {
                 _IsTextChanging = true;
-                GetTextView().Caret.MoveTo(0);
+                GetTextView().Caret().MoveTo(0);
                 GetTextView().RefreshAll();
                 _IsTextChanging = false;
             }
@@ -485,15 +491,15 @@ namespace FoldingCore
             while (curSpan != null && curSpan.GetOffset() < offset)
             {
                 e1 = curSpan as FoldingSection;
-                if (e1 != null && e1.GetClosingMarker() != null)
+                if (e1 != null && e1.ParentMarker() != null)
                 {
-                    if (e1.GetOffset() + e1.Length < offset)
+                    if (e1.GetOffset() + e1.DistanceToParent() < offset)
                     {
-                        curSpan = e1.GetClosingMarker();
+                        curSpan = e1.ParentMarker();
                         e1 = null;
                         continue;
                     }
-                    else if (e1.GetOffset() <= offset && e1.GetOffset() + e1.Length >= offset)
+                    else if (e1.GetOffset() <= offset && e1.GetOffset() + e1.DistanceToParent() >= offset)
                     {
                         if (e1.GetNextMarker() != null && e1.GetNextMarker().GetOffset() > offset)
                         {
@@ -576,7 +582,7 @@ namespace FoldingCore
             if (GetTextView() != null && firstSegment != null)
             {
                 _IsTextChanging = true;
-                GetTextView().Caret.MoveTo(0);
+                GetTextView().Caret().MoveTo(0);
                 GetTextView().RefreshAll();
                 _IsTextChanging = false;
             }
@@ -604,9 +610,9 @@ namespace FoldingCore
             {
                 if (flType == FoldingLineType.StartClosed || flType == FoldingLineType.StartOpen)
                 {
-                    colSpan.ChangeState();
+                    colSpan.Toggle();
                     ChangeEventArgs tcea = new ChangeEventArgs(colSpan.GetOffset());
-                    DocumentLine cline = GetLineTree().GetLine(colSpan.GetOffset());
+                    DocumentLine cline = GetLineTree().GetLineAt(colSpan.GetOffset());
                     cline.SetNeedsRefresh(true);
                     GetTextView().RefreshAtOffset(tcea);
                     return true;

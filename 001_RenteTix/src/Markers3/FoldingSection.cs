@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
-using ccNVF8QcGj6k7LNwF32;
 using Document;
 using FoldingCore;
 using Markers;
@@ -37,13 +36,13 @@ namespace Markers3
             return showText;
         }
 
-        public void Collapse()
+        public void Expand()
         {
             IsActive = false;
             engine.RemoveFolding(this);
         }
 
-        public void Expand()
+        public void Collapse()
         {
             IsActive = true;
             engine.AddFolding(this);
@@ -53,11 +52,11 @@ namespace Markers3
         {
             if (IsActive)
             {
-                Collapse();
+                Expand();
             }
             else
             {
-                Expand();
+                Collapse();
             }
         }
 
