@@ -1,4 +1,7 @@
 using System;
+using BackgroundParsing;
+using Formatting;
+using TextChanges;
 
 namespace SpellChecking
 {
@@ -82,28 +85,28 @@ namespace SpellChecking
                 new System.Collections.Generic.List<LanguageDictionary>(this.dictionaries.Values);
             foreach (LanguageDictionary dictionary in list)
             {
-                if (dictionary.pDLRQl5Ms != null)
+                if (dictionary.BaseName != null)
                 {
-                    LanguageDictionary baseDictionary = this.LoadDictionary(dictionary.pDLRQl5Ms);
+                    LanguageDictionary baseDictionary = this.LoadDictionary(dictionary.BaseName);
                     if (baseDictionary != null)
                     {
                         foreach (SpellingEntry entry in 
-                            baseDictionary.aDKccKEco.Values)
+                            baseDictionary.RuleSets.Values)
                         {
-                            if (entry.UmwnKUEwQ() != null)
+                            if (entry.Name() != null)
                             {
-                                if (dictionary.aDKccKEco.ContainsKey(entry.UmwnKUEwQ()))
+                                if (dictionary.RuleSets.ContainsKey(entry.Name()))
                                 {
-                                    dictionary.aDKccKEco[entry.UmwnKUEwQ()].ldymJHCLT(entry);
+                                    dictionary.RuleSets[entry.Name()].MergeFrom(entry);
                                 }
                                 else
                                 {
-                                    dictionary.aDKccKEco.Add(entry.UmwnKUEwQ(), entry);
+                                    dictionary.RuleSets.Add(entry.Name(), entry);
                                 }
                             }
                         }
 
-                        baseDictionary.go = true;
+                        baseDictionary.IsMerged = true;
                     }
                 }
             }
@@ -118,21 +121,21 @@ namespace SpellChecking
 
         internal SpellingEntry FindWordEntry(string name)
         {
-            if (this.dictionaries[this.GetLanguageMode()] != null && this.dictionaries[this.GetLanguageMode()].aDKccKEco.ContainsKey(name))
+            if (this.dictionaries[this.GetLanguageMode()] != null && this.dictionaries[this.GetLanguageMode()].RuleSets.ContainsKey(name))
             {
-                return this.dictionaries[this.GetLanguageMode()].aDKccKEco[name];
+                return this.dictionaries[this.GetLanguageMode()].RuleSets[name];
             }
 
             if (Enum.IsDefined(typeof(RenteTix.LanguageModes), name))
             {
-                return this.LoadDictionary((RenteTix.LanguageModes)Enum.Parse(typeof(RenteTix.LanguageModes), name)).qDhQE0cq9();
+                return this.LoadDictionary((RenteTix.LanguageModes)Enum.Parse(typeof(RenteTix.LanguageModes), name)).GetMainRuleSet();
             }
 
             foreach (LanguageDictionary dictionary in this.dictionaries.Values)
             {
-                if (dictionary != null && dictionary.aDKccKEco.ContainsKey(name))
+                if (dictionary != null && dictionary.RuleSets.ContainsKey(name))
                 {
-                    return dictionary.aDKccKEco[name];
+                    return dictionary.RuleSets[name];
                 }
             }
 
@@ -158,7 +161,7 @@ namespace SpellChecking
 
             int offset = textRange.Offset;
             int character = this.GetPresenter().Document().GetCharAt(offset);
-            if (character < 256 && character >= 0 && entry.RYYfVl9n2[character])
+            if (character < 256 && character >= 0 && entry.DelimiterLookup[character])
             {
                 while (offset < textRange.End)
                 {
@@ -173,7 +176,7 @@ namespace SpellChecking
                 return offset;
             }
 
-            int delimiter = this.GetBuffer().FindAnyInRange(entry.ed(), textRange);
+            int delimiter = this.GetBuffer().FindAnyInRange(entry.GetDelimiters(), textRange);
             if (delimiter == -1)
             {
                 return textRange.End;
@@ -395,8 +398,8 @@ namespace SpellChecking
             this.ClearCaches();
             RuleExtents extents =
                 new RuleExtents();
-            extents.qDhQE0cq9(
-                new RunEntry(dictionary.qDhQE0cq9()));
+            extents.Push(
+                new RunEntry(dictionary.GetMainRuleSet()));
             Rules.RuleRange ruleRange =
                 new Rules.RuleRange(extents);
             Document.DocumentLine line = this.GetBuffer().GetFirstLine();
@@ -413,7 +416,7 @@ namespace SpellChecking
                 if (this.parsedLineIndex > 1000 && line != null)
                 {
                     this.pendingRange = ruleRange;
-                    this.aDKccKEco(this.textBox.Dispatcher);
+                    this.ParseForFoldedSpan(this.textBox.Dispatcher);
                     break;
                 }
             }
@@ -447,7 +450,7 @@ namespace SpellChecking
                 if (lineIndex < this.parsedLineIndex)
                 {
                     this.parsedLineIndex = lineIndex - 1;
-                    for (Document.DocumentLine line = args.ir; line != null; line = line.GetNextLine())
+                    for (Document.DocumentLine line = args.ChangedLine; line != null; line = line.GetNextLine())
                     {
                         if (!this.paragraphStates.ContainsKey(line))
                         {
@@ -458,16 +461,16 @@ namespace SpellChecking
                     }
                 }
 
-                this.fs();
+                this.RunPendingWork();
                 this.RemoveDeletedLines(args);
                 return null;
             }
 
-            if (this.paragraphStates.ContainsKey(args.ir))
+            if (this.paragraphStates.ContainsKey(args.ChangedLine))
             {
                 this.RemoveDeletedLines(args);
-                Rules.RuleRange ruleRange = this.paragraphStates[args.ir].pDLRQl5Ms;
-                this.paragraphStates.Remove(args.ir);
+                Rules.RuleRange ruleRange = this.paragraphStates[args.ChangedLine].StartState;
+                this.paragraphStates.Remove(args.ChangedLine);
                 Document.DocumentLine line = this.GetBuffer().GetLines()[lineIndex];
                 int lastIndex = lineIndex;
                 while (line != null)
@@ -481,7 +484,7 @@ namespace SpellChecking
                     }
                     else
                     {
-                        if (ruleRange == paragraph.pDLRQl5Ms)
+                        if (ruleRange == paragraph.StartState)
                         {
                             break;
                         }
@@ -505,9 +508,9 @@ namespace SpellChecking
 
         private void RemoveDeletedLines(ChangeEventArgs args)
         {
-            if (args.ODmcshD9j != null && args.ODmcshD9j.Count > 0)
+            if (args.RemovedLines != null && args.RemovedLines.Count > 0)
             {
-                for (System.Collections.Generic.LinkedListNode<Document.DocumentLine> linkedListNode = args.ODmcshD9j.First;
+                for (System.Collections.Generic.LinkedListNode<Document.DocumentLine> linkedListNode = args.RemovedLines.First;
                      linkedListNode != null;
                      linkedListNode = linkedListNode.Next)
                 {
@@ -534,7 +537,7 @@ namespace SpellChecking
                 line = this.GetBuffer().GetLines()[this.parsedLineIndex].GetNextLine();
             }
 
-            while (line != null && !this.fr)
+            while (line != null && !this.cancelRequested)
             {
                 ParagraphState item = new ParagraphState(line, ruleRange);
                 this.paragraphStates.Add(line, item);
@@ -555,21 +558,21 @@ namespace SpellChecking
 
         private Rules.RuleRange ParseParagraph(ParagraphState paragraph)
         {
-            paragraph.fo.GetOffset();
-            Rules.RuleRange ruleRange = paragraph.pDLRQl5Ms.Duplicate();
+            paragraph.Line.GetOffset();
+            Rules.RuleRange ruleRange = paragraph.StartState.Duplicate();
             RuleExtents states = ruleRange.GetExtents();
-            paragraph.aDKccKEco();
-            this.HighlightRange(paragraph, RenteTix.TextRange.Build(paragraph.fo.GetOffset(), paragraph.fo.GetEndOffset()), states);
+            paragraph.Clear();
+            this.HighlightRange(paragraph, RenteTix.TextRange.Build(paragraph.Line.GetOffset(), paragraph.Line.GetEndOffset()), states);
             return new Rules.RuleRange(states);
         }
 
         private void HighlightRange(ParagraphState paragraph, RenteTix.TextRange range, RuleExtents states)
         {
-            SpellingEntry entry = states.aDKccKEco().qDhQE0cq9;
-            SyntaxRules.HighlightRule rule = states.aDKccKEco().gl;
+            SpellingEntry entry = states.Top().RuleSet;
+            SyntaxRules.HighlightRule rule = states.Top().Rule;
             int offset = range.Offset;
             int start = offset;
-            if (range.End == paragraph.fo.GetEndOffset())
+            if (range.End == paragraph.Line.GetEndOffset())
             {
                 while (offset < range.End && rule != null)
                 {
@@ -582,17 +585,17 @@ namespace SpellChecking
                     this.HighlightRange(paragraph, RenteTix.TextRange.Build(offset, endRange.Offset), states);
                     if (rule.EndSpan() != null)
                     {
-                        paragraph.fq(new FormattedSegment(endRange.Length, this.GetEndProperties(rule, states)));
+                        paragraph.Add(new FormattedSegment(endRange.Length, this.GetEndProperties(rule, states)));
                     }
                     else
                     {
-                        paragraph.fq(new FormattedSegment(endRange.Length, this.GetRuleProperties(rule, states)));
+                        paragraph.Add(new FormattedSegment(endRange.Length, this.GetRuleProperties(rule, states)));
                     }
 
-                    states.fe();
+                    states.Pop();
                     range = RenteTix.TextRange.Build(endRange.End, range.End);
-                    entry = states.aDKccKEco().qDhQE0cq9;
-                    rule = states.aDKccKEco().gl;
+                    entry = states.Top().RuleSet;
+                    rule = states.Top().Rule;
                     offset = range.Offset;
                     start = offset;
                 }
@@ -600,7 +603,7 @@ namespace SpellChecking
 
             if (entry == null && offset < range.End)
             {
-                paragraph.fq(new FormattedSegment(range.Length, this.GetDefaultProperties(states)));
+                paragraph.Add(new FormattedSegment(range.Length, this.GetDefaultProperties(states)));
                 return;
             }
 
@@ -608,7 +611,7 @@ namespace SpellChecking
             {
                 range = RenteTix.TextRange.Build(offset, range.End);
                 RenteTix.TextRange beginRange = null;
-                foreach (SyntaxRules.HighlightRule childRule in entry.HCMGBLTFE)
+                foreach (SyntaxRules.HighlightRule childRule in entry.ChildRules)
                 {
                     beginRange = this.MatchBegin(childRule, range);
                     if (beginRange != null)
@@ -616,27 +619,27 @@ namespace SpellChecking
                         RenteTix.TextRange endRange = this.FindEnd(childRule, RenteTix.TextRange.Build(beginRange.End, range.End));
                         if (string.IsNullOrEmpty(childRule.RuleSet()))
                         {
-                            states.qDhQE0cq9(new RunEntry(childRule));
+                            states.Push(new RunEntry(childRule));
                         }
                         else
                         {
-                            states.qDhQE0cq9(new RunEntry(this.FindWordEntry(childRule.RuleSet()), childRule));
+                            states.Push(new RunEntry(this.FindWordEntry(childRule.RuleSet()), childRule));
                         }
 
                         if (childRule.BeginSpan() != null)
                         {
-                            paragraph.fq(new FormattedSegment(beginRange.Length, this.GetBeginProperties(childRule, states)));
+                            paragraph.Add(new FormattedSegment(beginRange.Length, this.GetBeginProperties(childRule, states)));
                         }
                         else
                         {
-                            paragraph.fq(new FormattedSegment(beginRange.Length, this.GetRuleProperties(childRule, states)));
+                            paragraph.Add(new FormattedSegment(beginRange.Length, this.GetRuleProperties(childRule, states)));
                         }
 
                         if (endRange.Offset > beginRange.End)
                         {
                             if (string.IsNullOrEmpty(childRule.RuleSet()))
                             {
-                                paragraph.fq(new FormattedSegment(endRange.Offset - beginRange.End, this.GetRuleProperties(childRule, states)));
+                                paragraph.Add(new FormattedSegment(endRange.Offset - beginRange.End, this.GetRuleProperties(childRule, states)));
                             }
                             else
                             {
@@ -648,17 +651,17 @@ namespace SpellChecking
                         {
                             if (childRule.EndSpan() != null)
                             {
-                                paragraph.fq(new FormattedSegment(endRange.Length, this.GetEndProperties(childRule, states)));
+                                paragraph.Add(new FormattedSegment(endRange.Length, this.GetEndProperties(childRule, states)));
                             }
                             else
                             {
-                                paragraph.fq(new FormattedSegment(endRange.Length, this.GetRuleProperties(childRule, states)));
+                                paragraph.Add(new FormattedSegment(endRange.Length, this.GetRuleProperties(childRule, states)));
                             }
                         }
 
-                        if (endRange.Length > 0 || (childRule.EndsAtLineBreak() && endRange.Offset == paragraph.fo.GetEndOffset()))
+                        if (endRange.Length > 0 || (childRule.EndsAtLineBreak() && endRange.Offset == paragraph.Line.GetEndOffset()))
                         {
-                            states.fe();
+                            states.Pop();
                         }
 
                         offset = endRange.End;
@@ -672,15 +675,15 @@ namespace SpellChecking
                 }
 
                 int character = this.GetPresenter().Document().GetCharAt(range.Offset);
-                if (character < 256 && character >= 0 && entry.RYYfVl9n2[character])
+                if (character < 256 && character >= 0 && entry.DelimiterLookup[character])
                 {
                     string text = new string(new char[]
                     {
                         this.GetPresenter().Document().GetCharAt(range.Offset)
                     });
-                    if (entry.dTZdWJKan().ContainsKey(text))
+                    if (entry.Keywords().ContainsKey(text))
                     {
-                        paragraph.fq(new FormattedSegment(1, this.GetKeywordProperties(text, entry, states)));
+                        paragraph.Add(new FormattedSegment(1, this.GetKeywordProperties(text, entry, states)));
                         offset = range.Offset + 1;
                         continue;
                     }
@@ -690,21 +693,21 @@ namespace SpellChecking
                 if (wordEnd > offset)
                 {
                     string word = this.GetBuffer().GetSubstring(offset, wordEnd - offset);
-                    if (entry.dTZdWJKan().ContainsKey(word))
+                    if (entry.Keywords().ContainsKey(word))
                     {
-                        paragraph.fq(new FormattedSegment(word.Length, this.GetKeywordProperties(word, entry, states)));
+                        paragraph.Add(new FormattedSegment(word.Length, this.GetKeywordProperties(word, entry, states)));
                         offset = wordEnd;
                         continue;
                     }
                 }
 
-                if (offset == start && offset > paragraph.fo.GetOffset() && entry.frx8Lla9i() != null)
+                if (offset == start && offset > paragraph.Line.GetOffset() && entry.FirstWordStyle() != null)
                 {
-                    paragraph.fq(new FormattedSegment(wordEnd - offset, this.GetFirstWordProperties(entry, states)));
+                    paragraph.Add(new FormattedSegment(wordEnd - offset, this.GetFirstWordProperties(entry, states)));
                 }
                 else
                 {
-                    paragraph.fq(new FormattedSegment(wordEnd - offset, this.GetDefaultProperties(states)));
+                    paragraph.Add(new FormattedSegment(wordEnd - offset, this.GetDefaultProperties(states)));
                 }
 
                 offset = wordEnd;
@@ -724,65 +727,65 @@ namespace SpellChecking
         private RunProperties GetDefaultProperties(RuleExtents states)
         {
             RunProperties properties;
-            if (this.defaultCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            if (this.defaultCache.TryGetValue(states.GetKey(), out properties))
             {
                 return properties;
             }
 
             properties = this.CreateDefaultProperties(states);
-            this.defaultCache[states.pDLRQl5Ms()] = properties;
+            this.defaultCache[states.GetKey()] = properties;
             return properties;
         }
 
         private RunProperties GetRuleProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
         {
             RunProperties properties;
-            if (this.ruleCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            if (this.ruleCache.TryGetValue(states.GetKey(), out properties))
             {
                 return properties;
             }
 
             properties = this.CreateProperties(statement.PrimarySpan(), states);
-            this.ruleCache[states.pDLRQl5Ms()] = properties;
+            this.ruleCache[states.GetKey()] = properties;
             return properties;
         }
 
         private RunProperties GetBeginProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
         {
             RunProperties properties;
-            if (this.beginCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            if (this.beginCache.TryGetValue(states.GetKey(), out properties))
             {
                 return properties;
             }
 
             properties = this.CreateProperties(statement.BeginSpan(), states);
-            this.beginCache[states.pDLRQl5Ms()] = properties;
+            this.beginCache[states.GetKey()] = properties;
             return properties;
         }
 
         private RunProperties GetEndProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
         {
             RunProperties properties;
-            if (this.endCache.TryGetValue(states.pDLRQl5Ms() + statement.Name(), out properties))
+            if (this.endCache.TryGetValue(states.GetKey() + statement.Name(), out properties))
             {
                 return properties;
             }
 
             properties = this.CreateProperties(statement.EndSpan(), states);
-            this.endCache[states.pDLRQl5Ms() + statement.Name()] = properties;
+            this.endCache[states.GetKey() + statement.Name()] = properties;
             return properties;
         }
 
         private RunProperties GetKeywordProperties(string text, SpellingEntry value, RuleExtents states)
         {
-            string key = states.pDLRQl5Ms() + text;
+            string key = states.GetKey() + text;
             RunProperties properties;
             if (this.ruleCache.TryGetValue(key, out properties))
             {
                 return properties;
             }
 
-            properties = this.CreateProperties(value.dTZdWJKan()[text], states);
+            properties = this.CreateProperties(value.Keywords()[text], states);
             this.ruleCache[key] = properties;
             return properties;
         }
@@ -790,13 +793,13 @@ namespace SpellChecking
         private RunProperties GetFirstWordProperties(SpellingEntry value, RuleExtents states)
         {
             RunProperties properties;
-            if (this.firstWordCache.TryGetValue(states.pDLRQl5Ms(), out properties))
+            if (this.firstWordCache.TryGetValue(states.GetKey(), out properties))
             {
                 return properties;
             }
 
-            properties = this.CreateProperties(value.frx8Lla9i(), states);
-            this.firstWordCache[states.pDLRQl5Ms()] = properties;
+            properties = this.CreateProperties(value.FirstWordStyle(), states);
+            this.firstWordCache[states.GetKey()] = properties;
             return properties;
         }
 
@@ -817,9 +820,9 @@ namespace SpellChecking
                 bool found = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && !run.gl.PrimarySpan().InheritsStyle)
+                    if (run.Rule != null && !run.Rule.PrimarySpan().InheritsStyle)
                     {
-                        fontStyle = run.gl.PrimarySpan().Style;
+                        fontStyle = run.Rule.PrimarySpan().Style;
                         found = true;
                         break;
                     }
@@ -841,9 +844,9 @@ namespace SpellChecking
                 bool found2 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && !run.gl.PrimarySpan().InheritsWeight)
+                    if (run.Rule != null && !run.Rule.PrimarySpan().InheritsWeight)
                     {
-                        fontWeight = run.gl.PrimarySpan().Weight;
+                        fontWeight = run.Rule.PrimarySpan().Weight;
                         found2 = true;
                         break;
                     }
@@ -865,9 +868,9 @@ namespace SpellChecking
                 bool found3 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && !run.gl.PrimarySpan().IsActive)
+                    if (run.Rule != null && !run.Rule.PrimarySpan().IsActive)
                     {
-                        fontStretch = run.gl.PrimarySpan().Stretch;
+                        fontStretch = run.Rule.PrimarySpan().Stretch;
                         found3 = true;
                         break;
                     }
@@ -889,9 +892,9 @@ namespace SpellChecking
                 bool found4 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && run.gl.PrimarySpan().SecondaryBrush != null)
+                    if (run.Rule != null && run.Rule.PrimarySpan().SecondaryBrush != null)
                     {
-                        brush = run.gl.PrimarySpan().SecondaryBrush;
+                        brush = run.Rule.PrimarySpan().SecondaryBrush;
                         found4 = true;
                         break;
                     }
@@ -913,9 +916,9 @@ namespace SpellChecking
                 bool found5 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && run.gl.PrimarySpan().PrimaryBrush != null)
+                    if (run.Rule != null && run.Rule.PrimarySpan().PrimaryBrush != null)
                     {
-                        foreground = run.gl.PrimarySpan().PrimaryBrush;
+                        foreground = run.Rule.PrimarySpan().PrimaryBrush;
                         found5 = true;
                         break;
                     }
@@ -937,9 +940,9 @@ namespace SpellChecking
                 bool found6 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.gl != null && !string.IsNullOrEmpty(run.gl.PrimarySpan().Label))
+                    if (run.Rule != null && !string.IsNullOrEmpty(run.Rule.PrimarySpan().Label))
                     {
-                        fontFamily = run.gl.PrimarySpan().Label;
+                        fontFamily = run.Rule.PrimarySpan().Label;
                         found6 = true;
                         break;
                     }
@@ -966,20 +969,20 @@ namespace SpellChecking
         {
             if (this.cachedLine == line)
             {
-                if (offset == this.cachedSegmentOffset + this.cachedSegment.Value.qDhQE0cq9)
+                if (offset == this.cachedSegmentOffset + this.cachedSegment.Value.Length)
                 {
                     this.cachedSegment = this.cachedSegment.Next;
                     this.cachedSegmentOffset = offset;
                     return new System.Windows.Media.TextFormatting.TextCharacters(
-                        this.GetBuffer().GetSubstring(offset, this.cachedSegment.Value.qDhQE0cq9), 0, this.cachedSegment.Value.qDhQE0cq9,
-                        this.cachedSegment.Value.gq);
+                        this.GetBuffer().GetSubstring(offset, this.cachedSegment.Value.Length), 0, this.cachedSegment.Value.Length,
+                        this.cachedSegment.Value.Properties);
                 }
 
-                if (offset < this.cachedSegmentOffset + this.cachedSegment.Value.qDhQE0cq9)
+                if (offset < this.cachedSegmentOffset + this.cachedSegment.Value.Length)
                 {
-                    int length = this.cachedSegment.Value.qDhQE0cq9 + this.cachedSegmentOffset - offset;
+                    int length = this.cachedSegment.Value.Length + this.cachedSegmentOffset - offset;
                     return new System.Windows.Media.TextFormatting.TextCharacters(this.GetBuffer().GetSubstring(offset, length), 0,
-                        length, this.cachedSegment.Value.gq);
+                        length, this.cachedSegment.Value.Properties);
                 }
             }
 
@@ -988,7 +991,7 @@ namespace SpellChecking
                 ParagraphState paragraph;
                 if (!this.paragraphStates.TryGetValue(line, out paragraph))
                 {
-                    if (!this.fs())
+                    if (!this.RunPendingWork())
                     {
                         return new System.Windows.Media.TextFormatting.TextCharacters(
                             this.GetBuffer().GetSubstring(offset, line.GetEndOffset() - offset), this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties);
@@ -997,24 +1000,24 @@ namespace SpellChecking
                 else
                 {
                     int segmentStart = line.GetOffset();
-                    System.Collections.Generic.LinkedListNode<FormattedSegment> linkedListNode = paragraph.fp.First;
+                    System.Collections.Generic.LinkedListNode<FormattedSegment> linkedListNode = paragraph.Segments.First;
                     while (linkedListNode != null)
                     {
-                        if (segmentStart + linkedListNode.Value.qDhQE0cq9 > offset)
+                        if (segmentStart + linkedListNode.Value.Length > offset)
                         {
                             this.cachedLine = line;
                             this.cachedSegment = linkedListNode;
-                            this.cachedSegmentOffset = offset;
-                            int length = segmentStart + linkedListNode.Value.qDhQE0cq9 - offset;
+                            this.cachedSegmentOffset = segmentStart;
+                            int length = segmentStart + linkedListNode.Value.Length - offset;
                             return new System.Windows.Media.TextFormatting.TextCharacters(this.GetBuffer().GetSubstring(offset, length), 0, length,
-                                linkedListNode.Value.gq);
+                                linkedListNode.Value.Properties);
                         }
 
-                        segmentStart += linkedListNode.Value.qDhQE0cq9;
+                        segmentStart += linkedListNode.Value.Length;
                         linkedListNode = linkedListNode.Next;
                     }
 
-                    Document.DocumentLine nextLine = this.GetBuffer().chsy8mpQe(offset);
+                    Document.DocumentLine nextLine = this.GetBuffer().GetLineAt(offset);
                     if (nextLine == line)
                     {
                         break;
@@ -1042,7 +1045,7 @@ namespace SpellChecking
             ParagraphState paragraph;
             if (this.paragraphStates.TryGetValue(line, out paragraph))
             {
-                return paragraph.qDhQE0cq9();
+                return paragraph.GetBackgroundBrush();
             }
 
             return null;
