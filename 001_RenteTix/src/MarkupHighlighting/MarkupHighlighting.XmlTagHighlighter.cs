@@ -7,7 +7,7 @@ namespace MarkupHighlighting
 {
     internal class XmlTagHighlighter : MarkupHighlighterBase
     {
-        private static readonly string BlockStart = "<!--";
+        private static readonly string BlockStart = "<![CDATA[";
 
         private static readonly string BlockEnd = "]]>";
         public XmlTagHighlighter(RenteTix.TextBox textBox)
@@ -43,25 +43,25 @@ namespace MarkupHighlighting
         protected override List<TextRange> GetCommentRanges()
         {
             List<TextRange> constList = base.GetCommentRanges();
-            if (TextBox == null || TextBox.GetDocumentLines() == null || TextBox.GetDocumentLines().Length() == 0)
+            if (TextBox == null || TextBox.GetDocumentLines() == null || TextBox.GetDocumentLines().GetTextLength() == 0)
             {
                 return constList;
             }
             int index = 0;
             int indexEnd = 0;
-            while (index < ViewText().Length())
+            while (index < ViewText().GetTextLength())
             {
-                index = ViewText().IndexOf(BlockStart, index);
+                index = ViewText().FindIndex(BlockStart, index);
                 if (index == -1)
                 {
                     break;
                 }
-                indexEnd = ViewText().IndexOf(BlockEnd, index + BlockStart.Length);
+                indexEnd = ViewText().FindIndex(BlockEnd, index + BlockStart.Length);
                 if (indexEnd == -1)
                 {
-                    indexEnd = ViewText().Length();
+                    indexEnd = ViewText().GetTextLength();
                 }
-                indexEnd = Math.Min(ViewText().Length(), indexEnd + BlockEnd.Length);
+                indexEnd = Math.Min(ViewText().GetTextLength(), indexEnd + BlockEnd.Length);
                 constList.Add(TextRange.Build(index, indexEnd));
                 index = indexEnd;
             }
@@ -72,9 +72,9 @@ namespace MarkupHighlighting
         {
             List<TextRange> constList = new List<TextRange>();
             char prev = '\0';
-            if (offset < ViewText().Length())
+            if (offset < ViewText().GetTextLength())
             {
-                prev = ViewText().CharAt(offset);
+                prev = ViewText().GetCharAt(offset);
             }
             char curr;
             int a, aEnd, bStart, cStart, cEnd;
@@ -100,14 +100,14 @@ namespace MarkupHighlighting
                     break;
             }
             prev = '\0';
-            if (offset < ViewText().Length())
+            if (offset < ViewText().GetTextLength())
             {
-                prev = ViewText().CharAt(offset);
+                prev = ViewText().GetCharAt(offset);
             }
             curr = '\0';
-            if (1 <= offset && offset <= ViewText().Length())
+            if (1 <= offset && offset <= ViewText().GetTextLength())
             {
-                curr = ViewText().CharAt(offset - 1);
+                curr = ViewText().GetCharAt(offset - 1);
             }
             switch (curr)
             {
@@ -131,19 +131,19 @@ namespace MarkupHighlighting
             switch (curr)
             {
                 case '<':
-                    if (offset < ViewText().Length() && ViewText().CharAt(offset) == '/')
+                    if (offset < ViewText().GetTextLength() && ViewText().GetCharAt(offset) == '/')
                     {
                         a = offset + 1;
-                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++)
+                        for (; a < ViewText().GetTextLength() && _isValidElementChar(ViewText().GetCharAt(a)); a++)
                         {
                         }
-                        if (a != ViewText().Length())
+                        if (a != ViewText().GetTextLength())
                         {
                             bStart = a - offset - 1;
                             string b = string.Empty;
                             if (bStart > 0)
                             {
-                                b = ViewText().Substring(offset + 1, bStart);
+                                b = ViewText().GetSubstring(offset + 1, bStart);
                             }
                             if (!string.IsNullOrEmpty(b))
                             {
@@ -159,29 +159,29 @@ namespace MarkupHighlighting
                                 char currChar;
                                 while (a >= 0)
                                 {
-                                    currChar = ViewText().CharAt(a);
+                                    currChar = ViewText().GetCharAt(a);
                                     if (currChar == '>')
                                     {
                                         lc++;
                                     }
                                     else if (currChar == '<')
                                     {
-                                        if (a < ViewText().Length() - bStart + 1 && ViewText().IndexOf(a + 1, b, false) == 0)
+                                        if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, b, false) == 0)
                                         {
                                             aEnd = a;
                                             a = a + bStart + 1;
-                                            if (a < ViewText().Length() && ViewText().CharAt(a) == '>')
+                                            if (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) == '>')
                                             {
                                                 aLength = bStart + 2;
                                             }
                                             else
                                             {
-                                                while (a < ViewText().Length() && ViewText().CharAt(a) != '>')
+                                                while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '>')
                                                 {
                                                     _forward(ref a);
                                                 }
 
-                                                if (a < ViewText().Length())
+                                                if (a < ViewText().GetTextLength())
                                                 {
                                                     cEnd = a;
                                                     cEndLength = 1;
@@ -214,7 +214,7 @@ namespace MarkupHighlighting
                             }
                         }
                     }
-                    else if (offset + 3 < ViewText().Length() && ViewText().IndexOf(offset - 1, "<!--", false) == 0)
+                    else if (offset + 3 < ViewText().GetTextLength() && ViewText().MatchTextAt(offset - 1, "<!--", false) == 0)
                     {
                         int index = offset;
                         _forward(ref index);
@@ -224,14 +224,14 @@ namespace MarkupHighlighting
                     else
                     {
                         a = offset;
-                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++)
+                        for (; a < ViewText().GetTextLength() && _isValidElementChar(ViewText().GetCharAt(a)); a++)
                         {
                         }
                         bStart = a - offset;
                         string l = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().Substring(offset, bStart);
+                            l = ViewText().GetSubstring(offset, bStart);
                         }
                         cStart = -1;
                         int cLength = 0;
@@ -240,12 +240,12 @@ namespace MarkupHighlighting
                         if (!string.IsNullOrEmpty(l))
                         {
                             int lc = 0;
-                            while (a < ViewText().Length())
+                            while (a < ViewText().GetTextLength())
                             {
-                                char currChar = ViewText().CharAt(a);
+                                char currChar = ViewText().GetCharAt(a);
                                 if (currChar == '\"')
                                 {
-                                    while (a < ViewText().Length() && ViewText().CharAt(a) != '\"')
+                                    while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '\"')
                                     {
                                         _forward(ref a);
                                     }
@@ -261,7 +261,7 @@ namespace MarkupHighlighting
                                 }
                                 else
                                 {
-                                    if (currChar == '/' && cStart == -1 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '>')
+                                    if (currChar == '/' && cStart == -1 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '>')
                                     {
                                         cStart = a;
                                         cLength = 2;
@@ -271,7 +271,7 @@ namespace MarkupHighlighting
                                     {
                                         if (currChar == '<')
                                         {
-                                            if (lc == 0 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '/' && ViewText().IndexOf(a + 2, l + ">", false) == 0)
+                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, l + ">", false) == 0)
                                             {
                                                 cEnd = a;
                                                 cEndLength = l.Length + 3;
@@ -289,7 +289,7 @@ namespace MarkupHighlighting
                                 {
                                     if (offset + bStart == cStart)
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 2));
+                                        constList.Add(new TextRange(offset - 1, bStart + 1 + cLength));
                                     }
                                     else
                                     {
@@ -307,7 +307,7 @@ namespace MarkupHighlighting
 
                     break;
                 case '>':
-                    if (ViewText().IndexOf(offset - 3, "-->", false) == 0)
+                    if (ViewText().MatchTextAt(offset - 3, "-->", false) == 0)
                     {
                         int index = offset - 3;
                         _backward(ref index);
@@ -316,20 +316,20 @@ namespace MarkupHighlighting
                         break;
                     }
                     a = offset - 2;
-                    for (; a >= 0 && _isValidElementChar(ViewText().CharAt(a)); a--)
+                    for (; a >= 0 && _isValidElementChar(ViewText().GetCharAt(a)); a--)
                     {
                     }
 
-                    bool b1 = (a >= 0 && offset - a > 2 && ViewText().CharAt(a) != '<');
+                    bool b1 = (a >= 0 && offset - a > 2 && ViewText().GetCharAt(a) != '<');
                     if (b1) 
                     {
                         bStart = offset - 2 - a;
                         string l = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().Substring(a + 1, bStart);
+                            l = ViewText().GetSubstring(a + 1, bStart);
                         }
-                        bool b = (ViewText().CharAt(a) == '/' && a > 0 && ViewText().CharAt(a - 1) == '<');
+                        bool b = (ViewText().GetCharAt(a) == '/' && a > 0 && ViewText().GetCharAt(a - 1) == '<');
                         if (string.IsNullOrEmpty(l) || !b)
                         {
                             break;
@@ -345,31 +345,31 @@ namespace MarkupHighlighting
                         char currChar;
                         while (a >= 0)
                         {
-                            currChar = ViewText().CharAt(a);
+                            currChar = ViewText().GetCharAt(a);
                             if (currChar == '>')
                             {
                                 lc++;
                             }
                             else if (currChar == '<')
                             {
-                                if (a < ViewText().Length() - bStart + 1 && ViewText().IndexOf(a + 1, l, false) == 0 && a + bStart + 1 < ViewText().Length())
+                                if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, l, false) == 0 && a + bStart + 1 < ViewText().GetTextLength())
                                 {
-                                    if (ViewText().CharAt(a + bStart + 1) == ' ' || ViewText().CharAt(a + bStart + 1) == '>')
+                                    if (ViewText().GetCharAt(a + bStart + 1) == ' ' || ViewText().GetCharAt(a + bStart + 1) == '>')
                                     {
                                         aEnd = a;
                                         a = a + bStart + 1;
-                                        if (a < ViewText().Length() && ViewText().CharAt(a) == '>')
+                                        if (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) == '>')
                                         {
                                             aLength = bStart + 2;
                                         }
                                         else
                                         {
-                                            while (a < ViewText().Length() && ViewText().CharAt(a) != '>')
+                                            while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '>')
                                             {
                                                 _forward(ref a);
                                             }
 
-                                            if (a < ViewText().Length())
+                                            if (a < ViewText().GetTextLength())
                                             {
                                                 cEnd = a;
                                                 cEndLength = 1;
@@ -403,7 +403,7 @@ namespace MarkupHighlighting
                         break;
                     }
 
-                    while (a >= 0 && ViewText().CharAt(a) != '<')
+                    while (a >= 0 && ViewText().GetCharAt(a) != '<')
                     {
                         _backward(ref a);
                     }
@@ -411,12 +411,12 @@ namespace MarkupHighlighting
                     {
                         _forward(ref a);
                         offset = a;
-                        for (; a < ViewText().Length() && _isValidElementChar(ViewText().CharAt(a)); a++) ;
+                        for (; a < ViewText().GetTextLength() && _isValidElementChar(ViewText().GetCharAt(a)); a++) ;
                         bStart = a - offset;
                         string l = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().Substring(offset, bStart);
+                            l = ViewText().GetSubstring(offset, bStart);
                         }
                         cStart = -1;
                         int cLength = 0;
@@ -425,12 +425,12 @@ namespace MarkupHighlighting
                         if (!string.IsNullOrEmpty(l))
                         {
                             int lc = 0;
-                            while (a < ViewText().Length())
+                            while (a < ViewText().GetTextLength())
                             {
-                                char currChar = ViewText().CharAt(a);
+                                char currChar = ViewText().GetCharAt(a);
                                 if (currChar == '\"')
                                 {
-                                    while (a < ViewText().Length() && ViewText().CharAt(a) != '\"')
+                                    while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '\"')
                                     {
                                         _forward(ref a);
                                     }
@@ -446,7 +446,7 @@ namespace MarkupHighlighting
                                 }
                                 else
                                 {
-                                    if (currChar == '/' && cStart == -1 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '>')
+                                    if (currChar == '/' && cStart == -1 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '>')
                                     {
                                         cStart = a;
                                         cLength = 2;
@@ -456,7 +456,7 @@ namespace MarkupHighlighting
                                     {
                                         if (currChar == '<')
                                         {
-                                            if (lc == 0 && a < ViewText().Length() - 1 && ViewText().CharAt(a + 1) == '/' && ViewText().IndexOf(a + 2, l + ">", false) == 0)
+                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, l + ">", false) == 0)
                                             {
                                                 cEnd = a;
                                                 cEndLength = l.Length + 3;
@@ -474,7 +474,7 @@ namespace MarkupHighlighting
                                 {
                                     if (offset + bStart == cStart)
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 2));
+                                        constList.Add(new TextRange(offset - 1, bStart + 1 + cLength));
                                     }
                                     else
                                     {
@@ -496,7 +496,7 @@ namespace MarkupHighlighting
                     int newOffsetToCount = 0;
                     for (; newOffsetFrom >= 0; newOffsetFrom--)
                     {
-                        char currChar = ViewText().CharAt(newOffsetFrom);
+                        char currChar = ViewText().GetCharAt(newOffsetFrom);
                         if (currChar == '\"')
                         {
                             newOffsetToCount++;
@@ -527,9 +527,9 @@ namespace MarkupHighlighting
                         {
                             newOffsetFrom = offset;
                             int newOffsetTo = newOffsetFrom;
-                            for (; newOffsetFrom < ViewText().Length(); newOffsetFrom++)
+                            for (; newOffsetFrom < ViewText().GetTextLength(); newOffsetFrom++)
                             {
-                                char ch = ViewText().CharAt(newOffsetFrom);
+                                char ch = ViewText().GetCharAt(newOffsetFrom);
                                 if (ch == '\"')
                                 {
                                     newOffsetTo = newOffsetFrom;
@@ -556,7 +556,7 @@ namespace MarkupHighlighting
                             int newOffsetTo = newOffsetFrom;
                             for (; newOffsetFrom > 0; newOffsetFrom--)
                             {
-                                char ch = ViewText().CharAt(newOffsetFrom);
+                                char ch = ViewText().GetCharAt(newOffsetFrom);
                                 if (ch == '\"')
                                 {
                                     newOffsetTo = newOffsetFrom;
