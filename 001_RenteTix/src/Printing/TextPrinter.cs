@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using Document;
 using Formatting;
-using NYl46xhSB0s8KqcqcL;
 using Styling;
 
 namespace Printing
@@ -34,16 +33,16 @@ namespace Printing
       double textWidth = pageSize.Width - margin.Left - margin.Right;
       double textHeight = pageSize.Height - margin.Top - margin.Bottom;
       Size pageArea = new Size(textWidth, textHeight);
-      int lineIndex = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().lCbwUujBR(this.textBox.Selection.OffsetStart) : 0;
-      DocumentLine line = this.textBox.GetDocumentLines().mcHH7edW8()[lineIndex];
+      int lineIndex = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().FindLineIndex(this.textBox.Selection.OffsetStart) : 0;
+      DocumentLine line = this.textBox.GetDocumentLines().GetLines()[lineIndex];
       int textLineIndex = 0;
-      DocumentLine endLine = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().chsy8mpQe(this.textBox.Selection.OffsetEnd) : null;
+      DocumentLine endLine = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().GetLineAt(this.textBox.Selection.OffsetEnd).GetNextLine() : null;
       TextStyle newRendering = new TextStyle(this.textBox.GetTextLayout().DefaultTextRunProperties.FontRenderingEmSize, this.textBox.GetTextLayout().TextAlignment, this.textBox.GetTextLayout().TextDecorations, this.textBox.GetTextLayout().DefaultTextRunProperties.ForegroundBrush, this.textBox.GetTextLayout().DefaultTextRunProperties.Typeface);
       CustomParagraphProperties paragraphProperties = new CustomParagraphProperties(newRendering, TextWrapping.Wrap, this.textBox.GetTextLayout().FlowDirection, this.textBox.GetTextLayout().DefaultIncrementalTab);
       Typeface typeface = paragraphProperties.DefaultTextRunProperties.Typeface;
       double emSize = paragraphProperties.DefaultTextRunProperties.FontRenderingEmSize;
       Brush foreground = paragraphProperties.DefaultTextRunProperties.ForegroundBrush;
-      string sample = new string('W', this.textBox.GetDocumentLines().mcHH7edW8().Count.ToString().Length + 1);
+      string sample = new string('W', this.textBox.GetDocumentLines().GetLines().Count.ToString().Length + 1);
       FormattedText formattedText = new FormattedText(sample, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, emSize, foreground);
       textWidth -= formattedText.Width;
       PageCanvas canvas = new PageCanvas(pageArea, formattedText.Width);
@@ -51,8 +50,8 @@ namespace Printing
       while (!object.ReferenceEquals(line, endLine))
       {
         this.FormatLines(line, textWidth, paragraphProperties);
-        textLineIndex = canvas.qDhQE0cq9(line, textLineIndex, lineIndex, printLineNumbers, background, new Size(textWidth, textHeight), paragraphProperties);
-        if (textLineIndex == line.i8Jk8AGMP().Count)
+        textLineIndex = canvas.PlaceLine(line, textLineIndex, lineIndex, printLineNumbers, background, new Size(textWidth, textHeight), paragraphProperties);
+        if (textLineIndex == line.GetTextLines().Count)
         {
           line = line.GetNextLine();
           ++lineIndex;
