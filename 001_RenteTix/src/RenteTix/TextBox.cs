@@ -93,8 +93,6 @@ namespace RenteTix
             printer = new TextPrinter(this);
             search = new TextSearch(this);
 
-            textArea.Caret().OnCaretPositionChanged += delegate { RaiseEvent(new RoutedEventArgs(CaretPositionChangedEvent)); };
-
             CommandBindings.Add(new CommandBinding(ApplicationCommands.Copy, delegate { clipboard.Copy(); }, CanCopy));
             CommandBindings.Add(new CommandBinding(ApplicationCommands.Cut, delegate { clipboard.Cut(); }, CanCut));
             CommandBindings.Add(new CommandBinding(ApplicationCommands.Paste, delegate { clipboard.Paste(); }, CanEdit));
