@@ -1,9 +1,11 @@
 // Does the host's part that Silverlight would: finds the view model exported as
-// "MainPageViewModel", as the page's locator does, presses the page's button and prints what the
-// commands answer.
+// "MainPageViewModel", as the page's locator does, presses the page's button, prints the state name
+// that reached ProgressVisibilitySimpleCommand's action, and prints what the commands answer.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Cinch;
 using CinchComplatedAwareCrashSilverlight;
 using MEFedMVVM.ViewModelLocator;
 
@@ -16,8 +18,15 @@ class Program
         var viewModel = (MainPageViewModel)Activator.CreateInstance(viewModelType);
         Console.WriteLine("Found " + viewModelType.FullName);
 
+        // The page's action is empty: wrap it, keeping its can-execute gate, to see what reaches it.
+        SimpleCommand<string, string> progressCommand = viewModel.ProgressVisibilitySimpleCommand;
+        var received = new List<string>();
+        viewModel.ProgressVisibilitySimpleCommand =
+            new SimpleCommand<string, string>(progressCommand.CanExecute, received.Add);
         viewModel.ButtonPressedCommand.Execute(null);
-        Console.WriteLine("Button pressed: ButtonPressedCommand ran");
+        viewModel.ProgressVisibilitySimpleCommand = progressCommand;
+        Console.WriteLine("Button pressed: ProgressVisibilitySimpleCommand's action received "
+            + (received.Count == 0 ? "nothing" : string.Join(", ", received.Select(state => "\"" + state + "\""))));
 
         foreach (string state in new[] { "VisualState", "", null })
             Console.WriteLine("ProgressVisibilitySimpleCommand can execute {0}: {1}",
