@@ -11,6 +11,7 @@ using FoldingCore;
 using MarkupHighlighting;
 using SpellChecking;
 using TextEditing;
+using TextPositions;
 using TextRendering;
 using CustomParagraphProperties = Formatting.CustomParagraphProperties;
 using DocumentLine = Document.DocumentLine;
@@ -380,8 +381,10 @@ namespace RenteTix
                 ReplaceSelection(text);
                 return;
             }
-            document.ReplaceText(offset, 1, text);
-            caret.MoveTo(offset + text.Length);
+            if (document.ReplaceText(offset, 1, text) > 0)
+            {
+                caret.MoveTo(offset + text.Length);
+            }
         }
 
         private void DeleteBack()
@@ -397,8 +400,10 @@ namespace RenteTix
             {
                 start--;
             }
-            document.RemoveText(start, offset - start);
-            Caret.MoveTo(start);
+            if (document.RemoveText(start, offset - start) > 0)
+            {
+                Caret.MoveTo(start);
+            }
         }
 
         private void DeleteForward()
@@ -409,8 +414,11 @@ namespace RenteTix
                 ReplaceSelection("");
                 return;
             }
-            document.RemoveText(offset, 1);
-            Caret.MoveTo(offset);
+            int length = offset + 1 < documentLines.GetTextLength() && documentLines.GetCharAt(offset) == '\r' && documentLines.GetCharAt(offset + 1) == '\n' ? 2 : 1;
+            if (document.RemoveText(offset, length) > 0)
+            {
+                Caret.MoveTo(offset);
+            }
         }
 
         /// <summary>
@@ -441,6 +449,10 @@ namespace RenteTix
                     else
                     {
                         text = ConvertTabToSpaces ? documentLines.GetIndentAsSpaces(i, TabSpaces) : documentLines.GetIndentAsTabs(i, TabSpaces);
+                    }
+                    if (text == documentLines.GetSubstring(line.GetOffset(), line.GetLength()))
+                    {
+                        continue;
                     }
                     document.ReplaceText(line.GetOffset(), line.GetLength(), text);
                 }
@@ -534,6 +546,18 @@ namespace RenteTix
                     else
                         caret.MoveCaretRight(kind);
                     break;
+                case Key.Home:
+                    if (control)
+                        caret.MoveCaretToOffset(new Navigation.Cursor2(0), kind);
+                    else
+                        caret.MoveCaretToOffset(textArea.ToOffset(new OffsetRange(textArea.ToTextLocation(caret.GetCaretPosition()).Position, 0)), kind);
+                    break;
+                case Key.End:
+                    if (control)
+                        caret.MoveCaretToOffset(new Navigation.Cursor2(documentLines.GetTextLength()), kind);
+                    else
+                        caret.MoveCaretToOffset(textArea.ToOffset(new OffsetRange(textArea.ToTextLocation(caret.GetCaretPosition()).Position, int.MaxValue)), kind);
+                    break;
                 case Key.Up:
                     caret.MoveCaretUp(kind);
                     break;
@@ -585,8 +609,9 @@ namespace RenteTix
                 return;
             }
             Focus();
-            textArea.HandleMouseButtonDown(e);
+            // Capturing raises a mouse move at once, taken as a drag: capture before the click selects.
             CaptureMouse();
+            textArea.HandleMouseButtonDown(e);
             e.Handled = true;
         }
 

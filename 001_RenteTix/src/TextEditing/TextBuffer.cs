@@ -419,7 +419,8 @@ namespace TextEditing
             if (parent.GetTextArea() != null)
                 parent.GetTextArea().RefreshAtOffset(inserted);
 
-
+            if (rtInserted == null && rtDelete == null)
+                return;
             UndoOperations.UndoAction action = new UndoOperations.UndoAction(rtInserted, rtDelete);
             (parent.UndoManager as UndoSupport.IUndoManager2).Record(action);
         }

@@ -35,5 +35,10 @@ namespace UndoOperations
         {
             this.children.Add(operation);
         }
+
+        internal bool IsEmpty()
+        {
+            return this.children.Count == 0;
+        }
     }
 }

@@ -50,7 +50,10 @@ namespace UndoSupport
             {
                 this.activeBlock = null;
                 this.lastOperation = null;
-                this.Record(this.openedBlock);
+                if (!(this.openedBlock is UndoActionBase actions && actions.IsEmpty()))
+                {
+                    this.Record(this.openedBlock);
+                }
                 this.openedBlock = null;
             }
         }
