@@ -69,9 +69,8 @@ namespace Folding
                 ClosingMarker marker = new ClosingMarker(this, lastFolder, commentEnd + 2, openFolding);
                 lastFolder = marker;
               }
-              offset = commentEnd;
             }
-            offset += 2;
+            offset = commentEnd + 2;
             continue;
           }
         }

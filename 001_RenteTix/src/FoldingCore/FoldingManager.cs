@@ -36,7 +36,7 @@ namespace FoldingCore
         /// <returns></returns>
         public static FoldingManager Create(TextBox textBox)
         {
-            if (textBox.LanguageMode == LanguageModes.CSharp || textBox.LanguageMode == LanguageModes.Java || textBox.LanguageMode == LanguageModes.JavaScript)
+            if (textBox.LanguageMode == LanguageModes.CSharp || textBox.LanguageMode == LanguageModes.Java)
             {
                 return new FoldingParser2(textBox);
             }

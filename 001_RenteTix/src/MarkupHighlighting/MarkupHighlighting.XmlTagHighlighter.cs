@@ -307,7 +307,7 @@ namespace MarkupHighlighting
 
                     break;
                 case '>':
-                    if (ViewText().MatchTextAt(offset - 3, "-->", false) == 0)
+                    if (offset >= 3 && ViewText().MatchTextAt(offset - 3, "-->", false) == 0)
                     {
                         int index = offset - 3;
                         _backward(ref index);

@@ -36,7 +36,9 @@ namespace Printing
       int lineIndex = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().FindLineIndex(this.textBox.Selection.OffsetStart) : 0;
       DocumentLine line = this.textBox.GetDocumentLines().GetLines()[lineIndex];
       int textLineIndex = 0;
-      DocumentLine endLine = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().GetLineAt(this.textBox.Selection.OffsetEnd).GetNextLine() : null;
+      DocumentLine endLine = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().GetLineAt(this.textBox.Selection.OffsetEnd) : null;
+      if (endLine != null && endLine.GetOffset() < this.textBox.Selection.OffsetEnd)
+        endLine = endLine.GetNextLine();
       TextStyle newRendering = new TextStyle(this.textBox.GetTextLayout().DefaultTextRunProperties.FontRenderingEmSize, this.textBox.GetTextLayout().TextAlignment, this.textBox.GetTextLayout().TextDecorations, this.textBox.GetTextLayout().DefaultTextRunProperties.ForegroundBrush, this.textBox.GetTextLayout().DefaultTextRunProperties.Typeface);
       CustomParagraphProperties paragraphProperties = new CustomParagraphProperties(newRendering, TextWrapping.Wrap, this.textBox.GetTextLayout().FlowDirection, this.textBox.GetTextLayout().DefaultIncrementalTab);
       Typeface typeface = paragraphProperties.DefaultTextRunProperties.Typeface;

@@ -324,6 +324,8 @@ namespace RenteTix
             if (scrollViewer != null)
             {
                 scrollViewer.Content = textArea;
+                // Now in the tree, the presenter finds a language definition in the window's resources.
+                textArea.RefreshView(false);
             }
         }
 
