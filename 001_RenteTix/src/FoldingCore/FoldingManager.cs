@@ -326,7 +326,7 @@ namespace FoldingCore
                         RemoveOpSpan(curSpan);
                         if (ofB != null && ofB.GetActive())
                         {
-                            int offsetB = curSpan.GetOffset() - e.Length;
+                            int offsetB = ReferenceEquals(ofB, curSpan) ? curSpan.GetOffset() - e.Length : ofB.GetOffset();
                             ofB.RelinkFoldedLines();
                             _ExpandedBlocks.Remove(offsetB);
                         }

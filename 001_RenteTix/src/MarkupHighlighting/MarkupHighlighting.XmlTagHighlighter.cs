@@ -89,7 +89,7 @@ namespace MarkupHighlighting
                     break;
                 case '/':
                     offset++;
-                    if (prev == '>')
+                    if (offset < ViewText().GetTextLength() && ViewText().GetCharAt(offset) == '>')
                     {
                         offset++;
                     }
@@ -245,6 +245,7 @@ namespace MarkupHighlighting
                                 char currChar = ViewText().GetCharAt(a);
                                 if (currChar == '\"')
                                 {
+                                    _forward(ref a);
                                     while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '\"')
                                     {
                                         _forward(ref a);
@@ -430,6 +431,7 @@ namespace MarkupHighlighting
                                 char currChar = ViewText().GetCharAt(a);
                                 if (currChar == '\"')
                                 {
+                                    _forward(ref a);
                                     while (a < ViewText().GetTextLength() && ViewText().GetCharAt(a) != '\"')
                                     {
                                         _forward(ref a);

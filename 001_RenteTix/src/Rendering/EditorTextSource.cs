@@ -30,7 +30,7 @@ namespace Rendering
 
     public override TextSpan<CultureSpecificCharacterBufferRange> GetPrecedingText(int offset)
     {
-      CharacterBufferRange characterBufferRange = new CharacterBufferRange(textBox.GetDocumentLines().GetSubstring(0, offset), 0, offset);
+      CharacterBufferRange characterBufferRange = new CharacterBufferRange(textBox.GetDocumentLines().GetSubstring(line.GetOffset(), offset), 0, offset);
       return new TextSpan<CultureSpecificCharacterBufferRange>(offset, new CultureSpecificCharacterBufferRange(CultureInfo.CurrentUICulture, characterBufferRange));
     }
 

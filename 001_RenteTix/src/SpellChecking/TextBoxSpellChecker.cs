@@ -367,7 +367,7 @@ namespace SpellChecking
 
                 if (endOffset > -1 && (lineBreak == -1 || (lineBreak > -1 && endOffset < lineBreak)))
                 {
-                    return endMatch;
+                    return new RenteTix.TextRange(endOffset, endMatch.Length);
                 }
             }
 

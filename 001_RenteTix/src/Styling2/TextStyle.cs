@@ -40,6 +40,7 @@ namespace Styling2 {
             Weight = htr.Weight;
             PrimaryBrush = htr.PrimaryBrush;
             SecondaryBrush = htr.SecondaryBrush;
+            Label = htr.Label;
         }
 
         private static FontStyleConverter styleConverter = new FontStyleConverter();

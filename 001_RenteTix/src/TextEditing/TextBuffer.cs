@@ -203,6 +203,7 @@ namespace TextEditing
             {
                 if (offset >= current.Value.LineIndex)
                     currOffset += current.Value.RelativeOffset();
+                current = current.Next;
             }
             return currOffset;
         }
@@ -341,7 +342,7 @@ namespace TextEditing
                         if (GetCharAt(offset + length - 1) == '\r')
                             length++;
 
-            if (length == 1 && (offset + length + 1) < GetTextLength())
+            if (length == 1 && (offset + length + 1) <= GetTextLength())
             {
                 char c = GetCharAt(offset + 1);
                 if (c >= '\u0300' && c <= '\u036f')

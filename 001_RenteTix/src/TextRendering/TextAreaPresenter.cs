@@ -973,8 +973,11 @@ namespace TextRendering {
             break;
           }
 
-          result.Y -= line.GetTextHeight();
           line = GetPreviousVisibleLine(line);
+          if (line != null) {
+            FormatLine(line);
+            result.Y -= line.GetTextHeight();
+          }
 
           if (line != null && e.Offset() > line.GetOffset() + line.GetVisualLength()) {
             result.X = 0;
@@ -1078,7 +1081,7 @@ namespace TextRendering {
 
         result.Union(new Rect(new Point(0, y), new Point(p2.X, p2.Y + GetSegmentHeight(curLoc))));
       } else {
-        result = new System.Windows.Rect(p1, new Point(p2.X, p2.Y + (3) * GetSegmentHeight(curLoc)));
+        result = new System.Windows.Rect(p1, new Point(p2.X, p2.Y + GetSegmentHeight(curLoc)));
       }
 
       return result;
@@ -1137,7 +1140,12 @@ namespace TextRendering {
           }
 
           if (isPrevLine) {
+            num -= line.GetTextHeight();
             line = GetPreviousVisibleLine(line);
+            if (line != null) {
+              FormatLine(line);
+              num -= line.GetTextHeight();
+            }
           } else {
             line = GetNextVisibleLine(line);
           }
@@ -1251,7 +1259,8 @@ namespace TextRendering {
             break;
           }
 
-          ScrollDown(1);
+          if (!ScrollDown(1))
+            break;
           UpdateScrollPosition();
         } else if (position.Position.LogicalIndex > GetViewportEnd().LogicalIndex) {
           count = position.Position.LogicalIndex - GetViewportEnd().LogicalIndex + 1;

@@ -251,7 +251,7 @@ namespace UndoSupport
 
                     while (remaining < 0 && this.redoList.Count > 0)
                     {
-                        this.redoList.RemoveLast();
+                        this.redoList.RemoveFirst();
                         remaining++;
                     }
                 }
