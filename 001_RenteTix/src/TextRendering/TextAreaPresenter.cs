@@ -78,12 +78,12 @@ namespace TextRendering {
       RefreshView(true);
     }
 
-    internal void RefreshView(bool e) {
+    internal void RefreshView(bool clearFoldings) {
       if (updatesSuspended)
         return;
 
       if (FoldingManagerAccessor() != null) {
-        if (e) {
+        if (clearFoldings) {
           FoldingManagerAccessor().Clear();
         }
       }
@@ -157,16 +157,16 @@ namespace TextRendering {
       InvalidateLayout(true, true);
     }
 
-    internal void SuspendUpdates(bool e) {
-      if (updatesSuspended != e) {
-        updatesSuspended = e;
+    internal void SuspendUpdates(bool suspend) {
+      if (updatesSuspended != suspend) {
+        updatesSuspended = suspend;
         if (!updatesSuspended)
           RefreshAll();
       }
     }
 
-    internal void InvalidateLayout(bool e, bool updateSize) {
-      forceRemeasure = e;
+    internal void InvalidateLayout(bool remeasure, bool updateSize) {
+      forceRemeasure = remeasure;
 
       if (updateSize && (availableSize.Width > 0 && availableSize.Height > 0))
         documentSize = setDocumentSize(availableSize);
@@ -272,8 +272,8 @@ namespace TextRendering {
       return size;
     }
 
-    internal bool FormatLine(DocumentLine e) {
-      if (e == null) {
+    internal bool FormatLine(DocumentLine documentLine) {
+      if (documentLine == null) {
         throw new System.ArgumentNullException(TextCodec.DecodeBase64(""));
       }
 
@@ -285,18 +285,18 @@ namespace TextRendering {
       if (Double.IsInfinity(viewportWidth) || viewportWidth < 0)
         viewportWidth = 0;
 
-      if (e.GetAvailableWidth() != viewportWidth ||
-        e.GetTotalLength() != e.GetVisualLength()) {
-        e.SetNeedsRefresh(true);
-        e.TryReset(viewportWidth);
+      if (documentLine.GetAvailableWidth() != viewportWidth ||
+        documentLine.GetTotalLength() != documentLine.GetVisualLength()) {
+        documentLine.SetNeedsRefresh(true);
+        documentLine.TryReset(viewportWidth);
       }
 
       int currentLineIndex = 0;
-      bool shouldContinue = !e.EndsWithNewLine();
+      bool shouldContinue = !documentLine.EndsWithNewLine();
 
-      while (!e.EndsWithNewLine()) {
+      while (!documentLine.EndsWithNewLine()) {
         if (bufferProvider == null) {
-          bufferProvider = new Rendering.EditorTextSource(OwnerTextBox(), e);
+          bufferProvider = new Rendering.EditorTextSource(OwnerTextBox(), documentLine);
         }
 
         if (textFormatter == null) {
@@ -309,27 +309,27 @@ namespace TextRendering {
             viewportWidth,
             GetTextLayoutContext(),
             null,
-            e.GetRunCache()
+            documentLine.GetRunCache()
             );
-        e.AddTextLine(line);
+        documentLine.AddTextLine(line);
         currentLineIndex += line.Length;
       }
       return shouldContinue;
     }
 
-    internal double GetSegmentHeight(TextPositions.TextPosition2 e) {
-      DocumentLine line = Document().GetLines()[e.LogicalIndex];
+    internal double GetSegmentHeight(TextPositions.TextPosition2 position) {
+      DocumentLine line = Document().GetLines()[position.LogicalIndex];
       FormatLine(line);
-      return line.GetTextLines()[e.GetVisualIndex()].Height;
+      return line.GetTextLines()[position.GetVisualIndex()].Height;
     }
 
-    internal double GetSegmentWidth(TextPositions.TextPosition2 e) {
-      DocumentLine line = Document().GetLines()[e.LogicalIndex];
+    internal double GetSegmentWidth(TextPositions.TextPosition2 position) {
+      DocumentLine line = Document().GetLines()[position.LogicalIndex];
       FormatLine(line);
-      return line.GetTextLines()[e.GetVisualIndex()].WidthIncludingTrailingWhitespace;
+      return line.GetTextLines()[position.GetVisualIndex()].WidthIncludingTrailingWhitespace;
     }
 
-    internal double GetPositionY(TextPositions.TextPosition2 e) {
+    internal double GetPositionY(TextPositions.TextPosition2 position) {
       DocumentLine docLine = Document().GetFirstLine();
 
       if (OwnerTextBox().TextWrapping == TextWrapping.NoWrap) {
@@ -339,7 +339,7 @@ namespace TextRendering {
           DocumentLine line = Document().GetFirstLine();
           double lineHeight = GetLineHeight();
           int j = 0;
-          while (line != null && j < e.LogicalIndex) {
+          while (line != null && j < position.LogicalIndex) {
             j++;
             result += lineHeight;
             line = line.GetNextLine();
@@ -350,7 +350,7 @@ namespace TextRendering {
             }
           }
         } else {
-          result = e.LogicalIndex * GetLineHeight();
+          result = position.LogicalIndex * GetLineHeight();
         }
 
         return result;
@@ -359,7 +359,7 @@ namespace TextRendering {
 
       int currentLine = 0;
       while (docLine != null) {
-        if (currentLine == e.LogicalIndex) {
+        if (currentLine == position.LogicalIndex) {
           break;
         }
 
@@ -373,45 +373,45 @@ namespace TextRendering {
         }
       }
 
-      if (currentLine == e.LogicalIndex) {
+      if (currentLine == position.LogicalIndex) {
         FormatLine(docLine);
-        for (int i = 0; i < e.GetVisualIndex(); i++) {
+        for (int i = 0; i < position.GetVisualIndex(); i++) {
           point += docLine.GetTextLines()[i].Height;
         }
       }
       return point;
     }
 
-    internal OffsetRange GetRangeAfter(OffsetRange e) {
-      DocumentLine line = Document().GetLines()[e.Position.LogicalIndex];
+    internal OffsetRange GetRangeAfter(OffsetRange location) {
+      DocumentLine line = Document().GetLines()[location.Position.LogicalIndex];
 
       if (FoldingManagerAccessor() == null) {
-        if (e.Position.GetVisualIndex() < line.GetTextLines().Count - 1) {
-          int lineLength = line.GetTextLines()[e.Position.GetVisualIndex() + 1].Length - line.GetTextLines()[e.Position.GetVisualIndex() + 1].NewlineLength;
-          int column = e.Column > lineLength ? lineLength : e.Column;
-          return new OffsetRange(e.Position.LogicalIndex, e.Position.GetVisualIndex() + 1, column);
-        } else if (e.Position.LogicalIndex < Document().GetLines().Count - 1) {
-          DocumentLine nextLine = Document().GetLines()[e.Position.LogicalIndex + 1];
+        if (location.Position.GetVisualIndex() < line.GetTextLines().Count - 1) {
+          int lineLength = line.GetTextLines()[location.Position.GetVisualIndex() + 1].Length - line.GetTextLines()[location.Position.GetVisualIndex() + 1].NewlineLength;
+          int column = location.Column > lineLength ? lineLength : location.Column;
+          return new OffsetRange(location.Position.LogicalIndex, location.Position.GetVisualIndex() + 1, column);
+        } else if (location.Position.LogicalIndex < Document().GetLines().Count - 1) {
+          DocumentLine nextLine = Document().GetLines()[location.Position.LogicalIndex + 1];
           FormatLine(nextLine);
-          return new OffsetRange(e.Position.LogicalIndex + 1, 0, e.Column);
+          return new OffsetRange(location.Position.LogicalIndex + 1, 0, location.Column);
         } else {
           return null;
         }
       }
 
-      if (e.Position.GetVisualIndex() < line.GetTextLines().Count - 1) {
-        int lineLength = line.GetTextLines()[e.Position.GetVisualIndex() + 1].Length - line.GetTextLines()[e.Position.GetVisualIndex() + 1].NewlineLength;
-        int charNumber = e.Column > lineLength ? lineLength : e.Column;
+      if (location.Position.GetVisualIndex() < line.GetTextLines().Count - 1) {
+        int lineLength = line.GetTextLines()[location.Position.GetVisualIndex() + 1].Length - line.GetTextLines()[location.Position.GetVisualIndex() + 1].NewlineLength;
+        int charNumber = location.Column > lineLength ? lineLength : location.Column;
 
-        Navigation.Cursor2 newPosition = ToOffset(new OffsetRange(e.Position.LogicalIndex, e.Position.GetVisualIndex() + 1, charNumber));
+        Navigation.Cursor2 newPosition = ToOffset(new OffsetRange(location.Position.LogicalIndex, location.Position.GetVisualIndex() + 1, charNumber));
         if (newPosition.Offset() < Document().GetTextLength() && Document().GetCharAt(newPosition.Offset()) == '\n' && newPosition.Offset() > 0 && Document().GetCharAt(newPosition.Offset() - 1) == '\r') {
           newPosition = new Navigation.Cursor2(newPosition.Offset() - 1);
         }
 
         return ToTextLocation(newPosition);
-      } else if (e.Position.LogicalIndex < Document().GetLines().Count - 1) {
+      } else if (location.Position.LogicalIndex < Document().GetLines().Count - 1) {
         DocumentLine nextLine = line.GetNextLine();
-        int newLineIndex = e.Position.LogicalIndex + 1;
+        int newLineIndex = location.Position.LogicalIndex + 1;
         while (nextLine != null && !nextLine.HasNoMarkers()) {
           newLineIndex++;
           nextLine = nextLine.GetNextLine();
@@ -421,10 +421,10 @@ namespace TextRendering {
           FormatLine(nextLine);
           int lineLength = nextLine.GetTextLines()[0].Length - nextLine.GetTextLines()[0].NewlineLength;
 
-          if (e.Column > lineLength) {
+          if (location.Column > lineLength) {
             return new OffsetRange(newLineIndex, 0, lineLength);
           } else {
-            return new OffsetRange(newLineIndex, 0, e.Column);
+            return new OffsetRange(newLineIndex, 0, location.Column);
           }
         }
       }
@@ -443,59 +443,59 @@ namespace TextRendering {
       return nextLine;
     }
 
-    internal DocumentLine GetNextLine(DocumentLine line, ref int e) {
+    internal DocumentLine GetNextLine(DocumentLine line, ref int lineIndex) {
       if (FoldingManagerAccessor() == null) {
-        e++;
+        lineIndex++;
         return line.GetNextLine();
       }
 
       DocumentLine nextLine = line.GetNextLine();
-      e++;
+      lineIndex++;
       while (nextLine != null && !nextLine.HasNoMarkers()) {
-        e++;
+        lineIndex++;
         nextLine = nextLine.GetNextLine();
       }
       return nextLine;
     }
 
-    internal DocumentLine GetPreviousVisibleLine(DocumentLine e) {
+    internal DocumentLine GetPreviousVisibleLine(DocumentLine line) {
       if (FoldingManagerAccessor() == null) {
-        return e.GetPrevLine();
+        return line.GetPrevLine();
       }
 
-      DocumentLine prevLine = e.GetPrevLine();
+      DocumentLine prevLine = line.GetPrevLine();
       while (prevLine != null && !prevLine.HasNoMarkers()) {
         prevLine = prevLine.GetPrevLine();
       }
       return prevLine;
     }
 
-    internal OffsetRange GetRangeBefore(OffsetRange e) {
-      DocumentLine line = Document().GetLines()[e.Position.LogicalIndex];
+    internal OffsetRange GetRangeBefore(OffsetRange location) {
+      DocumentLine line = Document().GetLines()[location.Position.LogicalIndex];
 
       if (FoldingManagerAccessor() == null) {
-        if (e.Position.GetVisualIndex() > 0) {
-          int lineLength = line.GetTextLines()[e.Position.GetVisualIndex() - 1].Length - line.GetTextLines()[e.Position.GetVisualIndex() - 1].NewlineLength;
-          int column = e.Column > lineLength ? lineLength : e.Column;
-          return new OffsetRange(e.Position.LogicalIndex, e.Position.GetVisualIndex() - 1, column);
-        } else if (e.Position.LogicalIndex > 0) {
+        if (location.Position.GetVisualIndex() > 0) {
+          int lineLength = line.GetTextLines()[location.Position.GetVisualIndex() - 1].Length - line.GetTextLines()[location.Position.GetVisualIndex() - 1].NewlineLength;
+          int column = location.Column > lineLength ? lineLength : location.Column;
+          return new OffsetRange(location.Position.LogicalIndex, location.Position.GetVisualIndex() - 1, column);
+        } else if (location.Position.LogicalIndex > 0) {
           FormatLine(line.GetPrevLine());
           int lineLength = line.GetPrevLine().GetTextLines()[line.GetPrevLine().GetTextLines().Count - 1].Length - line.GetPrevLine().GetTextLines()[line.GetPrevLine().GetTextLines().Count - 1].NewlineLength;
-          int column = e.Column > lineLength ? lineLength : e.Column;
-          return new OffsetRange(e.Position.LogicalIndex - 1, line.GetPrevLine().GetTextLines().Count - 1, column);
+          int column = location.Column > lineLength ? lineLength : location.Column;
+          return new OffsetRange(location.Position.LogicalIndex - 1, line.GetPrevLine().GetTextLines().Count - 1, column);
         }
 
         return null;
       }
 
-      if (e.Position.GetVisualIndex() > 0) {
-        int charNumber = e.Column > line.GetTextLines()[e.Position.GetVisualIndex() - 1].Length ? line.GetTextLines()[e.Position.GetVisualIndex() - 1].Length : e.Column;
+      if (location.Position.GetVisualIndex() > 0) {
+        int charNumber = location.Column > line.GetTextLines()[location.Position.GetVisualIndex() - 1].Length ? line.GetTextLines()[location.Position.GetVisualIndex() - 1].Length : location.Column;
 
-        return new OffsetRange(e.Position.LogicalIndex, e.Position.GetVisualIndex() - 1, charNumber);
-      } else if (e.Position.LogicalIndex > 0) {
+        return new OffsetRange(location.Position.LogicalIndex, location.Position.GetVisualIndex() - 1, charNumber);
+      } else if (location.Position.LogicalIndex > 0) {
         DocumentLine prevLine = line.GetPrevLine();
-        int newLineIndex = e.Position.LogicalIndex - 1;
-        Navigation.Cursor2 position = ToOffset(e);
+        int newLineIndex = location.Position.LogicalIndex - 1;
+        Navigation.Cursor2 position = ToOffset(location);
         int prevLineIndex;
 
         while (true) {
@@ -525,10 +525,10 @@ namespace TextRendering {
         }
 
         int lineLength = prevLine.GetTextLines()[prevLineIndex].Length - prevLine.GetTextLines()[prevLineIndex].NewlineLength;
-        if (e.Column > lineLength) {
+        if (location.Column > lineLength) {
           return new OffsetRange(newLineIndex, prevLineIndex, lineLength);
         } else {
-          return new OffsetRange(newLineIndex, prevLineIndex, e.Column);
+          return new OffsetRange(newLineIndex, prevLineIndex, location.Column);
         }
       } else {
         return null;
@@ -623,14 +623,14 @@ namespace TextRendering {
       }
     }
 
-    private object DeferredMeasure(object e) {
+    private object DeferredMeasure(object arg) {
       InvalidateMeasure();
       measurePending = false;
 
       return null;
     }
 
-    protected override Size MeasureOverride(Size e) {
+    protected override Size MeasureOverride(Size constraint) {
       if (measurePending)
         return documentSize;
 
@@ -643,20 +643,20 @@ namespace TextRendering {
 
       measurePending = false;
 
-      if (Math.Abs(e.Width - availableSize.Width) < GetCharWidth() && Math.Abs(e.Height - availableSize.Height) < GetLineHeight() && !forceRemeasure)
+      if (Math.Abs(constraint.Width - availableSize.Width) < GetCharWidth() && Math.Abs(constraint.Height - availableSize.Height) < GetLineHeight() && !forceRemeasure)
         return documentSize;
 
-      bool bigSizeChange = Math.Abs(e.Height - availableSize.Height) > 2 || Math.Abs(e.Width - availableSize.Width) > 2;
+      bool bigSizeChange = Math.Abs(constraint.Height - availableSize.Height) > 2 || Math.Abs(constraint.Width - availableSize.Width) > 2;
       if (viewportSize.Width == 0 && viewportSize.Height == 0) {
-        viewportSize = e;
+        viewportSize = constraint;
       }
 
-      Size size = setDocumentSize(e);
+      Size size = setDocumentSize(constraint);
 
       bool sizeChanged = forceRemeasure || !documentSize.Equals(size);
 
       documentSize = size;
-      viewportSize = e;
+      viewportSize = constraint;
 
       if (ScrollOwner != null)
         ScrollOwner.InvalidateScrollInfo();
@@ -671,8 +671,8 @@ namespace TextRendering {
       return documentSize;
     }
 
-    protected override Size ArrangeOverride(Size e) {
-      return base.ArrangeOverride(e);
+    protected override Size ArrangeOverride(Size finalSize) {
+      return base.ArrangeOverride(finalSize);
     }
 
     private void drawText() {
@@ -720,11 +720,11 @@ namespace TextRendering {
       return new TextPositions.TextPosition2(Document().GetLines().Count - 1, Document().GetLines()[Document().GetLines().Count - 1].GetTextLines().Count - 1);
     }
 
-    protected override Visual GetVisualChild(int e) {
-      if (e < 0 || e >= visuals.Count) {
+    protected override Visual GetVisualChild(int index) {
+      if (index < 0 || index >= visuals.Count) {
         throw new System.IndexOutOfRangeException(TextCodec.DecodeBase64("aQBuAGQAZQB4AA=="));
       }
-      return visuals[e];
+      return visuals[index];
     }
 
     protected override int VisualChildrenCount {
@@ -733,7 +733,7 @@ namespace TextRendering {
       }
     }
 
-    private void drawTextEx(DrawingContext e) {
+    private void drawTextEx(DrawingContext dc) {
       Point location = new Point();
       location = new Point(-scrollOffset.X + OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
       int num = 0;
@@ -766,10 +766,10 @@ namespace TextRendering {
             num = k == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
             for (int j = num; j < documentLine.GetTextLines().Count; j++) {
               if (background != null) {
-                e.DrawRectangle(background, null, new Rect(location, new Point(location.X + ActualWidth, location.Y + documentLine.GetTextLines()[j].Height)));
+                dc.DrawRectangle(background, null, new Rect(location, new Point(location.X + ActualWidth, location.Y + documentLine.GetTextLines()[j].Height)));
               }
 
-              documentLine.GetTextLines()[j].Draw(e, location,
+              documentLine.GetTextLines()[j].Draw(dc, location,
                   GetTextLayoutContext().FlowDirection == FlowDirection.LeftToRight ? InvertAxes.None : InvertAxes.Horizontal);
               lineHeight += documentLine.GetTextLines()[j].Height;
               location.Y += documentLine.GetTextLines()[j].Height;
@@ -874,20 +874,20 @@ namespace TextRendering {
       return true;
     }
 
-    internal OffsetRange ToTextLocation(Navigation.Cursor2 e) {
+    internal OffsetRange ToTextLocation(Navigation.Cursor2 position) {
       int num = 0;
       int num2 = 0;
       int result = 0;
 
-      num = Document().FindLineIndex(e.Offset());
+      num = Document().FindLineIndex(position.Offset());
       DocumentLine line = Document().GetLines()[num];
 
       if (FoldingManagerAccessor() != null) {
         FoldingSection foldingConfig = null;
         int num3 = 0;
 
-        if (FoldingManagerAccessor().TryGetCachedFolding(e.Offset(), out foldingConfig, out num3)) {
-          num = Document().FindLineIndex(e.Offset() - num3);
+        if (FoldingManagerAccessor().TryGetCachedFolding(position.Offset(), out foldingConfig, out num3)) {
+          num = Document().FindLineIndex(position.Offset() - num3);
           line = Document().GetLines()[num];
         }
       }
@@ -901,8 +901,8 @@ namespace TextRendering {
       FormatLine(line);
 
       for (int iLoop2 = 0; iLoop2 < line.GetTextLines().Count; num4 += line.GetTextLines()[iLoop2].Length, iLoop2++) {
-        if (e.Offset() == num4) {
-          if (e.Direction() != CaretAffinity.Leading && e.Direction() != CaretAffinity.None) {
+        if (position.Offset() == num4) {
+          if (position.Direction() != CaretAffinity.Leading && position.Direction() != CaretAffinity.None) {
             continue;
           }
 
@@ -910,13 +910,13 @@ namespace TextRendering {
           result = 0;
           break;
         } else {
-          if (e.Offset() > num4 && e.Offset() < num4 + line.GetVisibleLineLength(iLoop2)) {
+          if (position.Offset() > num4 && position.Offset() < num4 + line.GetVisibleLineLength(iLoop2)) {
             num2 = iLoop2;
-            result = e.Offset() - num4;
+            result = position.Offset() - num4;
             break;
           }
-          if (e.Offset() == num4 + line.GetVisibleLineLength(iLoop2)) {
-            if (e.Direction() == CaretAffinity.Trailing || e.Direction() == CaretAffinity.None) {
+          if (position.Offset() == num4 + line.GetVisibleLineLength(iLoop2)) {
+            if (position.Direction() == CaretAffinity.Trailing || position.Direction() == CaretAffinity.None) {
               num2 = iLoop2;
               result = line.GetVisibleLineLength(iLoop2);
               break;
@@ -944,15 +944,15 @@ namespace TextRendering {
       return new Navigation.Cursor2(result);
     }
 
-    internal Point GetPointFromOffset(Navigation.Cursor2 e) {
+    internal Point GetPointFromOffset(Navigation.Cursor2 position) {
       DocumentLine line = null;
       Point result = new Point();
 
-      if (e.Offset() < 0)
-        e = new Navigation.Cursor2(0);
+      if (position.Offset() < 0)
+        position = new Navigation.Cursor2(0);
 
-      if (e.Offset() > Document().GetTextLength())
-        e = new Navigation.Cursor2(Document().GetTextLength());
+      if (position.Offset() > Document().GetTextLength())
+        position = new Navigation.Cursor2(Document().GetTextLength());
 
       ClampFirstVisibleLine();
 
@@ -960,7 +960,7 @@ namespace TextRendering {
       line = Document().GetLines()[num];
       FormatLine(line);
 
-      if (e.Offset() < Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffsetOfLine(firstVisiblePosition.GetVisualIndex())) {
+      if (position.Offset() < Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffsetOfLine(firstVisiblePosition.GetVisualIndex())) {
         for (int i = firstVisiblePosition.GetVisualIndex() - 1; i >= 0; i--) {
           result.Y -= line.GetTextLines()[i].Height;
         }
@@ -968,8 +968,8 @@ namespace TextRendering {
         while (line != null) {
           FormatLine(line);
 
-          if (e.Offset() >= line.GetOffset() &&
-              e.Offset() <= line.GetOffset() + line.GetVisualLength()) {
+          if (position.Offset() >= line.GetOffset() &&
+              position.Offset() <= line.GetOffset() + line.GetVisualLength()) {
             break;
           }
 
@@ -979,7 +979,7 @@ namespace TextRendering {
             result.Y -= line.GetTextHeight();
           }
 
-          if (line != null && e.Offset() > line.GetOffset() + line.GetVisualLength()) {
+          if (line != null && position.Offset() > line.GetOffset() + line.GetVisualLength()) {
             result.X = 0;
             result.Offset(-scrollOffset.X, 0);
             result.Offset(OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
@@ -994,8 +994,8 @@ namespace TextRendering {
         while (line != null) {
           FormatLine(line);
 
-          if (e.Offset() >= line.GetOffset() &&
-              e.Offset() < line.GetOffset() + line.GetVisualLength()) {
+          if (position.Offset() >= line.GetOffset() &&
+              position.Offset() < line.GetOffset() + line.GetVisualLength()) {
             break;
           }
 
@@ -1003,7 +1003,7 @@ namespace TextRendering {
           DocumentLine prevLine = line;
           line = GetNextVisibleLine(line);
 
-          if (line != null && e.Offset() < line.GetOffset()) {
+          if (line != null && position.Offset() < line.GetOffset()) {
             result.X = prevLine.GetTextLines()[prevLine.GetTextLines().Count - 1].WidthIncludingTrailingWhitespace;
             result.Offset(-scrollOffset.X, 0);
             result.Offset(OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
@@ -1019,17 +1019,17 @@ namespace TextRendering {
 
         num = 0;
         while (num < line.GetTextLines().Count) {
-          if (e.Offset() == offset) {
-            if (e.Direction() == CaretAffinity.Leading || e.Direction() == CaretAffinity.None) {
-              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(e.Offset() - line.GetOffset(), 0));
+          if (position.Offset() == offset) {
+            if (position.Direction() == CaretAffinity.Leading || position.Direction() == CaretAffinity.None) {
+              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
               break;
             }
-          } else if (e.Offset() > offset && e.Offset() < offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
-            result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(e.Offset() - line.GetOffset(), 0));
+          } else if (position.Offset() > offset && position.Offset() < offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
+            result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
             break;
-          } else if (e.Offset() == offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
-            if (e.Direction() == CaretAffinity.Trailing || e.Direction() == CaretAffinity.None) {
-              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(e.Offset() - line.GetOffset(), 0));
+          } else if (position.Offset() == offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
+            if (position.Direction() == CaretAffinity.Trailing || position.Direction() == CaretAffinity.None) {
+              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
               break;
             }
           }
@@ -1045,7 +1045,7 @@ namespace TextRendering {
       }
     }
 
-    internal Rect GetCaretBounds(Navigation.Cursor2 e) {
+    internal Rect GetCaretBounds(Navigation.Cursor2 position) {
       return new Rect();
     }
 
@@ -1087,7 +1087,7 @@ namespace TextRendering {
       return result;
     }
 
-    internal Navigation.Cursor2 HitTest(Point e) {
+    internal Navigation.Cursor2 HitTest(Point point) {
       double num = 0;
       DocumentLine line;
 
@@ -1095,13 +1095,13 @@ namespace TextRendering {
       int prevLineIndex;
       CharacterHit nextLineFirstCharHit;
 
-      e.Offset(scrollOffset.X, 0);
-      e.Offset(-OwnerTextBox().Padding.Left, -OwnerTextBox().Padding.Top);
+      point.Offset(scrollOffset.X, 0);
+      point.Offset(-OwnerTextBox().Padding.Left, -OwnerTextBox().Padding.Top);
 
       line = Document().GetLines()[firstVisiblePosition.LogicalIndex];
       FormatLine(line);
 
-      bool isPrevLine = e.Y < 0;
+      bool isPrevLine = point.Y < 0;
       bool shouldContinue = true;
       if (line == Document().GetFirstLine()) {
         if (isPrevLine) {
@@ -1120,8 +1120,8 @@ namespace TextRendering {
           FormatLine(line);
 
           for (int j = 0; j < line.GetTextLines().Count; j++) {
-            if ((e.Y >= num && e.Y < num + line.GetTextLines()[j].Height) || (line == Document().GetLastLine() && j == line.GetTextLines().Count - 1)) {
-              result = line.GetTextLines()[j].GetCharacterHitFromDistance(e.X);
+            if ((point.Y >= num && point.Y < num + line.GetTextLines()[j].Height) || (line == Document().GetLastLine() && j == line.GetTextLines().Count - 1)) {
+              result = line.GetTextLines()[j].GetCharacterHitFromDistance(point.X);
 
               if (result.FirstCharacterIndex + result.TrailingLength == line.GetLength()) {
                 if (line.GetTextLines()[j].NewlineLength == 0)
@@ -1156,7 +1156,7 @@ namespace TextRendering {
       FormatLine(line);
 
       prevLineIndex = isPrevLine ? 0 : line.GetTextLines().Count - 1;
-      nextLineFirstCharHit = line.GetTextLines()[prevLineIndex].GetCharacterHitFromDistance(e.X);
+      nextLineFirstCharHit = line.GetTextLines()[prevLineIndex].GetCharacterHitFromDistance(point.X);
       if (nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength == line.GetLength()) {
         if (line.GetTextLines()[prevLineIndex].NewlineLength == 0) {
           return new Navigation.Cursor2(line.GetOffset() + nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength, CaretAffinity.Trailing);
@@ -1244,8 +1244,8 @@ namespace TextRendering {
       return new Navigation.Cursor2(currentLine.GetOffset() + nearestCharHit.FirstCharacterIndex + nearestCharHit.TrailingLength);
     }
 
-    internal void EnsureOffsetVisible(Navigation.Cursor2 e) {
-      OffsetRange position = ToTextLocation(e);
+    internal void EnsureOffsetVisible(Navigation.Cursor2 caretPosition) {
+      OffsetRange position = ToTextLocation(caretPosition);
       int count = 0;
       bool checkBottom = false;
 
@@ -1291,7 +1291,7 @@ namespace TextRendering {
       double charWidth;
 
       if (checkBottom) {
-        Point bottomPoint = GetPointFromOffset(e);
+        Point bottomPoint = GetPointFromOffset(caretPosition);
         if (bottomPoint.Y + GetSegmentHeight(position.Position) > ViewportHeight - OwnerTextBox().Padding.Bottom) {
           ScrollDown(1);
         }
@@ -1299,7 +1299,7 @@ namespace TextRendering {
         UpdateScrollPosition();
       }
 
-      num = GetPointFromOffset(e).X - 0;
+      num = GetPointFromOffset(caretPosition).X - 0;
       charWidth = GetCharWidth();
 
       if (num >= ViewportWidth - charWidth || (num <= charWidth)) {
@@ -1604,27 +1604,27 @@ namespace TextRendering {
       UpdateScrollPosition();
     }
 
-    private void ScrollToLine(int e) {
+    private void ScrollToLine(int lineIndex) {
       if (FoldingManagerAccessor() != null) {
-        if (e >= 0 && e < Document().GetLines().Count) {
-          DocumentLine line = Document().GetLines()[e];
+        if (lineIndex >= 0 && lineIndex < Document().GetLines().Count) {
+          DocumentLine line = Document().GetLines()[lineIndex];
 
           if (!line.HasNoMarkers()) {
             line = GetNextVisibleLine(line);
 
             if (line != null) {
-              e = Document().GetLines().IndexOf(line);
+              lineIndex = Document().GetLines().IndexOf(line);
             } else {
-              e = Document().GetLines().Count - 1;
+              lineIndex = Document().GetLines().Count - 1;
             }
           }
         }
       }
 
-      e = System.Math.Max(0, e);
-      e = System.Math.Min(Document().GetLines().Count - 1, e);
+      lineIndex = System.Math.Max(0, lineIndex);
+      lineIndex = System.Math.Min(Document().GetLines().Count - 1, lineIndex);
 
-      firstVisiblePosition = new TextPositions.TextPosition2(e, 0);
+      firstVisiblePosition = new TextPositions.TextPosition2(lineIndex, 0);
       lastVisiblePosition = firstVisiblePosition;
     }
 
@@ -1633,13 +1633,13 @@ namespace TextRendering {
       set { scrollOwner = value; }
     }
 
-    private bool ScrollDown(int e) {
+    private bool ScrollDown(int count) {
       bool result = false;
       if (ExtentHeight <= ViewportHeight) {
         return false;
       }
 
-      for (int i = 0; i < e; i++) {
+      for (int i = 0; i < count; i++) {
         OffsetRange forward = GetRangeAfter(new OffsetRange(firstVisiblePosition.LogicalIndex, firstVisiblePosition.GetVisualIndex(), 0));
         if (forward != null) {
           result = true;
@@ -1668,10 +1668,10 @@ namespace TextRendering {
       SetHorizontalOffset(HorizontalOffset + GetCharWidth());
     }
 
-    private bool ScrollUp(int e) {
+    private bool ScrollUp(int count) {
       bool result = false;
 
-      for (int i = 0; i < e; i++) {
+      for (int i = 0; i < count; i++) {
         OffsetRange backward = GetRangeBefore(new OffsetRange(firstVisiblePosition.LogicalIndex, firstVisiblePosition.GetVisualIndex(), 0));
         if (backward != null) {
           result = true;
@@ -1690,7 +1690,7 @@ namespace TextRendering {
         UpdateScrollPosition();
     }
 
-    public Rect MakeVisible(System.Windows.Media.Visual e, Rect rect) {
+    public Rect MakeVisible(System.Windows.Media.Visual visual, Rect rect) {
       throw new System.Exception(TextCodec.DecodeBase64("VABoAGUAIABtAGUAdABoAG8AZAAgAG8AcgAgAG8AcABlAHIAYQB0AGkAbwBuACAAaQBzACAAbgBvAHQAIABpAG0AcABsAGUAbQBlAG4AdABlAGQALgA="));
     }
 
@@ -1793,12 +1793,12 @@ namespace TextRendering {
       }
     }
 
-    public int GetOffsetFromAreaPosition(Point e) {
-      return HitTest(e).Offset();
+    public int GetOffsetFromAreaPosition(Point point) {
+      return HitTest(point).Offset();
     }
 
-    public System.Windows.Point GetAreaPositionFromOffset(int e) {
-      return GetPointFromOffset(new Navigation.Cursor2(e));
+    public System.Windows.Point GetAreaPositionFromOffset(int offset) {
+      return GetPointFromOffset(new Navigation.Cursor2(offset));
     }
 
     public RenteTix.TextBoxLineCollection VisibleLines {
@@ -1808,8 +1808,8 @@ namespace TextRendering {
     }
 
     // Make the given RenteTix.TextRange visible.
-    public void MakeVisible(RenteTix.TextRange t) {
-      if (t == null) {
+    public void MakeVisible(RenteTix.TextRange textRange) {
+      if (textRange == null) {
         throw new System.ArgumentNullException(TextCodec.DecodeBase64(""));
       }
 
@@ -1817,8 +1817,8 @@ namespace TextRendering {
         return;
       }
 
-      OffsetRange startPosition = ToTextLocation(new Navigation.Cursor2(t.Offset));
-      OffsetRange endPosition = ToTextLocation(new Navigation.Cursor2(t.End));
+      OffsetRange startPosition = ToTextLocation(new Navigation.Cursor2(textRange.Offset));
+      OffsetRange endPosition = ToTextLocation(new Navigation.Cursor2(textRange.End));
 
       int showingLines = endPosition.Position.LogicalIndex - startPosition.Position.LogicalIndex;
 
@@ -1842,18 +1842,18 @@ namespace TextRendering {
       }
     }
 
-    private void OnPropertyChanged(string e) {
-      CallPropertyChanged(e);
+    private void OnPropertyChanged(string propertyName) {
+      CallPropertyChanged(propertyName);
     }
 
-    private void OnRefreshTimerTick(object e, System.EventArgs t) {
+    private void OnRefreshTimerTick(object sender, System.EventArgs e) {
       refreshTimer.Stop();
       CallPropertyChanged(TextCodec.DecodeBase64(""));
     }
 
-    private void CallPropertyChanged(string e) {
+    private void CallPropertyChanged(string propertyName) {
       if (this.propertyChanged != null) {
-        propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(e));
+        propertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
       }
     }
   }
