@@ -233,7 +233,7 @@ namespace TextRendering {
       double widthOfChar = GetCharWidth();
 
       double width = Math.Max(inputSize.Width, widthOfChar);
-      double originalLineWidth = 0;
+      double maxLineWidth = 0;
       double currentLineWidth = 0;
 
       TextWrapping textWrapping = textBox.TextWrapping;
@@ -244,15 +244,15 @@ namespace TextRendering {
       DocumentLine line = Document().GetFirstLine();
       while (line != null) {
         currentLineWidth = (line.GetLength() + 3) * widthOfChar;
-        if (currentLineWidth > originalLineWidth)
-          originalLineWidth = currentLineWidth;
+        if (currentLineWidth > maxLineWidth)
+          maxLineWidth = currentLineWidth;
         lineCount++;
 
         if (line.EndsWithNewLine()) {
           line.SetRenderSize(line.GetTextWidth(), line.GetTextHeight());
         } else if (textWrapping != TextWrapping.NoWrap && !Double.IsInfinity(width)) {
-          double wrappedLinesCount = Math.Floor(currentLineWidth * 1.25 / width) * lineHeight;
-          line.SetRenderSize(width, wrappedLinesCount + lineHeight);
+          double wrappedHeight = Math.Floor(currentLineWidth * 1.25 / width) * lineHeight;
+          line.SetRenderSize(width, wrappedHeight + lineHeight);
         } else {
           line.SetRenderSize(currentLineWidth, lineHeight);
         }
@@ -265,7 +265,7 @@ namespace TextRendering {
       }
 
       if (textWrapping == TextWrapping.NoWrap)
-        size.Width = originalLineWidth + OwnerTextBox().Padding.Left;
+        size.Width = maxLineWidth + OwnerTextBox().Padding.Left;
       else
         size.Width = width + OwnerTextBox().Padding.Left - widthOfChar;
 
@@ -291,8 +291,8 @@ namespace TextRendering {
         documentLine.TryReset(viewportWidth);
       }
 
-      int currentLineIndex = 0;
-      bool shouldContinue = !documentLine.EndsWithNewLine();
+      int textSourceCharacterIndex = 0;
+      bool needsFormatting = !documentLine.EndsWithNewLine();
 
       while (!documentLine.EndsWithNewLine()) {
         if (bufferProvider == null) {
@@ -305,16 +305,16 @@ namespace TextRendering {
 
         TextLine line = textFormatter.FormatLine(
             bufferProvider,
-            currentLineIndex,
+            textSourceCharacterIndex,
             viewportWidth,
             GetTextLayoutContext(),
             null,
             documentLine.GetRunCache()
             );
         documentLine.AddTextLine(line);
-        currentLineIndex += line.Length;
+        textSourceCharacterIndex += line.Length;
       }
-      return shouldContinue;
+      return needsFormatting;
     }
 
     internal double GetSegmentHeight(TextPositions.TextPosition2 position) {
@@ -355,31 +355,31 @@ namespace TextRendering {
 
         return result;
       }
-      double point = 0;
+      double y = 0;
 
-      int currentLine = 0;
+      int currentLineIndex = 0;
       while (docLine != null) {
-        if (currentLine == position.LogicalIndex) {
+        if (currentLineIndex == position.LogicalIndex) {
           break;
         }
 
-        currentLine++;
-        point += docLine.GetRenderHeight();
+        currentLineIndex++;
+        y += docLine.GetRenderHeight();
         docLine = docLine.GetNextLine();
 
         while (docLine != null && !docLine.HasNoMarkers()) {
-          currentLine++;
+          currentLineIndex++;
           docLine = docLine.GetNextLine();
         }
       }
 
-      if (currentLine == position.LogicalIndex) {
+      if (currentLineIndex == position.LogicalIndex) {
         FormatLine(docLine);
         for (int i = 0; i < position.GetVisualIndex(); i++) {
-          point += docLine.GetTextLines()[i].Height;
+          y += docLine.GetTextLines()[i].Height;
         }
       }
-      return point;
+      return y;
     }
 
     internal OffsetRange GetRangeAfter(OffsetRange location) {
@@ -496,7 +496,7 @@ namespace TextRendering {
         DocumentLine prevLine = line.GetPrevLine();
         int newLineIndex = location.Position.LogicalIndex - 1;
         Navigation.Cursor2 position = ToOffset(location);
-        int prevLineIndex;
+        int visualIndex;
 
         while (true) {
           while (prevLine != null && !prevLine.HasNoMarkers()) {
@@ -509,14 +509,14 @@ namespace TextRendering {
 
           FormatLine(prevLine);
 
-          prevLineIndex = prevLine.GetTextLines().Count - 1;
+          visualIndex = prevLine.GetTextLines().Count - 1;
           if (!prevLine.IsInsideLine(position.Offset())) {
             break;
           }
 
-          prevLineIndex = prevLine.FindLineIndexAt(position);
-          if (prevLineIndex != 0) {
-            prevLineIndex--;
+          visualIndex = prevLine.FindLineIndexAt(position);
+          if (visualIndex != 0) {
+            visualIndex--;
             break;
           }
 
@@ -524,11 +524,11 @@ namespace TextRendering {
           newLineIndex--;
         }
 
-        int lineLength = prevLine.GetTextLines()[prevLineIndex].Length - prevLine.GetTextLines()[prevLineIndex].NewlineLength;
+        int lineLength = prevLine.GetTextLines()[visualIndex].Length - prevLine.GetTextLines()[visualIndex].NewlineLength;
         if (location.Column > lineLength) {
-          return new OffsetRange(newLineIndex, prevLineIndex, lineLength);
+          return new OffsetRange(newLineIndex, visualIndex, lineLength);
         } else {
-          return new OffsetRange(newLineIndex, prevLineIndex, location.Column);
+          return new OffsetRange(newLineIndex, visualIndex, location.Column);
         }
       } else {
         return null;
@@ -579,14 +579,14 @@ namespace TextRendering {
       }
 
       if (FoldingManagerAccessor() != null) {
-        FoldingSection config = null;
-        int offset = 0;
+        FoldingSection folding = null;
+        int distanceToEnd = 0;
 
-        if (FoldingManagerAccessor().TryGetFoldingAt(line.GetOffset(), out config, out offset)) {
-          int position = Document().FindLineIndex(config.GetOffset());
+        if (FoldingManagerAccessor().TryGetFoldingAt(line.GetOffset(), out folding, out distanceToEnd)) {
+          int lineIndex = Document().FindLineIndex(folding.GetOffset());
 
-          FormatLine(Document().GetLines()[position]);
-          TextPositions.TextPosition2 newPosition = new TextPositions.TextPosition2(position, Document().GetLines()[position].GetTextLines().Count - 1);
+          FormatLine(Document().GetLines()[lineIndex]);
+          TextPositions.TextPosition2 newPosition = new TextPositions.TextPosition2(lineIndex, Document().GetLines()[lineIndex].GetTextLines().Count - 1);
           if (newPosition.LogicalIndex != firstVisiblePosition.LogicalIndex || newPosition.GetVisualIndex() != firstVisiblePosition.GetVisualIndex()) {
             firstVisiblePosition = newPosition;
             changed = true;
@@ -686,31 +686,31 @@ namespace TextRendering {
 
     private TextPositions.TextPosition2 FindLastVisiblePosition() {
       Point location = new Point(-scrollOffset.X, 0);
-      int num = 0;
+      int firstVisualIndex = 0;
 
       ClampFirstVisibleLine();
 
-      int i = Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffset();
+      int offset = Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffset();
 
-      int k = 0;
-      while (i <= Document().GetTextLength()) {
-        k = Document().FindLineIndex(i);
-        DocumentLine line = Document().GetLines()[k];
+      int lineIndex = 0;
+      while (offset <= Document().GetTextLength()) {
+        lineIndex = Document().FindLineIndex(offset);
+        DocumentLine line = Document().GetLines()[lineIndex];
 
         FormatLine(line);
 
-        i += line.GetVisualLength();
+        offset += line.GetVisualLength();
 
         if (line.GetTextLines().Count > 0) {
-          num = k == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
+          firstVisualIndex = lineIndex == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
 
-          for (int j = num; j < line.GetTextLines().Count; j++) {
+          for (int j = firstVisualIndex; j < line.GetTextLines().Count; j++) {
             Point startPoint = location;
             startPoint.Offset(0, 0);
 
             location.Y += line.GetTextLines()[j].Height;
             if (location.Y > availableSize.Height) {
-              return new TextPositions.TextPosition2(k, j);
+              return new TextPositions.TextPosition2(lineIndex, j);
             }
           }
         }
@@ -736,26 +736,26 @@ namespace TextRendering {
     private void drawTextEx(DrawingContext dc) {
       Point location = new Point();
       location = new Point(-scrollOffset.X + OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
-      int num = 0;
+      int firstVisualIndex = 0;
       bool needBreak = false;
 
       ClampFirstVisibleLine();
 
-      int i = Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffset();
+      int offset = Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffset();
 
-      int k = 0;
+      int lineIndex = 0;
 
       RenteTix.TextBoxLineCollection lines = new RenteTix.TextBoxLineCollection(this);
       RenteTix.TextBoxLine lastLine = null;
 
       try {
-        while (i <= Document().GetTextLength()) {
-          k = Document().FindLineIndex(i);
-          DocumentLine documentLine = Document().GetLines()[k];
+        while (offset <= Document().GetTextLength()) {
+          lineIndex = Document().FindLineIndex(offset);
+          DocumentLine documentLine = Document().GetLines()[lineIndex];
 
           FormatLine(documentLine);
 
-          i += documentLine.GetVisualLength();
+          offset += documentLine.GetVisualLength();
 
           double startY = location.Y;
           double lineHeight = 0;
@@ -763,8 +763,8 @@ namespace TextRendering {
           if (documentLine.GetTextLines().Count > 0) {
             Brush background = OwnerTextBox().GetInputHandler().GetBackgroundBrush(documentLine);
 
-            num = k == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
-            for (int j = num; j < documentLine.GetTextLines().Count; j++) {
+            firstVisualIndex = lineIndex == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
+            for (int j = firstVisualIndex; j < documentLine.GetTextLines().Count; j++) {
               if (background != null) {
                 dc.DrawRectangle(background, null, new Rect(location, new Point(location.X + ActualWidth, location.Y + documentLine.GetTextLines()[j].Height)));
               }
@@ -774,14 +774,14 @@ namespace TextRendering {
               lineHeight += documentLine.GetTextLines()[j].Height;
               location.Y += documentLine.GetTextLines()[j].Height;
               if (location.Y > availableSize.Height) {
-                lastVisiblePosition = new TextPositions.TextPosition2(k, j);
+                lastVisiblePosition = new TextPositions.TextPosition2(lineIndex, j);
                 needBreak = true;
                 break;
               }
             }
           }
 
-          RenteTix.TextBoxLine line = new RenteTix.TextBoxLine(k, documentLine, lineHeight);
+          RenteTix.TextBoxLine line = new RenteTix.TextBoxLine(lineIndex, documentLine, lineHeight);
           lines.AddLine(line);
           line.Top = startY;
 
@@ -832,42 +832,42 @@ namespace TextRendering {
       viewportWidth -= this.OwnerTextBox().Padding.Left + this.OwnerTextBox().Padding.Right;
 
       int i = 0;
-      DocumentLine elementAt = Document().GetFirstLine();
+      DocumentLine line = Document().GetFirstLine();
       while (i < visibleLines[0].LineIndex) {
-        elementAt.SetNeedsRefresh(true);
-        elementAt.TryReset(viewportWidth);
-        elementAt.SetFormattedText(null);
+        line.SetNeedsRefresh(true);
+        line.TryReset(viewportWidth);
+        line.SetFormattedText(null);
 
         i++;
-        elementAt = elementAt.GetNextLine();
+        line = line.GetNextLine();
       }
 
       for (; i <= visibleLines[visibleLines.Count - 1].LineIndex; i++) {
-        elementAt = elementAt.GetNextLine();
+        line = line.GetNextLine();
       }
 
-      for (; elementAt != null; elementAt = elementAt.GetNextLine()) {
-        elementAt.SetNeedsRefresh(true);
-        elementAt.TryReset(viewportWidth);
-        elementAt.SetFormattedText(null);
+      for (; line != null; line = line.GetNextLine()) {
+        line.SetNeedsRefresh(true);
+        line.TryReset(viewportWidth);
+        line.SetFormattedText(null);
       }
     }
 
     internal bool IsOffsetVisible(Navigation.Cursor2 position) {
-      int num = 0;
+      int lineIndex = 0;
 
-      num = Document().FindLineIndex(position.Offset());
-      DocumentLine line = Document().GetLines()[num];
+      lineIndex = Document().FindLineIndex(position.Offset());
+      DocumentLine line = Document().GetLines()[lineIndex];
 
-      if (num < firstVisiblePosition.LogicalIndex || num > lastVisiblePosition.LogicalIndex) {
+      if (lineIndex < firstVisiblePosition.LogicalIndex || lineIndex > lastVisiblePosition.LogicalIndex) {
         return false;
       }
 
-      if (num == firstVisiblePosition.LogicalIndex && line.FindLineIndexAt(position) < firstVisiblePosition.GetVisualIndex()) {
+      if (lineIndex == firstVisiblePosition.LogicalIndex && line.FindLineIndexAt(position) < firstVisiblePosition.GetVisualIndex()) {
         return false;
       }
 
-      if (num == lastVisiblePosition.LogicalIndex && line.FindLineIndexAt(position) > lastVisiblePosition.GetVisualIndex()) {
+      if (lineIndex == lastVisiblePosition.LogicalIndex && line.FindLineIndexAt(position) > lastVisiblePosition.GetVisualIndex()) {
         return false;
       }
 
@@ -875,20 +875,20 @@ namespace TextRendering {
     }
 
     internal OffsetRange ToTextLocation(Navigation.Cursor2 position) {
-      int num = 0;
-      int num2 = 0;
-      int result = 0;
+      int lineIndex = 0;
+      int visualIndex = 0;
+      int column = 0;
 
-      num = Document().FindLineIndex(position.Offset());
-      DocumentLine line = Document().GetLines()[num];
+      lineIndex = Document().FindLineIndex(position.Offset());
+      DocumentLine line = Document().GetLines()[lineIndex];
 
       if (FoldingManagerAccessor() != null) {
         FoldingSection foldingConfig = null;
-        int num3 = 0;
+        int distanceFromStart = 0;
 
-        if (FoldingManagerAccessor().TryGetCachedFolding(position.Offset(), out foldingConfig, out num3)) {
-          num = Document().FindLineIndex(position.Offset() - num3);
-          line = Document().GetLines()[num];
+        if (FoldingManagerAccessor().TryGetCachedFolding(position.Offset(), out foldingConfig, out distanceFromStart)) {
+          lineIndex = Document().FindLineIndex(position.Offset() - distanceFromStart);
+          line = Document().GetLines()[lineIndex];
         }
       }
 
@@ -896,36 +896,36 @@ namespace TextRendering {
         throw new System.ArgumentOutOfRangeException(TextCodec.DecodeBase64("dABlAHgAdABQAG8AaQBuAHQAZQByAA=="));
       }
 
-      int num4 = line.GetOffset();
+      int visualLineOffset = line.GetOffset();
 
       FormatLine(line);
 
-      for (int iLoop2 = 0; iLoop2 < line.GetTextLines().Count; num4 += line.GetTextLines()[iLoop2].Length, iLoop2++) {
-        if (position.Offset() == num4) {
+      for (int i = 0; i < line.GetTextLines().Count; visualLineOffset += line.GetTextLines()[i].Length, i++) {
+        if (position.Offset() == visualLineOffset) {
           if (position.Direction() != CaretAffinity.Leading && position.Direction() != CaretAffinity.None) {
             continue;
           }
 
-          num2 = iLoop2;
-          result = 0;
+          visualIndex = i;
+          column = 0;
           break;
         } else {
-          if (position.Offset() > num4 && position.Offset() < num4 + line.GetVisibleLineLength(iLoop2)) {
-            num2 = iLoop2;
-            result = position.Offset() - num4;
+          if (position.Offset() > visualLineOffset && position.Offset() < visualLineOffset + line.GetVisibleLineLength(i)) {
+            visualIndex = i;
+            column = position.Offset() - visualLineOffset;
             break;
           }
-          if (position.Offset() == num4 + line.GetVisibleLineLength(iLoop2)) {
+          if (position.Offset() == visualLineOffset + line.GetVisibleLineLength(i)) {
             if (position.Direction() == CaretAffinity.Trailing || position.Direction() == CaretAffinity.None) {
-              num2 = iLoop2;
-              result = line.GetVisibleLineLength(iLoop2);
+              visualIndex = i;
+              column = line.GetVisibleLineLength(i);
               break;
             }
           }
         }
       }
 
-      return new OffsetRange(num, num2, result);
+      return new OffsetRange(lineIndex, visualIndex, column);
     }
 
     internal Navigation.Cursor2 ToOffset(OffsetRange position) {
@@ -956,8 +956,8 @@ namespace TextRendering {
 
       ClampFirstVisibleLine();
 
-      int num = firstVisiblePosition.LogicalIndex;
-      line = Document().GetLines()[num];
+      int lineIndex = firstVisiblePosition.LogicalIndex;
+      line = Document().GetLines()[lineIndex];
       FormatLine(line);
 
       if (position.Offset() < Document().GetLines()[firstVisiblePosition.LogicalIndex].GetOffsetOfLine(firstVisiblePosition.GetVisualIndex())) {
@@ -1017,26 +1017,26 @@ namespace TextRendering {
       } else {
         int offset = line.GetOffset();
 
-        num = 0;
-        while (num < line.GetTextLines().Count) {
+        int visualIndex = 0;
+        while (visualIndex < line.GetTextLines().Count) {
           if (position.Offset() == offset) {
             if (position.Direction() == CaretAffinity.Leading || position.Direction() == CaretAffinity.None) {
-              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
+              result.X = line.GetTextLines()[visualIndex].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
               break;
             }
-          } else if (position.Offset() > offset && position.Offset() < offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
-            result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
+          } else if (position.Offset() > offset && position.Offset() < offset + line.GetTextLines()[visualIndex].Length - line.GetTextLines()[visualIndex].NewlineLength) {
+            result.X = line.GetTextLines()[visualIndex].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
             break;
-          } else if (position.Offset() == offset + line.GetTextLines()[num].Length - line.GetTextLines()[num].NewlineLength) {
+          } else if (position.Offset() == offset + line.GetTextLines()[visualIndex].Length - line.GetTextLines()[visualIndex].NewlineLength) {
             if (position.Direction() == CaretAffinity.Trailing || position.Direction() == CaretAffinity.None) {
-              result.X = line.GetTextLines()[num].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
+              result.X = line.GetTextLines()[visualIndex].GetDistanceFromCharacterHit(new CharacterHit(position.Offset() - line.GetOffset(), 0));
               break;
             }
           }
 
-          result.Y += line.GetTextLines()[num].Height;
-          offset += line.GetTextLines()[num].Length;
-          num++;
+          result.Y += line.GetTextLines()[visualIndex].Height;
+          offset += line.GetTextLines()[visualIndex].Length;
+          visualIndex++;
         }
 
         result.Offset(-scrollOffset.X, 0);
@@ -1050,8 +1050,8 @@ namespace TextRendering {
     }
 
     internal Rect GetSelectionBounds(Navigation.Cursor2 start, Navigation.Cursor2 end) {
-      Point p1 = GetPointFromOffset(start);
-      Point p2 = GetPointFromOffset(end);
+      Point startPoint = GetPointFromOffset(start);
+      Point endPoint = GetPointFromOffset(end);
 
       Rect result = new Rect();
 
@@ -1059,8 +1059,8 @@ namespace TextRendering {
       OffsetRange endPosition = ToTextLocation(end);
       TextPositions.TextPosition2 curLoc = startPosition.Position;
 
-      if (p1.Y != p2.Y) {
-        double y = p1.Y;
+      if (startPoint.Y != endPoint.Y) {
+        double y = startPoint.Y;
         while (curLoc.LogicalIndex < endPosition.Position.LogicalIndex || curLoc.GetVisualIndex() < endPosition.Position.GetVisualIndex()) {
           Rect rowRect = new Rect(new Point(0, y), new Point(GetSegmentWidth(curLoc), y + GetSegmentHeight(curLoc)));
 
@@ -1079,21 +1079,21 @@ namespace TextRendering {
           }
         }
 
-        result.Union(new Rect(new Point(0, y), new Point(p2.X, p2.Y + GetSegmentHeight(curLoc))));
+        result.Union(new Rect(new Point(0, y), new Point(endPoint.X, endPoint.Y + GetSegmentHeight(curLoc))));
       } else {
-        result = new System.Windows.Rect(p1, new Point(p2.X, p2.Y + GetSegmentHeight(curLoc)));
+        result = new System.Windows.Rect(startPoint, new Point(endPoint.X, endPoint.Y + GetSegmentHeight(curLoc)));
       }
 
       return result;
     }
 
     internal Navigation.Cursor2 HitTest(Point point) {
-      double num = 0;
+      double lineTop = 0;
       DocumentLine line;
 
       CharacterHit result;
-      int prevLineIndex;
-      CharacterHit nextLineFirstCharHit;
+      int visualIndex;
+      CharacterHit edgeLineHit;
 
       point.Offset(scrollOffset.X, 0);
       point.Offset(-OwnerTextBox().Padding.Left, -OwnerTextBox().Padding.Top);
@@ -1112,7 +1112,7 @@ namespace TextRendering {
       if (shouldContinue) {
         int i = 0;
         while (i < firstVisiblePosition.GetVisualIndex()) {
-          num -= line.GetTextLines()[i].Height;
+          lineTop -= line.GetTextLines()[i].Height;
           i++;
         }
 
@@ -1120,7 +1120,7 @@ namespace TextRendering {
           FormatLine(line);
 
           for (int j = 0; j < line.GetTextLines().Count; j++) {
-            if ((point.Y >= num && point.Y < num + line.GetTextLines()[j].Height) || (line == Document().GetLastLine() && j == line.GetTextLines().Count - 1)) {
+            if ((point.Y >= lineTop && point.Y < lineTop + line.GetTextLines()[j].Height) || (line == Document().GetLastLine() && j == line.GetTextLines().Count - 1)) {
               result = line.GetTextLines()[j].GetCharacterHitFromDistance(point.X);
 
               if (result.FirstCharacterIndex + result.TrailingLength == line.GetLength()) {
@@ -1136,15 +1136,15 @@ namespace TextRendering {
               return new Navigation.Cursor2(result.FirstCharacterIndex + result.TrailingLength + line.GetOffset());
             }
 
-            num += line.GetTextLines()[j].Height;
+            lineTop += line.GetTextLines()[j].Height;
           }
 
           if (isPrevLine) {
-            num -= line.GetTextHeight();
+            lineTop -= line.GetTextHeight();
             line = GetPreviousVisibleLine(line);
             if (line != null) {
               FormatLine(line);
-              num -= line.GetTextHeight();
+              lineTop -= line.GetTextHeight();
             }
           } else {
             line = GetNextVisibleLine(line);
@@ -1155,19 +1155,19 @@ namespace TextRendering {
       line = isPrevLine ? Document().GetFirstLine() : Document().GetLastLine();
       FormatLine(line);
 
-      prevLineIndex = isPrevLine ? 0 : line.GetTextLines().Count - 1;
-      nextLineFirstCharHit = line.GetTextLines()[prevLineIndex].GetCharacterHitFromDistance(point.X);
-      if (nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength == line.GetLength()) {
-        if (line.GetTextLines()[prevLineIndex].NewlineLength == 0) {
-          return new Navigation.Cursor2(line.GetOffset() + nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength, CaretAffinity.Trailing);
-        } else if (line.GetLength() == 0 && prevLineIndex > 0 && line.GetTextLines()[prevLineIndex - 1].NewlineLength == 0) {
-          return new Navigation.Cursor2(line.GetOffset() + nextLineFirstCharHit.FirstCharacterIndex, CaretAffinity.Leading);
+      visualIndex = isPrevLine ? 0 : line.GetTextLines().Count - 1;
+      edgeLineHit = line.GetTextLines()[visualIndex].GetCharacterHitFromDistance(point.X);
+      if (edgeLineHit.FirstCharacterIndex + edgeLineHit.TrailingLength == line.GetLength()) {
+        if (line.GetTextLines()[visualIndex].NewlineLength == 0) {
+          return new Navigation.Cursor2(line.GetOffset() + edgeLineHit.FirstCharacterIndex + edgeLineHit.TrailingLength, CaretAffinity.Trailing);
+        } else if (line.GetLength() == 0 && visualIndex > 0 && line.GetTextLines()[visualIndex - 1].NewlineLength == 0) {
+          return new Navigation.Cursor2(line.GetOffset() + edgeLineHit.FirstCharacterIndex, CaretAffinity.Leading);
         }
-      } else if (nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength == line.GetOffsetOfLine(prevLineIndex) - line.GetOffset() && prevLineIndex > 0 && line.GetTextLines()[prevLineIndex - 1].NewlineLength == 0) {
-        return new Navigation.Cursor2(line.GetOffset() + nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength, CaretAffinity.Leading);
+      } else if (edgeLineHit.FirstCharacterIndex + edgeLineHit.TrailingLength == line.GetOffsetOfLine(visualIndex) - line.GetOffset() && visualIndex > 0 && line.GetTextLines()[visualIndex - 1].NewlineLength == 0) {
+        return new Navigation.Cursor2(line.GetOffset() + edgeLineHit.FirstCharacterIndex + edgeLineHit.TrailingLength, CaretAffinity.Leading);
       }
 
-      return new Navigation.Cursor2(nextLineFirstCharHit.FirstCharacterIndex + nextLineFirstCharHit.TrailingLength + line.GetOffset());
+      return new Navigation.Cursor2(edgeLineHit.FirstCharacterIndex + edgeLineHit.TrailingLength + line.GetOffset());
     }
 
     internal Navigation.Cursor2 GetNextCaretOffset(Navigation.Cursor2 lastPosition) {
@@ -1192,11 +1192,11 @@ namespace TextRendering {
         return lastPosition;
       }
 
-      FoldingSection config = null;
-      int num = 0;
+      FoldingSection folding = null;
+      int distanceToEnd = 0;
       if (FoldingManagerAccessor() != null) {
-        if (FoldingManagerAccessor().TryGetFoldingAt(lastPosition.Offset(), out config, out num)) {
-          return new Navigation.Cursor2(lastPosition.Offset() + num);
+        if (FoldingManagerAccessor().TryGetFoldingAt(lastPosition.Offset(), out folding, out distanceToEnd)) {
+          return new Navigation.Cursor2(lastPosition.Offset() + distanceToEnd);
         }
       }
 
@@ -1227,11 +1227,11 @@ namespace TextRendering {
         return lastPosition;
       }
 
-      FoldingSection config = null;
-      int num = 0;
+      FoldingSection folding = null;
+      int distanceFromStart = 0;
       if (FoldingManagerAccessor() != null) {
-        if (FoldingManagerAccessor().TryGetCachedFolding(lastPosition.Offset(), out config, out num)) {
-          return new Navigation.Cursor2(lastPosition.Offset() - num);
+        if (FoldingManagerAccessor().TryGetCachedFolding(lastPosition.Offset(), out folding, out distanceFromStart)) {
+          return new Navigation.Cursor2(lastPosition.Offset() - distanceFromStart);
         }
       }
 
@@ -1287,7 +1287,7 @@ namespace TextRendering {
         }
       }
 
-      double num;
+      double x;
       double charWidth;
 
       if (checkBottom) {
@@ -1299,11 +1299,11 @@ namespace TextRendering {
         UpdateScrollPosition();
       }
 
-      num = GetPointFromOffset(caretPosition).X - 0;
+      x = GetPointFromOffset(caretPosition).X - 0;
       charWidth = GetCharWidth();
 
-      if (num >= ViewportWidth - charWidth || (num <= charWidth)) {
-        SetHorizontalOffset(HorizontalOffset + num - ViewportWidth + GetCharWidth() * 4);
+      if (x >= ViewportWidth - charWidth || (x <= charWidth)) {
+        SetHorizontalOffset(HorizontalOffset + x - ViewportWidth + GetCharWidth() * 4);
       }
     }
 
@@ -1531,12 +1531,12 @@ namespace TextRendering {
       if (OwnerTextBox().TextWrapping == System.Windows.TextWrapping.NoWrap) {
         if (FoldingManagerAccessor() != null && FoldingManagerAccessor().FoldingCount > 0) {
           DocumentLine line = Document().GetFirstLine();
-          double h = GetLineHeight();
+          double lineHeight = GetLineHeight();
           height = GetLineHeight();
 
           while (line != null && height < offset) {
             lineIndex += 1;
-            height += h;
+            height += lineHeight;
             line = line.GetNextLine();
 
             while (line != null && !line.HasNoMarkers()) {
@@ -1551,7 +1551,7 @@ namespace TextRendering {
         height = offset;
       } else {
         DocumentLine line = Document().GetFirstLine();
-        DocumentLine iLineFirst = line;
+        DocumentLine prevLine = line;
 
         double iHeightPrevious = 0;
         while (line != null) {
@@ -1569,7 +1569,7 @@ namespace TextRendering {
             break;
           }
 
-          iLineFirst = line;
+          prevLine = line;
           iHeightPrevious = height;
           height += line.GetRenderHeight();
 
@@ -1583,9 +1583,9 @@ namespace TextRendering {
         }
 
         if (line == null) {
-          line = iLineFirst;
+          line = prevLine;
           FormatLine(line);
-          lineIndex = Document().GetLines().IndexOf(iLineFirst);
+          lineIndex = Document().GetLines().IndexOf(prevLine);
           subLineIndex = line.GetTextLines().Count - 1;
 
           double offsetOfFirstChunk = 0;
@@ -1718,28 +1718,28 @@ namespace TextRendering {
 
     // Page down.
     public void PageDown() {
-      int num = (int)Math.Floor(ViewportHeight / GetLineHeight());
+      int lineCount = (int)Math.Floor(ViewportHeight / GetLineHeight());
 
-      if (ScrollDown(num))
+      if (ScrollDown(lineCount))
         UpdateScrollPosition();
     }
 
     // Page 	left.
     public void PageLeft() {
-      double num = Math.Round(ViewportWidth / GetCharWidth());
-      SetHorizontalOffset(HorizontalOffset - num * GetCharWidth());
+      double charCount = Math.Round(ViewportWidth / GetCharWidth());
+      SetHorizontalOffset(HorizontalOffset - charCount * GetCharWidth());
     }
 
     // Page 	right.
     public void PageRight() {
-      double num = Math.Round(ViewportWidth / GetCharWidth());
-      SetHorizontalOffset(HorizontalOffset + num * GetCharWidth());
+      double charCount = Math.Round(ViewportWidth / GetCharWidth());
+      SetHorizontalOffset(HorizontalOffset + charCount * GetCharWidth());
     }
 
     // Page up.
     public void PageUp() {
-      int num = (int)Math.Floor(ViewportHeight / GetLineHeight());
-      if (ScrollUp(num))
+      int lineCount = (int)Math.Floor(ViewportHeight / GetLineHeight());
+      if (ScrollUp(lineCount))
         UpdateScrollPosition();
     }
 
@@ -1747,7 +1747,7 @@ namespace TextRendering {
       AttachAdorners();
 
       System.Windows.Point point = e.GetPosition(this);
-      bool start = (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed);
+      bool leftButtonPressed = (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed);
 
       if (e.ClickCount == 1) {
         CaretMoveKind moveKind = ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0) ? CaretMoveKind.Extend : CaretMoveKind.Reset;
@@ -1760,13 +1760,13 @@ namespace TextRendering {
 
         return;
       } else if (e.ClickCount == 2) {
-        if (start) {
+        if (leftButtonPressed) {
           Caret().MoveCaretToPoint(point, CaretMoveKind.Reset);
 
-          RenteTix.TextRange r = Document().GetWordRange(Caret().GetCaretPosition());
+          RenteTix.TextRange wordRange = Document().GetWordRange(Caret().GetCaretPosition());
 
-          if (r != null) {
-            Selection().Select(r.Offset, r.End);
+          if (wordRange != null) {
+            Selection().Select(wordRange.Offset, wordRange.End);
           }
         }
         return;
