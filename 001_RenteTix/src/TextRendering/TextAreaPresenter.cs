@@ -111,7 +111,7 @@ namespace TextRendering {
         FoldingManagerAccessor().OnDocumentChanged(e);
       }
 
-      double availableWidth = availableSize.Width > 5 ? availableSize.Width - 5 - 0 : 0;
+      double availableWidth = availableSize.Width > 5 ? availableSize.Width - 5 : 0;
       availableWidth -= this.OwnerTextBox().Padding.Left + this.OwnerTextBox().Padding.Right;
 
       DocumentLine line = Document().GetLineAt(e.Offset);
@@ -136,7 +136,7 @@ namespace TextRendering {
       if (updatesSuspended)
         return;
 
-      double availableWidth = availableSize.Width > 5 ? availableSize.Width - 5 - 0 : 0;
+      double availableWidth = availableSize.Width > 5 ? availableSize.Width - 5 : 0;
       availableWidth -= this.OwnerTextBox().Padding.Left + this.OwnerTextBox().Padding.Right;
 
       DocumentLine currentLine;
@@ -237,7 +237,6 @@ namespace TextRendering {
       double currentLineWidth = 0;
 
       TextWrapping textWrapping = textBox.TextWrapping;
-      int lineCount = 0;
 
       double lineHeight = GetLineHeight();
 
@@ -246,7 +245,6 @@ namespace TextRendering {
         currentLineWidth = (line.GetLength() + 3) * widthOfChar;
         if (currentLineWidth > maxLineWidth)
           maxLineWidth = currentLineWidth;
-        lineCount++;
 
         if (line.EndsWithNewLine()) {
           line.SetRenderSize(line.GetTextWidth(), line.GetTextHeight());
@@ -279,7 +277,7 @@ namespace TextRendering {
 
       Rendering.EditorTextSource bufferProvider = null;
 
-      double viewportWidth = availableSize.Width > 5 ? availableSize.Width - 5 - 0 : 0;
+      double viewportWidth = availableSize.Width > 5 ? availableSize.Width - 5 : 0;
       viewportWidth -= this.OwnerTextBox().Padding.Left + this.OwnerTextBox().Padding.Right;
 
       if (Double.IsInfinity(viewportWidth) || viewportWidth < 0)
@@ -594,7 +592,7 @@ namespace TextRendering {
         }
       }
 
-      if (changed == true) {
+      if (changed) {
         UpdateScrollPosition();
       }
     }
@@ -705,9 +703,6 @@ namespace TextRendering {
           firstVisualIndex = lineIndex == firstVisiblePosition.LogicalIndex ? firstVisiblePosition.GetVisualIndex() : 0;
 
           for (int j = firstVisualIndex; j < line.GetTextLines().Count; j++) {
-            Point startPoint = location;
-            startPoint.Offset(0, 0);
-
             location.Y += line.GetTextLines()[j].Height;
             if (location.Y > availableSize.Height) {
               return new TextPositions.TextPosition2(lineIndex, j);
@@ -734,8 +729,7 @@ namespace TextRendering {
     }
 
     private void drawTextEx(DrawingContext dc) {
-      Point location = new Point();
-      location = new Point(-scrollOffset.X + OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
+      Point location = new Point(-scrollOffset.X + OwnerTextBox().Padding.Left, OwnerTextBox().Padding.Top);
       int firstVisualIndex = 0;
       bool needBreak = false;
 
@@ -810,11 +804,11 @@ namespace TextRendering {
             lastLine = line;
           }
 
-          if (needBreak == true)
+          if (needBreak)
             break;
         }
       } finally {
-        if (needBreak == false) {
+        if (!needBreak) {
           FormatLine(Document().GetLines()[Document().GetLines().Count - 1]);
           lastVisiblePosition = new TextPositions.TextPosition2(Document().GetLines().Count - 1, Document().GetLines()[Document().GetLines().Count - 1].GetTextLines().Count - 1);
         }
@@ -828,7 +822,7 @@ namespace TextRendering {
         return;
       }
 
-      double viewportWidth = availableSize.Width > 5 ? availableSize.Width - 5 - 0 : 0;
+      double viewportWidth = availableSize.Width > 5 ? availableSize.Width - 5 : 0;
       viewportWidth -= this.OwnerTextBox().Padding.Left + this.OwnerTextBox().Padding.Right;
 
       int i = 0;
@@ -854,9 +848,7 @@ namespace TextRendering {
     }
 
     internal bool IsOffsetVisible(Navigation.Cursor2 position) {
-      int lineIndex = 0;
-
-      lineIndex = Document().FindLineIndex(position.Offset());
+      int lineIndex = Document().FindLineIndex(position.Offset());
       DocumentLine line = Document().GetLines()[lineIndex];
 
       if (lineIndex < firstVisiblePosition.LogicalIndex || lineIndex > lastVisiblePosition.LogicalIndex) {
@@ -1299,7 +1291,7 @@ namespace TextRendering {
         UpdateScrollPosition();
       }
 
-      x = GetPointFromOffset(caretPosition).X - 0;
+      x = GetPointFromOffset(caretPosition).X;
       charWidth = GetCharWidth();
 
       if (x >= ViewportWidth - charWidth || (x <= charWidth)) {
