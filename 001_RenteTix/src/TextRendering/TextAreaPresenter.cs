@@ -169,7 +169,7 @@ namespace TextRendering {
       forceRemeasure = remeasure;
 
       if (updateSize && (availableSize.Width > 0 && availableSize.Height > 0))
-        documentSize = setDocumentSize(availableSize);
+        documentSize = measureDocumentSize(availableSize);
 
       if (ScrollOwner != null)
         ScrollOwner.InvalidateScrollInfo();
@@ -227,7 +227,7 @@ namespace TextRendering {
       return formattedText.WidthIncludingTrailingWhitespace;
     }
 
-    private Size setDocumentSize(Size inputSize) {
+    private Size measureDocumentSize(Size inputSize) {
       Size size = new Size();
       availableSize = inputSize;
       double widthOfChar = GetCharWidth();
@@ -649,7 +649,7 @@ namespace TextRendering {
         viewportSize = constraint;
       }
 
-      Size size = setDocumentSize(constraint);
+      Size size = measureDocumentSize(constraint);
 
       bool sizeChanged = forceRemeasure || !documentSize.Equals(size);
 
