@@ -73,7 +73,7 @@ namespace Rendering
       }
       TextCharacters run = null;
       int runLength = 0;
-      if (textBox.LanguageMode == 0)
+      if (textBox.LanguageMode == RenteTix.LanguageModes.None)
       {
         run = new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, this.line.GetEndOffset() - offset), textBox.GetTextArea().GetTextLayoutContext().DefaultTextRunProperties);
         runLength = run.Length;
@@ -95,7 +95,7 @@ namespace Rendering
       {
         textBox.GetInputHandler().ResetCachedRun();
         RunProperties runProperties = modifier.ApplyFormat(run.Properties);
-        return new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, Math.Min(modifier.GetEnd() - index + 1, runLength)), (TextRunProperties) runProperties);
+        return new TextCharacters(textBox.GetDocumentLines().GetSubstring(offset, Math.Min(modifier.GetEnd() - index + 1, runLength)), runProperties);
       }
       TextModifier nextModifier = this.line.FindFirstSpanAfter(index);
       if (nextModifier != null && run != null)
