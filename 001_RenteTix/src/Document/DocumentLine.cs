@@ -125,11 +125,11 @@ namespace Document
             }
         }
 
-        public int GetEndOffsetOfLine(int line)
+        public int GetEndOffsetOfLine(int visualIndex)
         {
             int result = GetOffset();
             int index = 0;
-            while (index <= line)
+            while (index <= visualIndex)
             {
                 result += textLines[index].Length - textLines[index].NewlineLength;
                 index++;
@@ -137,10 +137,10 @@ namespace Document
             return result;
         }
 
-        public int GetOffsetOfLine(int line)
+        public int GetOffsetOfLine(int visualIndex)
         {
             int result = offset;
-            for (int i = 0; i < line; i++)
+            for (int i = 0; i < visualIndex; i++)
             {
                 result += textLines[i].Length;
             }
@@ -252,9 +252,9 @@ namespace Document
             return false;
         }
 
-        internal int GetVisibleLineLength(int line)
+        internal int GetVisibleLineLength(int visualIndex)
         {
-            return textLines[line].Length - textLines[line].NewlineLength;
+            return textLines[visualIndex].Length - textLines[visualIndex].NewlineLength;
         }
 
         internal void SetIsCached(bool value)
