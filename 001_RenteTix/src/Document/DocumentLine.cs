@@ -33,9 +33,9 @@ namespace Document
 
         private bool needsRefresh;
 
-        private bool isCached;
+        private bool isSaved;
 
-        private int nestingDepth;
+        private int modifiedLength;
 
         private FormattedText formattedText;
 
@@ -90,11 +90,11 @@ namespace Document
             return textLines[textLines.Count - 1].NewlineLength > 0;
         }
 
-        internal bool GetIsCached() => isCached;
+        internal bool GetIsCached() => isSaved;
 
-        internal bool HasNestingDepth() => nestingDepth != 0;
+        internal bool HasNestingDepth() => modifiedLength != 0;
 
-        internal int GetNestingDepth() => nestingDepth;
+        internal int GetNestingDepth() => modifiedLength;
 
         internal FormattedText GetFormattedText() => formattedText;
 
@@ -259,22 +259,22 @@ namespace Document
 
         internal void SetIsCached(bool value)
         {
-            isCached = value;
+            isSaved = value;
         }
 
-        internal void SetNestingDepth(int depth)
+        internal void SetNestingDepth(int value)
         {
-            nestingDepth = depth;
+            modifiedLength = value;
         }
 
         internal void IncreaseNestingDepth(int amount)
         {
-            nestingDepth += amount;
+            modifiedLength += amount;
         }
 
         internal void DecreaseNestingDepth(int amount)
         {
-            nestingDepth -= amount;
+            modifiedLength -= amount;
         }
 
         internal void SetFormattedText(FormattedText text)
