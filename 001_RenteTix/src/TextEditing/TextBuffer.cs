@@ -168,16 +168,16 @@ namespace TextEditing
         /// <summary>
         /// Shifts the offsets of the lines after the given line
         /// </summary>
-        private void ViewLine(int lineIndex, int delta)
+        private void ShiftLinesAfter(int lineIndex, int delta)
         {
-            ViewLine(lines[lineIndex], delta);
+            ShiftLinesAfter(lines[lineIndex], delta);
         }
         /// <summary>
         /// Shifts the offsets of the lines after the given line
         /// </summary>
-        private void ViewLine(DocumentLine item, int delta)
+        private void ShiftLinesAfter(DocumentLine changedLine, int delta)
         {
-            for (DocumentLine line = item.GetNextLine(); line != null; line = line.GetNextLine())
+            for (DocumentLine line = changedLine.GetNextLine(); line != null; line = line.GetNextLine())
             {
                 line.ShiftOffsetForward(delta);
             }
@@ -266,7 +266,7 @@ namespace TextEditing
             content.Insert(offset, text);
 
             // mark change
-            ViewLine(curLine, textLength);
+            ShiftLinesAfter(curLine, textLength);
             DocumentLine newLine = GetLine(curLineNum > 0 ? lines[curLineNum - 1] : null, curLineNum < lines.Count - 1 ? lines[curLineNum + 1] : null, lines[curLineNum].GetOffset());
             lines[curLineNum] = newLine;
             newLine.CopyMarkersFrom(curLine);
@@ -367,7 +367,7 @@ namespace TextEditing
             content.Remove(offset, length);
 
             // mark line as Changed
-            ViewLine(curLineNum, -length);
+            ShiftLinesAfter(curLineNum, -length);
 
             DocumentLine newLine = GetLine(curLineNum > 0 ? lines[curLineNum - 1] : null, curLineNum < lines.Count - 1 ? lines[curLineNum + 1] : null, lines[curLineNum].GetOffset());
             lines[curLineNum] = newLine;
