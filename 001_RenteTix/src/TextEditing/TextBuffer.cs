@@ -312,8 +312,8 @@ namespace TextEditing
 
             if (insertedText != null)
             {
-                UndoOperations.InsertOperation tmp = new UndoOperations.InsertOperation(insertedText.EditText, insertedText.Offset);
-                (parent.UndoManager as UndoSupport.IUndoManager2).Record(tmp);
+                UndoOperations.InsertOperation undoOperation = new UndoOperations.InsertOperation(insertedText.EditText, insertedText.Offset);
+                (parent.UndoManager as UndoSupport.IUndoManager2).Record(undoOperation);
             }
 
             return insertedText;
@@ -393,8 +393,8 @@ namespace TextEditing
             TextChanges.ChangeEventArgs retval = RemoveText(offset, length);
             if (retval != null)
             {
-                UndoOperations.SelectionState tmp = new UndoOperations.SelectionState(retval.EditText, retval.Offset);
-                (parent.UndoManager as UndoSupport.IUndoManager2).Record(tmp);
+                UndoOperations.SelectionState undoOperation = new UndoOperations.SelectionState(retval.EditText, retval.Offset);
+                (parent.UndoManager as UndoSupport.IUndoManager2).Record(undoOperation);
             }
 
             return retval;
@@ -784,10 +784,10 @@ namespace TextEditing
 
         internal RenteTix.TextRange MatchRegex(Regex regex, RenteTix.TextRange range)
         {
-            Match matches = regex.Match(GetTextInRange(range));
+            Match match = regex.Match(GetTextInRange(range));
             // if a match is found
-            if (matches.Success)
-                return new RenteTix.TextRange(matches.Index + range.Offset, matches.Length);
+            if (match.Success)
+                return new RenteTix.TextRange(match.Index + range.Offset, match.Length);
             // return an error TextRange
             return RenteTix.TextRange.Empty;
         }
@@ -807,9 +807,9 @@ namespace TextEditing
             MatchCollection matches = regex.Matches(GetTextInRange(range));
             RenteTix.TextRange[] result = new RenteTix.TextRange[matches.Count];
             int index = 0;
-            foreach (Match i in matches)
+            foreach (Match match in matches)
             {
-                result[index++] = new RenteTix.TextRange(i.Index + range.Offset, i.Length);
+                result[index++] = new RenteTix.TextRange(match.Index + range.Offset, match.Length);
             }
             return result;
         }
@@ -820,8 +820,8 @@ namespace TextEditing
             if (matches.Count > 0)
             {
                 // return the last match
-                Match m = matches[matches.Count - 1];
-                return new RenteTix.TextRange(m.Index + range.Offset, m.Length);
+                Match lastMatch = matches[matches.Count - 1];
+                return new RenteTix.TextRange(lastMatch.Index + range.Offset, lastMatch.Length);
             }
 
             // return an error TextRange
@@ -833,9 +833,9 @@ namespace TextEditing
             return LastMatchRegex(regex, new RenteTix.TextRange(start - length + 1, length));
         }
 
-        internal RenteTix.TextRange LastMatchRegexTo(Regex regex, int start)
+        internal RenteTix.TextRange LastMatchRegexTo(Regex regex, int end)
         {
-            return LastMatchRegex(regex, RenteTix.TextRange.Build(0, start));
+            return LastMatchRegex(regex, RenteTix.TextRange.Build(0, end));
         }
 
         internal int MatchTextAt(int offset, string suffix, bool ignoreCase)
