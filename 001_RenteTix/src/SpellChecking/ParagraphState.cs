@@ -37,9 +37,9 @@ namespace SpellChecking
         {
             foreach (RunEntry entry in this.StartState.GetExtents())
             {
-                if (entry.Rule != null && entry.Rule.PrimarySpan().SecondaryBrush != null)
+                if (entry.Rule != null && entry.Rule.SpanStyle().Background != null)
                 {
-                    return entry.Rule.PrimarySpan().SecondaryBrush;
+                    return entry.Rule.SpanStyle().Background;
                 }
             }
 

@@ -583,7 +583,7 @@ namespace SpellChecking
                     }
 
                     this.HighlightRange(paragraph, RenteTix.TextRange.Build(offset, endRange.Offset), states);
-                    if (rule.EndSpan() != null)
+                    if (rule.EndStyle() != null)
                     {
                         paragraph.Add(new FormattedSegment(endRange.Length, this.GetEndProperties(rule, states)));
                     }
@@ -626,7 +626,7 @@ namespace SpellChecking
                             states.Push(new RunEntry(this.FindWordEntry(childRule.RuleSet()), childRule));
                         }
 
-                        if (childRule.BeginSpan() != null)
+                        if (childRule.BeginStyle() != null)
                         {
                             paragraph.Add(new FormattedSegment(beginRange.Length, this.GetBeginProperties(childRule, states)));
                         }
@@ -649,7 +649,7 @@ namespace SpellChecking
 
                         if (endRange.Length > 0)
                         {
-                            if (childRule.EndSpan() != null)
+                            if (childRule.EndStyle() != null)
                             {
                                 paragraph.Add(new FormattedSegment(endRange.Length, this.GetEndProperties(childRule, states)));
                             }
@@ -745,7 +745,7 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.PrimarySpan(), states);
+            properties = this.CreateProperties(statement.SpanStyle(), states);
             this.ruleCache[states.GetKey()] = properties;
             return properties;
         }
@@ -758,7 +758,7 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.BeginSpan(), states);
+            properties = this.CreateProperties(statement.BeginStyle(), states);
             this.beginCache[states.GetKey()] = properties;
             return properties;
         }
@@ -771,7 +771,7 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.EndSpan(), states);
+            properties = this.CreateProperties(statement.EndStyle(), states);
             this.endCache[states.GetKey() + statement.Name()] = properties;
             return properties;
         }
@@ -820,9 +820,9 @@ namespace SpellChecking
                 bool found = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && !run.Rule.PrimarySpan().InheritsStyle)
+                    if (run.Rule != null && !run.Rule.SpanStyle().InheritsStyle)
                     {
-                        fontStyle = run.Rule.PrimarySpan().Style;
+                        fontStyle = run.Rule.SpanStyle().Style;
                         found = true;
                         break;
                     }
@@ -844,9 +844,9 @@ namespace SpellChecking
                 bool found2 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && !run.Rule.PrimarySpan().InheritsWeight)
+                    if (run.Rule != null && !run.Rule.SpanStyle().InheritsWeight)
                     {
-                        fontWeight = run.Rule.PrimarySpan().Weight;
+                        fontWeight = run.Rule.SpanStyle().Weight;
                         found2 = true;
                         break;
                     }
@@ -859,7 +859,7 @@ namespace SpellChecking
             }
 
             System.Windows.FontStretch fontStretch = System.Windows.FontStretches.Normal;
-            if (value != null && !value.IsActive)
+            if (value != null && !value.InheritsStretch)
             {
                 fontStretch = value.Stretch;
             }
@@ -868,9 +868,9 @@ namespace SpellChecking
                 bool found3 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && !run.Rule.PrimarySpan().IsActive)
+                    if (run.Rule != null && !run.Rule.SpanStyle().InheritsStretch)
                     {
-                        fontStretch = run.Rule.PrimarySpan().Stretch;
+                        fontStretch = run.Rule.SpanStyle().Stretch;
                         found3 = true;
                         break;
                     }
@@ -883,18 +883,18 @@ namespace SpellChecking
             }
 
             System.Windows.Media.Brush brush = null;
-            if (value != null && value.SecondaryBrush != null)
+            if (value != null && value.Background != null)
             {
-                brush = value.SecondaryBrush;
+                brush = value.Background;
             }
             else
             {
                 bool found4 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && run.Rule.PrimarySpan().SecondaryBrush != null)
+                    if (run.Rule != null && run.Rule.SpanStyle().Background != null)
                     {
-                        brush = run.Rule.PrimarySpan().SecondaryBrush;
+                        brush = run.Rule.SpanStyle().Background;
                         found4 = true;
                         break;
                     }
@@ -907,18 +907,18 @@ namespace SpellChecking
             }
 
             System.Windows.Media.Brush foreground = null;
-            if (value != null && value.PrimaryBrush != null)
+            if (value != null && value.Foreground != null)
             {
-                foreground = value.PrimaryBrush;
+                foreground = value.Foreground;
             }
             else
             {
                 bool found5 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && run.Rule.PrimarySpan().PrimaryBrush != null)
+                    if (run.Rule != null && run.Rule.SpanStyle().Foreground != null)
                     {
-                        foreground = run.Rule.PrimarySpan().PrimaryBrush;
+                        foreground = run.Rule.SpanStyle().Foreground;
                         found5 = true;
                         break;
                     }
@@ -931,18 +931,18 @@ namespace SpellChecking
             }
 
             string fontFamily = null;
-            if (value != null && !string.IsNullOrEmpty(value.Label))
+            if (value != null && !string.IsNullOrEmpty(value.FontFamily))
             {
-                fontFamily = value.Label;
+                fontFamily = value.FontFamily;
             }
             else
             {
                 bool found6 = false;
                 foreach (RunEntry run in states)
                 {
-                    if (run.Rule != null && !string.IsNullOrEmpty(run.Rule.PrimarySpan().Label))
+                    if (run.Rule != null && !string.IsNullOrEmpty(run.Rule.SpanStyle().FontFamily))
                     {
-                        fontFamily = run.Rule.PrimarySpan().Label;
+                        fontFamily = run.Rule.SpanStyle().FontFamily;
                         found6 = true;
                         break;
                     }

@@ -21,38 +21,38 @@ namespace Styling2 {
             }
             if (el.Attributes[TextCodec.DecodeBase64("RgBvAHIAZQBnAHIAbwB1AG4AZAA=")] != null) {
                 string value = el.Attributes[TextCodec.DecodeBase64("RgBvAHIAZQBnAHIAbwB1AG4AZAA=")].InnerText;
-                PrimaryBrush = brushConverter.ConvertFromString(value) as Brush;
+                Foreground = brushConverter.ConvertFromString(value) as Brush;
             }
             if (el.Attributes[TextCodec.DecodeBase64("QgBhAGMAawBnAHIAbwB1AG4AZAA=")] != null) {
                 string value = el.Attributes[TextCodec.DecodeBase64("QgBhAGMAawBnAHIAbwB1AG4AZAA=")].InnerText;
-                SecondaryBrush = brushConverter.ConvertFromString(value) as Brush;
+                Background = brushConverter.ConvertFromString(value) as Brush;
             }
             if (el.Attributes[TextCodec.DecodeBase64("")] != null) {
-                Label = el.Attributes[TextCodec.DecodeBase64("")].InnerText;
+                FontFamily = el.Attributes[TextCodec.DecodeBase64("")].InnerText;
             }
         }
-        public TextStyle(TextStyle htr) {
-            InheritsStyle = htr.InheritsStyle;
-            IsActive = htr.IsActive;
-            InheritsWeight = htr.InheritsWeight;
-            Style = htr.Style;
-            Stretch = htr.Stretch;
-            Weight = htr.Weight;
-            PrimaryBrush = htr.PrimaryBrush;
-            SecondaryBrush = htr.SecondaryBrush;
-            Label = htr.Label;
+        public TextStyle(TextStyle other) {
+            InheritsStyle = other.InheritsStyle;
+            InheritsStretch = other.InheritsStretch;
+            InheritsWeight = other.InheritsWeight;
+            Style = other.Style;
+            Stretch = other.Stretch;
+            Weight = other.Weight;
+            Foreground = other.Foreground;
+            Background = other.Background;
+            FontFamily = other.FontFamily;
         }
 
         private static FontStyleConverter styleConverter = new FontStyleConverter();
         private static FontWeightConverter weightConverter = new FontWeightConverter();
         private static FontStretchConverter stretchConverter = new FontStretchConverter();
         private static BrushConverter brushConverter = new BrushConverter();
-        public readonly Brush SecondaryBrush;
-        public readonly Brush PrimaryBrush;
-        public readonly string Label;
+        public readonly Brush Background;
+        public readonly Brush Foreground;
+        public readonly string FontFamily;
         public readonly bool InheritsStyle = true;
         public readonly bool InheritsWeight = true;
-        public readonly bool IsActive = true;
+        public readonly bool InheritsStretch = true;
         public readonly FontStyle Style = FontStyles.Normal;
         public readonly FontWeight Weight = FontWeights.Normal;
         public readonly FontStretch Stretch = FontStretches.Normal;

@@ -26,11 +26,11 @@ namespace SyntaxRules
 
         private string ruleSet;
 
-        private Styling2.TextStyle beginSpan;
+        private Styling2.TextStyle beginStyle;
 
-        private Styling2.TextStyle endSpan;
+        private Styling2.TextStyle endStyle;
 
-        private Styling2.TextStyle primarySpan;
+        private Styling2.TextStyle spanStyle;
 
         internal HighlightRule(XmlElement element)
         {
@@ -66,15 +66,15 @@ namespace SyntaxRules
 
             if (element["BeginStyle"] != null)
             {
-                this.beginSpan = new Styling2.TextStyle(element["BeginStyle"]);
+                this.beginStyle = new Styling2.TextStyle(element["BeginStyle"]);
             }
 
             if (element["EndStyle"] != null)
             {
-                this.endSpan = new Styling2.TextStyle(element["EndStyle"]);
+                this.endStyle = new Styling2.TextStyle(element["EndStyle"]);
             }
 
-            this.primarySpan = new Styling2.TextStyle(element);
+            this.spanStyle = new Styling2.TextStyle(element);
         }
 
         internal string Name()
@@ -134,22 +134,22 @@ namespace SyntaxRules
             return this.ruleSet;
         }
 
-        internal Styling2.TextStyle BeginSpan()
+        internal Styling2.TextStyle BeginStyle()
         {
-            return this.beginSpan;
+            return this.beginStyle;
         }
 
-        internal Styling2.TextStyle EndSpan()
+        internal Styling2.TextStyle EndStyle()
         {
-            return this.endSpan;
+            return this.endStyle;
         }
 
         /// <summary>
         /// The style of the span; never null.
         /// </summary>
-        internal Styling2.TextStyle PrimarySpan()
+        internal Styling2.TextStyle SpanStyle()
         {
-            return this.primarySpan;
+            return this.spanStyle;
         }
     }
 }
