@@ -23,7 +23,7 @@ namespace Rules {
         public static bool operator ==(RuleRange item1, RuleRange item2) {
             if (ReferenceEquals(item1, item2)) return true;
             if (ReferenceEquals(item1, null) || ReferenceEquals(item2, null)) return false;
-            return (item1.extents.GetStart() == item2.extents.GetStart()) &&
+            return (item1.extents.GetDepth() == item2.extents.GetDepth()) &&
                 (item1.GetExtents().GetEnd() == item2.GetExtents().GetEnd());
         }
 

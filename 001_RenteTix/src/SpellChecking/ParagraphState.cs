@@ -14,10 +14,10 @@ namespace SpellChecking
 
         public readonly LinkedList<FormattedSegment> Segments = new LinkedList<FormattedSegment>();
 
-        internal ParagraphState(Document.DocumentLine line, Rules.RuleRange start)
+        internal ParagraphState(Document.DocumentLine line, Rules.RuleRange startState)
         {
             this.Line = line;
-            this.StartState = start;
+            this.StartState = startState;
         }
 
         internal void Clear()

@@ -65,13 +65,13 @@ namespace SpellChecking
         /// <summary>
         /// The depth of the stack.
         /// </summary>
-        internal int GetStart()
+        internal int GetDepth()
         {
             return this.entries.Count;
         }
 
         /// <summary>
-        /// The key of the stack: with GetStart, equal for two stacks exactly when they hold the same states.
+        /// The key of the stack: with GetDepth, equal for two stacks exactly when they hold the same states.
         /// </summary>
         internal string GetEnd()
         {
