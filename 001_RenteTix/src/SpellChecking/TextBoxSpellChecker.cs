@@ -119,7 +119,7 @@ namespace SpellChecking
             return this.textBox.LanguageMode;
         }
 
-        internal SpellingEntry FindWordEntry(string name)
+        internal SpellingEntry FindRuleSet(string name)
         {
             if (this.dictionaries[this.GetLanguageMode()] != null && this.dictionaries[this.GetLanguageMode()].RuleSets.ContainsKey(name))
             {
@@ -406,11 +406,11 @@ namespace SpellChecking
             this.parsedLineIndex = -1;
             while (line != null)
             {
-                ParagraphState item = 
+                ParagraphState paragraph = 
                     new ParagraphState(line, ruleRange);
-                this.paragraphStates.Add(line, item);
+                this.paragraphStates.Add(line, paragraph);
                 line.SetNeedsRefresh(true);
-                ruleRange = this.ParseParagraph(item);
+                ruleRange = this.ParseParagraph(paragraph);
                 line = line.GetNextLine();
                 this.parsedLineIndex++;
                 if (this.parsedLineIndex > 1000 && line != null)
@@ -539,10 +539,10 @@ namespace SpellChecking
 
             while (line != null && !this.cancelRequested)
             {
-                ParagraphState item = new ParagraphState(line, ruleRange);
-                this.paragraphStates.Add(line, item);
+                ParagraphState paragraph = new ParagraphState(line, ruleRange);
+                this.paragraphStates.Add(line, paragraph);
                 line.SetNeedsRefresh(true);
-                ruleRange = this.ParseParagraph(item);
+                ruleRange = this.ParseParagraph(paragraph);
                 line = line.GetNextLine();
                 this.parsedLineIndex++;
             }
@@ -623,7 +623,7 @@ namespace SpellChecking
                         }
                         else
                         {
-                            states.Push(new RunEntry(this.FindWordEntry(childRule.RuleSet()), childRule));
+                            states.Push(new RunEntry(this.FindRuleSet(childRule.RuleSet()), childRule));
                         }
 
                         if (childRule.BeginStyle() != null)
@@ -737,7 +737,7 @@ namespace SpellChecking
             return properties;
         }
 
-        private RunProperties GetRuleProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        private RunProperties GetRuleProperties(SyntaxRules.HighlightRule rule, RuleExtents states)
         {
             RunProperties properties;
             if (this.ruleCache.TryGetValue(states.GetKey(), out properties))
@@ -745,12 +745,12 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.SpanStyle(), states);
+            properties = this.CreateProperties(rule.SpanStyle(), states);
             this.ruleCache[states.GetKey()] = properties;
             return properties;
         }
 
-        private RunProperties GetBeginProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        private RunProperties GetBeginProperties(SyntaxRules.HighlightRule rule, RuleExtents states)
         {
             RunProperties properties;
             if (this.beginCache.TryGetValue(states.GetKey(), out properties))
@@ -758,25 +758,25 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.BeginStyle(), states);
+            properties = this.CreateProperties(rule.BeginStyle(), states);
             this.beginCache[states.GetKey()] = properties;
             return properties;
         }
 
-        private RunProperties GetEndProperties(SyntaxRules.HighlightRule statement, RuleExtents states)
+        private RunProperties GetEndProperties(SyntaxRules.HighlightRule rule, RuleExtents states)
         {
             RunProperties properties;
-            if (this.endCache.TryGetValue(states.GetKey() + statement.Name(), out properties))
+            if (this.endCache.TryGetValue(states.GetKey() + rule.Name(), out properties))
             {
                 return properties;
             }
 
-            properties = this.CreateProperties(statement.EndStyle(), states);
-            this.endCache[states.GetKey() + statement.Name()] = properties;
+            properties = this.CreateProperties(rule.EndStyle(), states);
+            this.endCache[states.GetKey() + rule.Name()] = properties;
             return properties;
         }
 
-        private RunProperties GetKeywordProperties(string text, SpellingEntry value, RuleExtents states)
+        private RunProperties GetKeywordProperties(string text, SpellingEntry ruleSet, RuleExtents states)
         {
             string key = states.GetKey() + text;
             RunProperties properties;
@@ -785,12 +785,12 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(value.Keywords()[text], states);
+            properties = this.CreateProperties(ruleSet.Keywords()[text], states);
             this.ruleCache[key] = properties;
             return properties;
         }
 
-        private RunProperties GetFirstWordProperties(SpellingEntry value, RuleExtents states)
+        private RunProperties GetFirstWordProperties(SpellingEntry ruleSet, RuleExtents states)
         {
             RunProperties properties;
             if (this.firstWordCache.TryGetValue(states.GetKey(), out properties))
@@ -798,7 +798,7 @@ namespace SpellChecking
                 return properties;
             }
 
-            properties = this.CreateProperties(value.FirstWordStyle(), states);
+            properties = this.CreateProperties(ruleSet.FirstWordStyle(), states);
             this.firstWordCache[states.GetKey()] = properties;
             return properties;
         }
@@ -808,147 +808,147 @@ namespace SpellChecking
             return this.CreateProperties(null, states);
         }
 
-        private RunProperties CreateProperties(Styling2.TextStyle value, RuleExtents states)
+        private RunProperties CreateProperties(Styling2.TextStyle style, RuleExtents states)
         {
             System.Windows.FontStyle fontStyle = System.Windows.FontStyles.Normal;
-            if (value != null && !value.InheritsStyle)
+            if (style != null && !style.InheritsStyle)
             {
-                fontStyle = value.Style;
+                fontStyle = style.Style;
             }
             else
             {
-                bool found = false;
+                bool foundStyle = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && !run.Rule.SpanStyle().InheritsStyle)
                     {
                         fontStyle = run.Rule.SpanStyle().Style;
-                        found = true;
+                        foundStyle = true;
                         break;
                     }
                 }
 
-                if (!found)
+                if (!foundStyle)
                 {
                     fontStyle = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Style;
                 }
             }
 
             System.Windows.FontWeight fontWeight = System.Windows.FontWeights.Normal;
-            if (value != null && !value.InheritsWeight)
+            if (style != null && !style.InheritsWeight)
             {
-                fontWeight = value.Weight;
+                fontWeight = style.Weight;
             }
             else
             {
-                bool found2 = false;
+                bool foundWeight = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && !run.Rule.SpanStyle().InheritsWeight)
                     {
                         fontWeight = run.Rule.SpanStyle().Weight;
-                        found2 = true;
+                        foundWeight = true;
                         break;
                     }
                 }
 
-                if (!found2)
+                if (!foundWeight)
                 {
                     fontWeight = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Weight;
                 }
             }
 
             System.Windows.FontStretch fontStretch = System.Windows.FontStretches.Normal;
-            if (value != null && !value.InheritsStretch)
+            if (style != null && !style.InheritsStretch)
             {
-                fontStretch = value.Stretch;
+                fontStretch = style.Stretch;
             }
             else
             {
-                bool found3 = false;
+                bool foundStretch = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && !run.Rule.SpanStyle().InheritsStretch)
                     {
                         fontStretch = run.Rule.SpanStyle().Stretch;
-                        found3 = true;
+                        foundStretch = true;
                         break;
                     }
                 }
 
-                if (!found3)
+                if (!foundStretch)
                 {
                     fontStretch = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.Stretch;
                 }
             }
 
-            System.Windows.Media.Brush brush = null;
-            if (value != null && value.Background != null)
+            System.Windows.Media.Brush background = null;
+            if (style != null && style.Background != null)
             {
-                brush = value.Background;
+                background = style.Background;
             }
             else
             {
-                bool found4 = false;
+                bool foundBackground = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && run.Rule.SpanStyle().Background != null)
                     {
-                        brush = run.Rule.SpanStyle().Background;
-                        found4 = true;
+                        background = run.Rule.SpanStyle().Background;
+                        foundBackground = true;
                         break;
                     }
                 }
 
-                if (!found4)
+                if (!foundBackground)
                 {
-                    brush = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.BackgroundBrush;
+                    background = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.BackgroundBrush;
                 }
             }
 
             System.Windows.Media.Brush foreground = null;
-            if (value != null && value.Foreground != null)
+            if (style != null && style.Foreground != null)
             {
-                foreground = value.Foreground;
+                foreground = style.Foreground;
             }
             else
             {
-                bool found5 = false;
+                bool foundForeground = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && run.Rule.SpanStyle().Foreground != null)
                     {
                         foreground = run.Rule.SpanStyle().Foreground;
-                        found5 = true;
+                        foundForeground = true;
                         break;
                     }
                 }
 
-                if (!found5)
+                if (!foundForeground)
                 {
                     foreground = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.ForegroundBrush;
                 }
             }
 
             string fontFamily = null;
-            if (value != null && !string.IsNullOrEmpty(value.FontFamily))
+            if (style != null && !string.IsNullOrEmpty(style.FontFamily))
             {
-                fontFamily = value.FontFamily;
+                fontFamily = style.FontFamily;
             }
             else
             {
-                bool found6 = false;
+                bool foundFontFamily = false;
                 foreach (RunEntry run in states)
                 {
                     if (run.Rule != null && !string.IsNullOrEmpty(run.Rule.SpanStyle().FontFamily))
                     {
                         fontFamily = run.Rule.SpanStyle().FontFamily;
-                        found6 = true;
+                        foundFontFamily = true;
                         break;
                     }
                 }
 
-                if (!found6)
+                if (!foundFontFamily)
                 {
                     fontFamily = this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.Typeface.FontFamily.Source;
                 }
@@ -959,7 +959,7 @@ namespace SpellChecking
                 this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.FontHintingEmSize, 
                 this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.TextDecorations, 
                 foreground, 
-                brush, 
+                background, 
                 this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.BaselineAlignment, 
                 this.GetPresenter().GetTextLayoutContext().DefaultTextRunProperties.CultureInfo
                 );
@@ -1000,30 +1000,30 @@ namespace SpellChecking
                 else
                 {
                     int segmentStart = line.GetOffset();
-                    System.Collections.Generic.LinkedListNode<FormattedSegment> linkedListNode = paragraph.Segments.First;
-                    while (linkedListNode != null)
+                    System.Collections.Generic.LinkedListNode<FormattedSegment> segment = paragraph.Segments.First;
+                    while (segment != null)
                     {
-                        if (segmentStart + linkedListNode.Value.Length > offset)
+                        if (segmentStart + segment.Value.Length > offset)
                         {
                             this.cachedLine = line;
-                            this.cachedSegment = linkedListNode;
+                            this.cachedSegment = segment;
                             this.cachedSegmentOffset = segmentStart;
-                            int length = segmentStart + linkedListNode.Value.Length - offset;
+                            int length = segmentStart + segment.Value.Length - offset;
                             return new System.Windows.Media.TextFormatting.TextCharacters(this.GetBuffer().GetSubstring(offset, length), 0, length,
-                                linkedListNode.Value.Properties);
+                                segment.Value.Properties);
                         }
 
-                        segmentStart += linkedListNode.Value.Length;
-                        linkedListNode = linkedListNode.Next;
+                        segmentStart += segment.Value.Length;
+                        segment = segment.Next;
                     }
 
-                    Document.DocumentLine nextLine = this.GetBuffer().GetLineAt(offset);
-                    if (nextLine == line)
+                    Document.DocumentLine lineAtOffset = this.GetBuffer().GetLineAt(offset);
+                    if (lineAtOffset == line)
                     {
                         break;
                     }
 
-                    line = nextLine;
+                    line = lineAtOffset;
                 }
             }
 
