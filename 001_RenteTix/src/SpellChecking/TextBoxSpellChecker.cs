@@ -199,8 +199,7 @@ namespace SpellChecking
                     return null;
                 }
 
-                int result = 0;
-                result = this.GetBuffer().MatchTextAt(range.Offset, rule.Pattern(), rule.IgnoreCase());
+                int result = this.GetBuffer().MatchTextAt(range.Offset, rule.Pattern(), rule.IgnoreCase());
                 if (result == 0)
                 {
                     return new RenteTix.TextRange(range.Offset, rule.Pattern().Length);
@@ -558,7 +557,6 @@ namespace SpellChecking
 
         private Rules.RuleRange ParseParagraph(ParagraphState paragraph)
         {
-            paragraph.Line.GetOffset();
             Rules.RuleRange ruleRange = paragraph.StartState.Duplicate();
             RuleExtents states = ruleRange.GetExtents();
             paragraph.Clear();
