@@ -21,8 +21,8 @@ namespace FoldingCore
         protected char[] foldingCharacters;
         protected LinkedMarker firstSegment;
         private bool _IsTextChanging;
-        private SortedList<int, FoldingSection> _ExpandedBlocks = new SortedList<int, FoldingSection>();
-        private int _LastLineNumber = -1;
+        private SortedList<int, FoldingSection> _CollapsedBlocks = new SortedList<int, FoldingSection>();
+        private int _LastSpanOffset = -1;
         private LinkedMarker _LastSpan;
         private FoldingSection _LastNestedBlock;
         private Brush _CollapsedFolderBackground;
@@ -80,7 +80,7 @@ namespace FoldingCore
             FoldingSection startLineSpan = null;
             ClosingMarker nextSpan = null;
             FoldingSection lastBlock = null;
-            if (_LastSpan == null || _LastLineNumber > offset)
+            if (_LastSpan == null || _LastSpanOffset > offset)
             {
                 startSpan = firstSegment;
             }
@@ -91,7 +91,7 @@ namespace FoldingCore
             }
             while (startSpan != null)
             {
-                _LastLineNumber = startSpan.GetOffset();
+                _LastSpanOffset = startSpan.GetOffset();
                 _LastSpan = startSpan;
                 _LastNestedBlock = lastBlock;
                 FoldingSection curBlock = startSpan as FoldingSection;
@@ -194,7 +194,7 @@ namespace FoldingCore
         {
             openBlock = null;
             length = 0;
-            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 FoldingSection curBlock = kv.Value;
                 if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
@@ -211,7 +211,7 @@ namespace FoldingCore
             return false;
         }
 
-        private void ReconcileExpansions()
+        private void ClearLineMarkers()
         {
             for (DocumentLine curLine = GetLineTree().GetFirstLine(); curLine != null; curLine = curLine.GetNextLine())
             {
@@ -221,7 +221,7 @@ namespace FoldingCore
 
         private void RecollapseBlocks()
         {
-            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 CollapseChildren(kv.Key, kv.Value);
             }
@@ -254,8 +254,8 @@ namespace FoldingCore
             {
                 return;
             }
-            _ExpandedBlocks.Clear();
-            ReconcileExpansions();
+            _CollapsedBlocks.Clear();
+            ClearLineMarkers();
             firstSegment = null;
             _LastSpan = null;
             ParseForFoldedSpan(editor.Dispatcher);
@@ -328,21 +328,21 @@ namespace FoldingCore
                         {
                             int offsetB = ReferenceEquals(ofB, curSpan) ? curSpan.GetOffset() - e.Length : ofB.GetOffset();
                             ofB.RelinkFoldedLines();
-                            _ExpandedBlocks.Remove(offsetB);
+                            _CollapsedBlocks.Remove(offsetB);
                         }
                     }
                 }
             }
 
             LinkedList<FoldingSection> lost = new LinkedList<FoldingSection>();
-            foreach (KeyValuePair<int, FoldingSection> fls in _ExpandedBlocks)
+            foreach (KeyValuePair<int, FoldingSection> fls in _CollapsedBlocks)
             {
                 lost.AddLast(fls.Value);
             }
-            _ExpandedBlocks.Clear();
+            _CollapsedBlocks.Clear();
             for (LinkedListNode<FoldingSection> oCur2 = lost.First; oCur2 != null; oCur2 = oCur2.Next)
             {
-                _ExpandedBlocks.Add(oCur2.Value.GetOffset(), oCur2.Value);
+                _CollapsedBlocks.Add(oCur2.Value.GetOffset(), oCur2.Value);
             }
 
             // update the foldings
@@ -365,26 +365,26 @@ namespace FoldingCore
             {
                 firstSegment = firstOpSpan;
                 _LastSpan = null;
-                _LastLineNumber = -1;
+                _LastSpanOffset = -1;
                 SortedList<int, FoldingSection> compr = new SortedList<int, FoldingSection>();
                 for (LinkedMarker curSpan = firstSegment; curSpan != null; curSpan = curSpan.GetNextMarker())
                 {
                     FoldingSection expandedFold = curSpan as FoldingSection;
                     if (expandedFold != null)
                     {
-                        if (_ExpandedBlocks.ContainsKey(curSpan.GetOffset()))
+                        if (_CollapsedBlocks.ContainsKey(curSpan.GetOffset()))
                         {
                             expandedFold.SetActive(true);
                             compr.Add(expandedFold.GetOffset(), expandedFold);
                         }
-                        else if (expandedFold.GetActive() && !_ExpandedBlocks.ContainsKey(expandedFold.GetOffset()))
+                        else if (expandedFold.GetActive() && !_CollapsedBlocks.ContainsKey(expandedFold.GetOffset()))
                         {
                             compr.Add(expandedFold.GetOffset(), expandedFold);
                         }
                     }
                 }
-                ReconcileExpansions();
-                _ExpandedBlocks = compr;
+                ClearLineMarkers();
+                _CollapsedBlocks = compr;
                 RecollapseBlocks();
                 if (GetTextView() != null)
                 {
@@ -401,7 +401,7 @@ namespace FoldingCore
         /// </summary>
         internal void AddFolding(FoldingSection oToAdd)
         {
-            _ExpandedBlocks.Add(oToAdd.GetOffset(), oToAdd);
+            _CollapsedBlocks.Add(oToAdd.GetOffset(), oToAdd);
             CollapseChildren(oToAdd.GetOffset(), oToAdd);
             if (GetTextView() != null)
             {
@@ -418,7 +418,7 @@ namespace FoldingCore
         internal void RemoveFolding(FoldingSection oToAdd)
         {
             ReleaseBlock(oToAdd);
-            _ExpandedBlocks.Remove(oToAdd.GetOffset());
+            _CollapsedBlocks.Remove(oToAdd.GetOffset());
             if (GetTextView() != null)
             {
                 ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
@@ -435,7 +435,7 @@ namespace FoldingCore
         {
             get
             {
-                return _ExpandedBlocks.Count;
+                return _CollapsedBlocks.Count;
             }
         }
 
@@ -449,7 +449,7 @@ namespace FoldingCore
                 if (e is FoldingSection && !e.GetActive())
                 {
                     e.SetActive(true);
-                    _ExpandedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                    _CollapsedBlocks.Add(e.GetOffset(), e as FoldingSection);
                 }
             }// foreach span node in the foldings
             RecollapseBlocks();
@@ -467,13 +467,13 @@ namespace FoldingCore
         /// </summary>
         public void ExpandAll()
         {
-            foreach (KeyValuePair<int, FoldingSection> kv in _ExpandedBlocks)
+            foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 FoldingSection e1 = kv.Value;
                 e1.SetActive(false);
             }// foreach span node in the foldings
-            _ExpandedBlocks.Clear();
-            ReconcileExpansions();
+            _CollapsedBlocks.Clear();
+            ClearLineMarkers();
             if (GetTextView() != null && firstSegment != null)
             {
                 _IsTextChanging = true;
@@ -567,7 +567,7 @@ namespace FoldingCore
                     if (curLevel >= level && !e.GetActive())
                     {
                         e.SetActive(true);
-                        _ExpandedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                        _CollapsedBlocks.Add(e.GetOffset(), e as FoldingSection);
                     }
                     curLevel++;
                 }
@@ -577,7 +577,7 @@ namespace FoldingCore
                 }
                 e = e.GetNextMarker();
             }
-            ReconcileExpansions();
+            ClearLineMarkers();
             RecollapseBlocks();
             if (GetTextView() != null && firstSegment != null)
             {
