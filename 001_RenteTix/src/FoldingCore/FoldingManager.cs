@@ -78,7 +78,7 @@ namespace FoldingCore
         internal FoldingLineType FindFoldingLine(int offset, int eolOffset, ref LinkedMarker startSpan)
         {
             FoldingSection startLineSpan = null;
-            ClosingMarker nextSpan = null;
+            ClosingMarker closingSpan = null;
             FoldingSection lastBlock = null;
             if (_LastSpan == null || _LastSpanOffset > offset)
             {
@@ -108,7 +108,7 @@ namespace FoldingCore
                 if (startSpan.GetOffset() >= offset && startSpan.GetOffset() < eolOffset)
                 {
                     startLineSpan = curBlock;
-                    nextSpan = startSpan as ClosingMarker;
+                    closingSpan = startSpan as ClosingMarker;
                 }
                 else if (startSpan.GetOffset() > eolOffset)
                 {
@@ -131,10 +131,10 @@ namespace FoldingCore
                 
                 return FoldingLineType.StartOpen;
             }
-            if (nextSpan != null)
+            if (closingSpan != null)
             {
-                startSpan = nextSpan;
-                if (nextSpan.OpenMarker == lastBlock)
+                startSpan = closingSpan;
+                if (closingSpan.OpenMarker == lastBlock)
                 {
                     _LastNestedBlock = null;
                 }
@@ -190,17 +190,17 @@ namespace FoldingCore
         /// <summary>
         /// Finds the registered collapsed folding covering an offset.
         /// </summary>
-        internal bool TryGetCachedFolding(int offset, out FoldingSection openBlock, out int length)
+        internal bool TryGetCachedFolding(int offset, out FoldingSection openBlock, out int offsetInBlock)
         {
             openBlock = null;
-            length = 0;
+            offsetInBlock = 0;
             foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 FoldingSection curBlock = kv.Value;
                 if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
                 {
                     openBlock = curBlock;
-                    length = offset - curBlock.GetOffset();
+                    offsetInBlock = offset - curBlock.GetOffset();
                     return true;
                 }
                 else if (curBlock.GetOffset() > offset)
@@ -262,19 +262,19 @@ namespace FoldingCore
             ResetFoldingBrushes();
         }
 
-        private void RemoveOpSpan(LinkedMarker e)
+        private void RemoveOpSpan(LinkedMarker span)
         {
-            if (e.GetPreviousMarker() != null)
+            if (span.GetPreviousMarker() != null)
             {
-                e.GetPreviousMarker().SetNextMarker(e.GetNextMarker());
+                span.GetPreviousMarker().SetNextMarker(span.GetNextMarker());
             }
-            if (e.GetNextMarker() != null)
+            if (span.GetNextMarker() != null)
             {
-                e.GetNextMarker().SetPreviousMarker(e.GetPreviousMarker());
+                span.GetNextMarker().SetPreviousMarker(span.GetPreviousMarker());
             }
-            if (ReferenceEquals(e, firstSegment))
+            if (ReferenceEquals(span, firstSegment))
             {
-                firstSegment = e.GetNextMarker();
+                firstSegment = span.GetNextMarker();
             }
         }
 
@@ -289,11 +289,11 @@ namespace FoldingCore
                 return;
             }
 
-            FoldingSection lastBlock = null;
-            int innerOffset = 0;
-            if (TryGetFoldingAt(e.Offset, out lastBlock, out innerOffset))
+            FoldingSection collapsedBlock = null;
+            int foldedLength = 0;
+            if (TryGetFoldingAt(e.Offset, out collapsedBlock, out foldedLength))
             {
-                lastBlock.Expand();
+                collapsedBlock.Expand();
             }
             for (LinkedMarker curSpan = firstSegment; curSpan != null; curSpan = curSpan.GetNextMarker())
             {
@@ -302,47 +302,47 @@ namespace FoldingCore
                     curSpan.MoveOffset(e.Length);
                     if (curSpan.GetOffset() < 0 || curSpan.GetOffset() < e.Offset)
                     {
-                        FoldingSection ofB = null;
+                        FoldingSection removedBlock = null;
                         if (curSpan is FoldingSection)
                         {
-                            ofB = curSpan as FoldingSection;
-                            if (ofB.ParentMarker() != null)
+                            removedBlock = curSpan as FoldingSection;
+                            if (removedBlock.ParentMarker() != null)
                             {
-                                ofB.ParentMarker().SetOpenMarker(null);
-                                RemoveOpSpan(ofB.ParentMarker());
+                                removedBlock.ParentMarker().SetOpenMarker(null);
+                                RemoveOpSpan(removedBlock.ParentMarker());
                             }
                         }
                         else if (curSpan is ClosingMarker)
                         {
-                            ClosingMarker busyB = curSpan as ClosingMarker;
-                            if (busyB.OpenMarker != null)
+                            ClosingMarker closingSpan = curSpan as ClosingMarker;
+                            if (closingSpan.OpenMarker != null)
                             {
-                                ofB = busyB.OpenMarker;
-                                ofB.SetParentMarker(null);
-                                RemoveOpSpan(ofB);
+                                removedBlock = closingSpan.OpenMarker;
+                                removedBlock.SetParentMarker(null);
+                                RemoveOpSpan(removedBlock);
                             }
                         }
 
                         RemoveOpSpan(curSpan);
-                        if (ofB != null && ofB.GetActive())
+                        if (removedBlock != null && removedBlock.GetActive())
                         {
-                            int offsetB = ReferenceEquals(ofB, curSpan) ? curSpan.GetOffset() - e.Length : ofB.GetOffset();
-                            ofB.RelinkFoldedLines();
-                            _CollapsedBlocks.Remove(offsetB);
+                            int blockOffset = ReferenceEquals(removedBlock, curSpan) ? curSpan.GetOffset() - e.Length : removedBlock.GetOffset();
+                            removedBlock.RelinkFoldedLines();
+                            _CollapsedBlocks.Remove(blockOffset);
                         }
                     }
                 }
             }
 
-            LinkedList<FoldingSection> lost = new LinkedList<FoldingSection>();
-            foreach (KeyValuePair<int, FoldingSection> fls in _CollapsedBlocks)
+            LinkedList<FoldingSection> blocks = new LinkedList<FoldingSection>();
+            foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
-                lost.AddLast(fls.Value);
+                blocks.AddLast(kv.Value);
             }
             _CollapsedBlocks.Clear();
-            for (LinkedListNode<FoldingSection> oCur2 = lost.First; oCur2 != null; oCur2 = oCur2.Next)
+            for (LinkedListNode<FoldingSection> node = blocks.First; node != null; node = node.Next)
             {
-                _CollapsedBlocks.Add(oCur2.Value.GetOffset(), oCur2.Value);
+                _CollapsedBlocks.Add(node.Value.GetOffset(), node.Value);
             }
 
             // update the foldings
@@ -358,7 +358,7 @@ namespace FoldingCore
         /// <summary>
         /// Parses the foldings and restores the collapsed state of the known blocks.
         /// </summary>
-        protected override object DoWork(object e)
+        protected override object DoWork(object state)
         {
             LinkedMarker firstOpSpan = null;
             if (Parse(ref firstOpSpan))
@@ -366,25 +366,25 @@ namespace FoldingCore
                 firstSegment = firstOpSpan;
                 _LastSpan = null;
                 _LastSpanOffset = -1;
-                SortedList<int, FoldingSection> compr = new SortedList<int, FoldingSection>();
+                SortedList<int, FoldingSection> newCollapsedBlocks = new SortedList<int, FoldingSection>();
                 for (LinkedMarker curSpan = firstSegment; curSpan != null; curSpan = curSpan.GetNextMarker())
                 {
-                    FoldingSection expandedFold = curSpan as FoldingSection;
-                    if (expandedFold != null)
+                    FoldingSection curBlock = curSpan as FoldingSection;
+                    if (curBlock != null)
                     {
                         if (_CollapsedBlocks.ContainsKey(curSpan.GetOffset()))
                         {
-                            expandedFold.SetActive(true);
-                            compr.Add(expandedFold.GetOffset(), expandedFold);
+                            curBlock.SetActive(true);
+                            newCollapsedBlocks.Add(curBlock.GetOffset(), curBlock);
                         }
-                        else if (expandedFold.GetActive() && !_CollapsedBlocks.ContainsKey(expandedFold.GetOffset()))
+                        else if (curBlock.GetActive() && !_CollapsedBlocks.ContainsKey(curBlock.GetOffset()))
                         {
-                            compr.Add(expandedFold.GetOffset(), expandedFold);
+                            newCollapsedBlocks.Add(curBlock.GetOffset(), curBlock);
                         }
                     }
                 }
                 ClearLineMarkers();
-                _CollapsedBlocks = compr;
+                _CollapsedBlocks = newCollapsedBlocks;
                 RecollapseBlocks();
                 if (GetTextView() != null)
                 {
@@ -415,14 +415,14 @@ namespace FoldingCore
         /// <summary>
         /// Unregisters a collapsed block.
         /// </summary>
-        internal void RemoveFolding(FoldingSection oToAdd)
+        internal void RemoveFolding(FoldingSection oToRemove)
         {
-            ReleaseBlock(oToAdd);
-            _CollapsedBlocks.Remove(oToAdd.GetOffset());
+            ReleaseBlock(oToRemove);
+            _CollapsedBlocks.Remove(oToRemove.GetOffset());
             if (GetTextView() != null)
             {
-                ChangeEventArgs tcea = new ChangeEventArgs(oToAdd.GetOffset());
-                DocumentLine cline = GetLineTree().GetLineAt(oToAdd.GetOffset());
+                ChangeEventArgs tcea = new ChangeEventArgs(oToRemove.GetOffset());
+                DocumentLine cline = GetLineTree().GetLineAt(oToRemove.GetOffset());
                 cline.SetNeedsRefresh(true);
                 GetTextView().RefreshAtOffset(tcea);
             }
@@ -444,12 +444,12 @@ namespace FoldingCore
         /// </summary>
         public void CollapseAll()
         {
-            for (LinkedMarker e = firstSegment; e != null; e = e.GetNextMarker())
+            for (LinkedMarker span = firstSegment; span != null; span = span.GetNextMarker())
             {
-                if (e is FoldingSection && !e.GetActive())
+                if (span is FoldingSection && !span.GetActive())
                 {
-                    e.SetActive(true);
-                    _CollapsedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                    span.SetActive(true);
+                    _CollapsedBlocks.Add(span.GetOffset(), span as FoldingSection);
                 }
             }// foreach span node in the foldings
             RecollapseBlocks();
@@ -469,8 +469,8 @@ namespace FoldingCore
         {
             foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
-                FoldingSection e1 = kv.Value;
-                e1.SetActive(false);
+                FoldingSection curBlock = kv.Value;
+                curBlock.SetActive(false);
             }// foreach span node in the foldings
             _CollapsedBlocks.Clear();
             ClearLineMarkers();
@@ -486,39 +486,39 @@ namespace FoldingCore
         private FoldingSection GetNestedBlockAtPosition(int offset)
         {
             LinkedMarker curSpan = firstSegment;
-            FoldingSection e1 = null;
+            FoldingSection curBlock = null;
             FoldingSection cNearest = null;
             while (curSpan != null && curSpan.GetOffset() < offset)
             {
-                e1 = curSpan as FoldingSection;
-                if (e1 != null && e1.ParentMarker() != null)
+                curBlock = curSpan as FoldingSection;
+                if (curBlock != null && curBlock.ParentMarker() != null)
                 {
-                    if (e1.GetOffset() + e1.DistanceToParent() < offset)
+                    if (curBlock.GetOffset() + curBlock.DistanceToParent() < offset)
                     {
-                        curSpan = e1.ParentMarker();
-                        e1 = null;
+                        curSpan = curBlock.ParentMarker();
+                        curBlock = null;
                         continue;
                     }
-                    else if (e1.GetOffset() <= offset && e1.GetOffset() + e1.DistanceToParent() >= offset)
+                    else if (curBlock.GetOffset() <= offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
                     {
-                        if (e1.GetNextMarker() != null && e1.GetNextMarker().GetOffset() > offset)
+                        if (curBlock.GetNextMarker() != null && curBlock.GetNextMarker().GetOffset() > offset)
                         {
                             break;
                         }
                         else
                         {
-                            cNearest = e1;
+                            cNearest = curBlock;
                         }
                     }
                 }
-                e1 = null;
+                curBlock = null;
                 curSpan = curSpan.GetNextMarker();
             }
-            if (e1 == null)
+            if (curBlock == null)
             {
-                e1 = cNearest;
+                curBlock = cNearest;
             }
-            return e1;
+            return curBlock;
         }
 
         /// <summary>
@@ -542,8 +542,8 @@ namespace FoldingCore
         public void ExpandAt(int offset)
         {
             FoldingSection selectedCollapsible = null;
-            int innerOffset = 0;
-            TryGetFoldingAt(offset, out selectedCollapsible, out innerOffset);
+            int foldedLength = 0;
+            TryGetFoldingAt(offset, out selectedCollapsible, out foldedLength);
             if (selectedCollapsible != null && GetTextView() != null)
             {
                 if (selectedCollapsible.GetActive())
@@ -558,24 +558,24 @@ namespace FoldingCore
         /// </summary>
         public void CollapseFromLevel(int level)
         {
-            LinkedMarker e = firstSegment;
+            LinkedMarker span = firstSegment;
             int curLevel = 0;
-            while (e != null)
+            while (span != null)
             {
-                if (e is FoldingSection)
+                if (span is FoldingSection)
                 {
-                    if (curLevel >= level && !e.GetActive())
+                    if (curLevel >= level && !span.GetActive())
                     {
-                        e.SetActive(true);
-                        _CollapsedBlocks.Add(e.GetOffset(), e as FoldingSection);
+                        span.SetActive(true);
+                        _CollapsedBlocks.Add(span.GetOffset(), span as FoldingSection);
                     }
                     curLevel++;
                 }
-                else if (e is ClosingMarker)
+                else if (span is ClosingMarker)
                 {
                     curLevel--;
                 }
-                e = e.GetNextMarker();
+                span = span.GetNextMarker();
             }
             ClearLineMarkers();
             RecollapseBlocks();
@@ -599,12 +599,12 @@ namespace FoldingCore
         /// <summary>
         /// Toggles the collapsed state of the block starting on the given line.
         /// </summary>
-        /// <param name="e"></param>
+        /// <param name="line"></param>
         /// <returns></returns>
-        public bool ToggleFolderStatusAtLine(TextBoxLine e)
+        public bool ToggleFolderStatusAtLine(TextBoxLine line)
         {
             LinkedMarker element = null;
-            FoldingLineType flType = FindFoldingLine(e.StartOffset, e.StartOffset + e.ExpandedLength, ref element);
+            FoldingLineType flType = FindFoldingLine(line.StartOffset, line.StartOffset + line.ExpandedLength, ref element);
             FoldingSection colSpan = element as FoldingSection;
             if (colSpan != null)
             {
