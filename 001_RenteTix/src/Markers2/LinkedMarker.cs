@@ -17,8 +17,8 @@ namespace Markers2 {
             return offset;
         }
         private int offset;
-        internal void MoveOffset(int offset) {
-            this.offset += offset;
+        internal void MoveOffset(int delta) {
+            this.offset += delta;
         }
         internal bool GetActive() {
             return IsActive;

@@ -84,12 +84,12 @@ namespace Markers3
         }
 
         internal FormattedRun GetCharacters(int length, TextRunProperties prop, FlowDirection flowDirection,
-            Brush foreground, Brush hilightedBackground, Brush bracketHilightedBackground)
+            Brush background, Brush foreground, Brush border)
         {
             if (formattedRun == null || formattedRun.Length != length)
             {
-                formattedRun = new FormattedRun(this, length, prop, flowDirection, foreground,
-                    hilightedBackground, bracketHilightedBackground);
+                formattedRun = new FormattedRun(this, length, prop, flowDirection, background,
+                    foreground, border);
             }
 
             return formattedRun;
