@@ -17,7 +17,7 @@ namespace Headers
     }
 
     public HeaderFolding(FoldingManager foldingEngine, int offset, TextRange headerNameRange)
-      : this(foldingEngine, (LinkedMarker) null, offset, headerNameRange)
+      : this(foldingEngine, null, offset, headerNameRange)
     {
     }
   }

@@ -44,7 +44,7 @@ namespace RenteTix
             {
                 return base.MeasureOverride(availableSize);
             }
-            double height = base.ParentTextBox.TextMetrics.LineHeight * (double)base.ParentTextBox.TextArea.VisibleLines.Count;
+            double height = base.ParentTextBox.TextMetrics.LineHeight * base.ParentTextBox.TextArea.VisibleLines.Count;
             double width = 11.0;
             return new Size(width, height);
         }
