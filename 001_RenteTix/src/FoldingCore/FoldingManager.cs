@@ -95,13 +95,13 @@ namespace FoldingCore
                 _LastSpan = startSpan;
                 _LastNestedBlock = lastBlock;
                 FoldingSection curBlock = startSpan as FoldingSection;
-                if (curBlock != null && curBlock.GetOffset() + curBlock.DistanceToParent() < offset)
+                if (curBlock != null && curBlock.GetOffset() + curBlock.DistanceToClosingMarker() < offset)
                 {
-                    startSpan = curBlock.ParentMarker();
+                    startSpan = curBlock.GetClosingMarker();
                     continue;
                 }
                 if (lastBlock == null && curBlock != null && offset >= curBlock.GetOffset() && 
-                    offset < curBlock.GetOffset() + curBlock.DistanceToParent())
+                    offset < curBlock.GetOffset() + curBlock.DistanceToClosingMarker())
                 {
                     lastBlock = curBlock;
                 }
@@ -170,14 +170,14 @@ namespace FoldingCore
                     if (openBlock != null)
                     {
                         if (openBlock.GetActive() && openBlock.GetOffset() <= offset && 
-                            openBlock.GetOffset() + openBlock.DistanceToParent() > offset)
+                            openBlock.GetOffset() + openBlock.DistanceToClosingMarker() > offset)
                         {
-                            length = openBlock.GetOffset() + openBlock.DistanceToParent() - offset;
+                            length = openBlock.GetOffset() + openBlock.DistanceToClosingMarker() - offset;
                             return true;
                         }
-                        if (offset > openBlock.GetOffset() + openBlock.DistanceToParent())
+                        if (offset > openBlock.GetOffset() + openBlock.DistanceToClosingMarker())
                         {
-                            span = openBlock.ParentMarker();
+                            span = openBlock.GetClosingMarker();
                             continue;
                         }
                     }
@@ -197,7 +197,7 @@ namespace FoldingCore
             foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 FoldingSection curBlock = kv.Value;
-                if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
+                if (curBlock.GetOffset() < offset && curBlock.GetOffset() + curBlock.DistanceToClosingMarker() >= offset)
                 {
                     openBlock = curBlock;
                     offsetInBlock = offset - curBlock.GetOffset();
@@ -232,7 +232,7 @@ namespace FoldingCore
             DocumentLine startLine = GetLineTree().GetLineAt(startOffset);
             startLine.SetFoldingRegion(curNestedBlock);
             DocumentLine nextLine = startLine.GetNextLine();
-            for (; nextLine != null && nextLine.GetOffset() < startOffset + curNestedBlock.DistanceToParent();
+            for (; nextLine != null && nextLine.GetOffset() < startOffset + curNestedBlock.DistanceToClosingMarker();
                 nextLine = nextLine.GetNextLine())
             {
                 curNestedBlock.AddFoldedLine(nextLine);
@@ -242,7 +242,7 @@ namespace FoldingCore
 
         private void ReleaseBlock(FoldingSection block)
         {
-            block.RelinkFoldedLines();
+            block.ReleaseFoldedLines();
         }
 
         /// <summary>
@@ -306,10 +306,10 @@ namespace FoldingCore
                         if (curSpan is FoldingSection)
                         {
                             removedBlock = curSpan as FoldingSection;
-                            if (removedBlock.ParentMarker() != null)
+                            if (removedBlock.GetClosingMarker() != null)
                             {
-                                removedBlock.ParentMarker().SetOpenMarker(null);
-                                RemoveOpSpan(removedBlock.ParentMarker());
+                                removedBlock.GetClosingMarker().SetOpenMarker(null);
+                                RemoveOpSpan(removedBlock.GetClosingMarker());
                             }
                         }
                         else if (curSpan is ClosingMarker)
@@ -318,7 +318,7 @@ namespace FoldingCore
                             if (closingSpan.OpenMarker != null)
                             {
                                 removedBlock = closingSpan.OpenMarker;
-                                removedBlock.SetParentMarker(null);
+                                removedBlock.SetClosingMarker(null);
                                 RemoveOpSpan(removedBlock);
                             }
                         }
@@ -327,7 +327,7 @@ namespace FoldingCore
                         if (removedBlock != null && removedBlock.GetActive())
                         {
                             int blockOffset = ReferenceEquals(removedBlock, curSpan) ? curSpan.GetOffset() - e.Length : removedBlock.GetOffset();
-                            removedBlock.RelinkFoldedLines();
+                            removedBlock.ReleaseFoldedLines();
                             _CollapsedBlocks.Remove(blockOffset);
                         }
                     }
@@ -491,15 +491,15 @@ namespace FoldingCore
             while (curSpan != null && curSpan.GetOffset() < offset)
             {
                 curBlock = curSpan as FoldingSection;
-                if (curBlock != null && curBlock.ParentMarker() != null)
+                if (curBlock != null && curBlock.GetClosingMarker() != null)
                 {
-                    if (curBlock.GetOffset() + curBlock.DistanceToParent() < offset)
+                    if (curBlock.GetOffset() + curBlock.DistanceToClosingMarker() < offset)
                     {
-                        curSpan = curBlock.ParentMarker();
+                        curSpan = curBlock.GetClosingMarker();
                         curBlock = null;
                         continue;
                     }
-                    else if (curBlock.GetOffset() <= offset && curBlock.GetOffset() + curBlock.DistanceToParent() >= offset)
+                    else if (curBlock.GetOffset() <= offset && curBlock.GetOffset() + curBlock.DistanceToClosingMarker() >= offset)
                     {
                         if (curBlock.GetNextMarker() != null && curBlock.GetNextMarker().GetOffset() > offset)
                         {

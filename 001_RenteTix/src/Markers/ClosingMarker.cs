@@ -15,7 +15,7 @@ namespace Markers
             : base(engine, previous, offset)
         {
             openMarker = open;
-            open.SetParentMarker(this);
+            open.SetClosingMarker(this);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace Markers3
     {
         private string showText;
 
-        private ClosingMarker parentMarker;
+        private ClosingMarker closingMarker;
 
         private FormattedRun formattedRun;
 
@@ -60,27 +60,27 @@ namespace Markers3
             }
         }
 
-        internal void SetParentMarker(ClosingMarker marker)
+        internal void SetClosingMarker(ClosingMarker marker)
         {
-            parentMarker = marker;
+            closingMarker = marker;
         }
 
-        internal ClosingMarker ParentMarker()
+        internal ClosingMarker GetClosingMarker()
         {
-            return parentMarker;
+            return closingMarker;
         }
 
         /// <summary>
-        /// Returns int.MaxValue in case there is no parent marker at all
+        /// Returns int.MaxValue in case there is no closing marker at all
         /// </summary>
-        internal int DistanceToParent()
+        internal int DistanceToClosingMarker()
         {
-            if (parentMarker == null)
+            if (closingMarker == null)
             {
                 return int.MaxValue;
             }
 
-            return parentMarker.GetOffset() - GetOffset();
+            return closingMarker.GetOffset() - GetOffset();
         }
 
         internal FormattedRun GetCharacters(int length, TextRunProperties prop, FlowDirection flowDirection,
@@ -119,7 +119,7 @@ namespace Markers3
             }
         }
 
-        internal void RelinkFoldedLines()
+        internal void ReleaseFoldedLines()
         {
             if (foldedLines == null)
             {
