@@ -18,7 +18,7 @@ namespace MarkupHighlighting
             this.EscapedChar = "\"";
         }
 
-        private bool _isCommentChar(int index)
+        private bool _isNotCommentChar(int index)
         {
             if (IsStartCommentChar(index))
             {
@@ -42,10 +42,10 @@ namespace MarkupHighlighting
 
         protected override List<TextRange> GetCommentRanges()
         {
-            List<TextRange> constList = base.GetCommentRanges();
+            List<TextRange> ranges = base.GetCommentRanges();
             if (TextBox == null || TextBox.GetDocumentLines() == null || TextBox.GetDocumentLines().GetTextLength() == 0)
             {
-                return constList;
+                return ranges;
             }
             int index = 0;
             int indexEnd = 0;
@@ -62,23 +62,23 @@ namespace MarkupHighlighting
                     indexEnd = ViewText().GetTextLength();
                 }
                 indexEnd = Math.Min(ViewText().GetTextLength(), indexEnd + BlockEnd.Length);
-                constList.Add(TextRange.Build(index, indexEnd));
+                ranges.Add(TextRange.Build(index, indexEnd));
                 index = indexEnd;
             }
-            return constList;
+            return ranges;
         }
 
         public override List<TextRange> GetTagRanges(int offset)
         {
-            List<TextRange> constList = new List<TextRange>();
-            char prev = '\0';
+            List<TextRange> ranges = new List<TextRange>();
+            char charAtOffset = '\0';
             if (offset < ViewText().GetTextLength())
             {
-                prev = ViewText().GetCharAt(offset);
+                charAtOffset = ViewText().GetCharAt(offset);
             }
-            char curr;
+            char charBeforeOffset;
             int a, aEnd, bStart, cStart, cEnd;
-            switch (prev)
+            switch (charAtOffset)
             {
                 case '<':
                 case '>':
@@ -99,36 +99,36 @@ namespace MarkupHighlighting
                     }
                     break;
             }
-            prev = '\0';
+            charAtOffset = '\0';
             if (offset < ViewText().GetTextLength())
             {
-                prev = ViewText().GetCharAt(offset);
+                charAtOffset = ViewText().GetCharAt(offset);
             }
-            curr = '\0';
+            charBeforeOffset = '\0';
             if (1 <= offset && offset <= ViewText().GetTextLength())
             {
-                curr = ViewText().GetCharAt(offset - 1);
+                charBeforeOffset = ViewText().GetCharAt(offset - 1);
             }
-            switch (curr)
+            switch (charBeforeOffset)
             {
                 case '<':
-                    if (!(prev == '!' || _isCommentChar(offset)))
+                    if (!(charAtOffset == '!' || _isNotCommentChar(offset)))
                     {
-                        return constList;
+                        return ranges;
                     }
                     break;
                 case '>':
-                    if (!_isCommentChar(offset))
+                    if (!_isNotCommentChar(offset))
                     {
-                        return constList;
+                        return ranges;
                     }
                     break;
                 case '\"':
                     break;
                 default:
-                    return constList;
+                    return ranges;
             }
-            switch (curr)
+            switch (charBeforeOffset)
             {
                 case '<':
                     if (offset < ViewText().GetTextLength() && ViewText().GetCharAt(offset) == '/')
@@ -140,12 +140,12 @@ namespace MarkupHighlighting
                         if (a != ViewText().GetTextLength())
                         {
                             bStart = a - offset - 1;
-                            string b = string.Empty;
+                            string tagName = string.Empty;
                             if (bStart > 0)
                             {
-                                b = ViewText().GetSubstring(offset + 1, bStart);
+                                tagName = ViewText().GetSubstring(offset + 1, bStart);
                             }
-                            if (!string.IsNullOrEmpty(b))
+                            if (!string.IsNullOrEmpty(tagName))
                             {
                                 a = offset - 1;
                                 aEnd = -1;
@@ -166,7 +166,7 @@ namespace MarkupHighlighting
                                     }
                                     else if (currChar == '<')
                                     {
-                                        if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, b, false) == 0)
+                                        if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, tagName, false) == 0)
                                         {
                                             aEnd = a;
                                             a = a + bStart + 1;
@@ -205,12 +205,12 @@ namespace MarkupHighlighting
                                     break;
                                 }
 
-                                constList.Add(new TextRange(aEnd, aLength));
+                                ranges.Add(new TextRange(aEnd, aLength));
                                 if (cEnd != -1 && cEndLength > 0)
                                 {
-                                    constList.Add(new TextRange(cEnd, cEndLength));
+                                    ranges.Add(new TextRange(cEnd, cEndLength));
                                 }
-                                constList.Add(new TextRange(cStart, cLength));
+                                ranges.Add(new TextRange(cStart, cLength));
                             }
                         }
                     }
@@ -218,8 +218,8 @@ namespace MarkupHighlighting
                     {
                         int index = offset;
                         _forward(ref index);
-                        constList.Add(new TextRange(offset - 1, 4));
-                        constList.Add(new TextRange(index - 3, 3));
+                        ranges.Add(new TextRange(offset - 1, 4));
+                        ranges.Add(new TextRange(index - 3, 3));
                     }
                     else
                     {
@@ -228,16 +228,16 @@ namespace MarkupHighlighting
                         {
                         }
                         bStart = a - offset;
-                        string l = string.Empty;
+                        string tagName = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().GetSubstring(offset, bStart);
+                            tagName = ViewText().GetSubstring(offset, bStart);
                         }
                         cStart = -1;
                         int cLength = 0;
                         cEnd = -1;
                         int cEndLength = 0;
-                        if (!string.IsNullOrEmpty(l))
+                        if (!string.IsNullOrEmpty(tagName))
                         {
                             int lc = 0;
                             while (a < ViewText().GetTextLength())
@@ -272,10 +272,10 @@ namespace MarkupHighlighting
                                     {
                                         if (currChar == '<')
                                         {
-                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, l + ">", false) == 0)
+                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, tagName + ">", false) == 0)
                                             {
                                                 cEnd = a;
-                                                cEndLength = l.Length + 3;
+                                                cEndLength = tagName.Length + 3;
                                                 break;
                                             }
                                             lc++;
@@ -290,16 +290,16 @@ namespace MarkupHighlighting
                                 {
                                     if (offset + bStart == cStart)
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 1 + cLength));
+                                        ranges.Add(new TextRange(offset - 1, bStart + 1 + cLength));
                                     }
                                     else
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 1));
-                                        constList.Add(new TextRange(cStart, cLength));
+                                        ranges.Add(new TextRange(offset - 1, bStart + 1));
+                                        ranges.Add(new TextRange(cStart, cLength));
                                     }
                                     if (cEnd > -1 && cEndLength > 0)
                                     {
-                                        constList.Add(new TextRange(cEnd, cEndLength));
+                                        ranges.Add(new TextRange(cEnd, cEndLength));
                                     }
                                 }
                             }
@@ -312,8 +312,8 @@ namespace MarkupHighlighting
                     {
                         int index = offset - 3;
                         _backward(ref index);
-                        constList.Add(new TextRange(index + 1, 4));
-                        constList.Add(new TextRange(offset - 3, 3));
+                        ranges.Add(new TextRange(index + 1, 4));
+                        ranges.Add(new TextRange(offset - 3, 3));
                         break;
                     }
                     a = offset - 2;
@@ -321,17 +321,17 @@ namespace MarkupHighlighting
                     {
                     }
 
-                    bool b1 = (a >= 0 && offset - a > 2 && ViewText().GetCharAt(a) != '<');
-                    if (b1) 
+                    bool mayBeClosingTag = (a >= 0 && offset - a > 2 && ViewText().GetCharAt(a) != '<');
+                    if (mayBeClosingTag) 
                     {
                         bStart = offset - 2 - a;
-                        string l = string.Empty;
+                        string tagName = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().GetSubstring(a + 1, bStart);
+                            tagName = ViewText().GetSubstring(a + 1, bStart);
                         }
-                        bool b = (ViewText().GetCharAt(a) == '/' && a > 0 && ViewText().GetCharAt(a - 1) == '<');
-                        if (string.IsNullOrEmpty(l) || !b)
+                        bool isClosingTag = (ViewText().GetCharAt(a) == '/' && a > 0 && ViewText().GetCharAt(a - 1) == '<');
+                        if (string.IsNullOrEmpty(tagName) || !isClosingTag)
                         {
                             break;
                         }
@@ -353,7 +353,7 @@ namespace MarkupHighlighting
                             }
                             else if (currChar == '<')
                             {
-                                if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, l, false) == 0 && a + bStart + 1 < ViewText().GetTextLength())
+                                if (a < ViewText().GetTextLength() - bStart + 1 && ViewText().MatchTextAt(a + 1, tagName, false) == 0 && a + bStart + 1 < ViewText().GetTextLength())
                                 {
                                     if (ViewText().GetCharAt(a + bStart + 1) == ' ' || ViewText().GetCharAt(a + bStart + 1) == '>')
                                     {
@@ -395,12 +395,12 @@ namespace MarkupHighlighting
                             break;
                         }
 
-                        constList.Add(new TextRange(aEnd, aLength));
+                        ranges.Add(new TextRange(aEnd, aLength));
                         if (cEnd != -1 && cEndLength > 0)
                         {
-                            constList.Add(new TextRange(cEnd, cEndLength));
+                            ranges.Add(new TextRange(cEnd, cEndLength));
                         }
-                        constList.Add(new TextRange(cStart, cLength));
+                        ranges.Add(new TextRange(cStart, cLength));
                         break;
                     }
 
@@ -414,16 +414,16 @@ namespace MarkupHighlighting
                         offset = a;
                         for (; a < ViewText().GetTextLength() && _isValidElementChar(ViewText().GetCharAt(a)); a++) ;
                         bStart = a - offset;
-                        string l = string.Empty;
+                        string tagName = string.Empty;
                         if (bStart > 0)
                         {
-                            l = ViewText().GetSubstring(offset, bStart);
+                            tagName = ViewText().GetSubstring(offset, bStart);
                         }
                         cStart = -1;
                         int cLength = 0;
                         cEnd = -1;
                         int cEndLength = 0;
-                        if (!string.IsNullOrEmpty(l))
+                        if (!string.IsNullOrEmpty(tagName))
                         {
                             int lc = 0;
                             while (a < ViewText().GetTextLength())
@@ -458,10 +458,10 @@ namespace MarkupHighlighting
                                     {
                                         if (currChar == '<')
                                         {
-                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, l + ">", false) == 0)
+                                            if (lc == 0 && a < ViewText().GetTextLength() - 1 && ViewText().GetCharAt(a + 1) == '/' && ViewText().MatchTextAt(a + 2, tagName + ">", false) == 0)
                                             {
                                                 cEnd = a;
-                                                cEndLength = l.Length + 3;
+                                                cEndLength = tagName.Length + 3;
                                                 break;
                                             }
                                             lc++;
@@ -476,16 +476,16 @@ namespace MarkupHighlighting
                                 {
                                     if (offset + bStart == cStart)
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 1 + cLength));
+                                        ranges.Add(new TextRange(offset - 1, bStart + 1 + cLength));
                                     }
                                     else
                                     {
-                                        constList.Add(new TextRange(offset - 1, bStart + 1));
-                                        constList.Add(new TextRange(cStart, cLength));
+                                        ranges.Add(new TextRange(offset - 1, bStart + 1));
+                                        ranges.Add(new TextRange(cStart, cLength));
                                     }
                                     if (cEnd > -1 && cEndLength > 0)
                                     {
-                                        constList.Add(new TextRange(cEnd, cEndLength));
+                                        ranges.Add(new TextRange(cEnd, cEndLength));
                                     }
                                 }
                             }
@@ -495,13 +495,13 @@ namespace MarkupHighlighting
                     break;
                 case '\"':
                     int newOffsetFrom = offset - 1;
-                    int newOffsetToCount = 0;
+                    int quoteCount = 0;
                     for (; newOffsetFrom >= 0; newOffsetFrom--)
                     {
                         char currChar = ViewText().GetCharAt(newOffsetFrom);
                         if (currChar == '\"')
                         {
-                            newOffsetToCount++;
+                            quoteCount++;
                         }
                         if (currChar == '<')
                         {
@@ -519,9 +519,9 @@ namespace MarkupHighlighting
                     if (newOffsetFrom != -1)
                     {
                         bool isStarted = false;
-                        int r = 0;
-                        Math.DivRem(newOffsetToCount, 2, out r);
-                        if (r == 1)
+                        int remainder;
+                        Math.DivRem(quoteCount, 2, out remainder);
+                        if (remainder == 1)
                         {
                             isStarted = true;
                         }
@@ -548,8 +548,8 @@ namespace MarkupHighlighting
                             }
                             if (newOffsetTo > offset)
                             {
-                                constList.Add(new TextRange(offset - 1, 1));
-                                constList.Add(new TextRange(newOffsetTo, 1));
+                                ranges.Add(new TextRange(offset - 1, 1));
+                                ranges.Add(new TextRange(newOffsetTo, 1));
                             }
                         }
                         else
@@ -575,14 +575,14 @@ namespace MarkupHighlighting
                             }
                             if (newOffsetTo < offset)
                             {
-                                constList.Add(new TextRange(newOffsetTo, 1));
-                                constList.Add(new TextRange(offset - 1, 1));
+                                ranges.Add(new TextRange(newOffsetTo, 1));
+                                ranges.Add(new TextRange(offset - 1, 1));
                             }
                         }
                     }
                     break;
             }
-            return constList;
+            return ranges;
         }
 
     }
