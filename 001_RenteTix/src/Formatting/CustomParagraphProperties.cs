@@ -38,7 +38,7 @@ namespace Formatting
       this.firstLineInParagraph = false;
       this.alwaysCollapsible = false;
       this.defaultIncrementalTab = tabWidth;
-      this.defaultTextRunProperties = new RunProperties(newRendering.GetTypeface(), newRendering.GetEmSize(), newRendering.GetEmSize(), newRendering.GetDecorations(), newRendering.GetTextColor(), (Brush) null, BaselineAlignment.Baseline, CultureInfo.CurrentUICulture);
+      this.defaultTextRunProperties = new RunProperties(newRendering.GetTypeface(), newRendering.GetEmSize(), newRendering.GetEmSize(), newRendering.GetDecorations(), newRendering.GetTextColor(), null, BaselineAlignment.Baseline, CultureInfo.CurrentUICulture);
       this.textWrapping = textWrap;
       this.lineHeight = 0.0;
       this.indent = 0.0;

@@ -5,7 +5,7 @@ namespace Highlighting
 {
     interface SyntaxHighlighter
     {
-        List<TextRange> GetRanges(int lineIndex);
+        List<TextRange> GetRanges(int offset);
 
         void Attach(TextBox textBox);
     }

@@ -23,7 +23,7 @@ namespace Printing
 
     public FixedDocument CreateFixedDocument(Size pageSize, Thickness margin, bool printLineNumbers, bool selectionOnly)
     {
-      return this.CreateFixedDocument(pageSize, margin, printLineNumbers, selectionOnly, (Brush) null);
+      return this.CreateFixedDocument(pageSize, margin, printLineNumbers, selectionOnly, null);
     }
 
     public FixedDocument CreateFixedDocument(Size pageSize, Thickness margin, bool printLineNumbers, bool selectionOnly, Brush background)
@@ -63,7 +63,7 @@ namespace Printing
         {
           PageContent pageContent = new PageContent();
           FixedPage fixedPage = new FixedPage();
-          fixedPage.Children.Add((UIElement) canvas);
+          fixedPage.Children.Add(canvas);
           ((IAddChild) pageContent).AddChild(fixedPage);
           fixedDocument.Pages.Add(pageContent);
           canvas = line != null ? new PageCanvas(pageArea, formattedText.Width) : null;
@@ -75,7 +75,7 @@ namespace Printing
       {
         PageContent pageContent = new PageContent();
         FixedPage fixedPage = new FixedPage();
-        fixedPage.Children.Add((UIElement) canvas);
+        fixedPage.Children.Add(canvas);
         ((IAddChild) pageContent).AddChild(fixedPage);
         fixedDocument.Pages.Add(pageContent);
       }
@@ -102,7 +102,7 @@ namespace Printing
       {
         if (textSource == null)
           textSource = new Rendering.EditorTextSource(this.textBox, line, true);
-        TextLine textLine = this.GetFormatter().FormatLine(textSource, textSourceCharacterIndex, maxWidth, paragraphProperties, (TextLineBreak) null, line.GetRunCache());
+        TextLine textLine = this.GetFormatter().FormatLine(textSource, textSourceCharacterIndex, maxWidth, paragraphProperties, null, line.GetRunCache());
         line.AddTextLine(textLine);
         textSourceCharacterIndex += textLine.Length;
       }
