@@ -31,14 +31,14 @@ namespace Formatting
       this.indent = indent;
     }
 
-    public CustomParagraphProperties(TextStyle newRendering, TextWrapping textWrap, FlowDirection flowDirection, double tabWidth)
+    public CustomParagraphProperties(TextStyle textStyle, TextWrapping textWrap, FlowDirection flowDirection, double tabWidth)
     {
       this.flowDirection = flowDirection;
-      this.textAlignment = newRendering.GetAlignment();
+      this.textAlignment = textStyle.GetAlignment();
       this.firstLineInParagraph = false;
       this.alwaysCollapsible = false;
       this.defaultIncrementalTab = tabWidth;
-      this.defaultTextRunProperties = new RunProperties(newRendering.GetTypeface(), newRendering.GetEmSize(), newRendering.GetEmSize(), newRendering.GetDecorations(), newRendering.GetTextColor(), null, BaselineAlignment.Baseline, CultureInfo.CurrentUICulture);
+      this.defaultTextRunProperties = new RunProperties(textStyle.GetTypeface(), textStyle.GetEmSize(), textStyle.GetEmSize(), textStyle.GetDecorations(), textStyle.GetTextColor(), null, BaselineAlignment.Baseline, CultureInfo.CurrentUICulture);
       this.textWrapping = textWrap;
       this.lineHeight = 0.0;
       this.indent = 0.0;

@@ -39,8 +39,8 @@ namespace Printing
       DocumentLine endLine = selectionOnly && this.textBox.Selection != null && this.textBox.Selection.TextLength > 0 ? this.textBox.GetDocumentLines().GetLineAt(this.textBox.Selection.OffsetEnd) : null;
       if (endLine != null && endLine.GetOffset() < this.textBox.Selection.OffsetEnd)
         endLine = endLine.GetNextLine();
-      TextStyle newRendering = new TextStyle(this.textBox.GetTextLayout().DefaultTextRunProperties.FontRenderingEmSize, this.textBox.GetTextLayout().TextAlignment, this.textBox.GetTextLayout().TextDecorations, this.textBox.GetTextLayout().DefaultTextRunProperties.ForegroundBrush, this.textBox.GetTextLayout().DefaultTextRunProperties.Typeface);
-      CustomParagraphProperties paragraphProperties = new CustomParagraphProperties(newRendering, TextWrapping.Wrap, this.textBox.GetTextLayout().FlowDirection, this.textBox.GetTextLayout().DefaultIncrementalTab);
+      TextStyle textStyle = new TextStyle(this.textBox.GetTextLayout().DefaultTextRunProperties.FontRenderingEmSize, this.textBox.GetTextLayout().TextAlignment, this.textBox.GetTextLayout().TextDecorations, this.textBox.GetTextLayout().DefaultTextRunProperties.ForegroundBrush, this.textBox.GetTextLayout().DefaultTextRunProperties.Typeface);
+      CustomParagraphProperties paragraphProperties = new CustomParagraphProperties(textStyle, TextWrapping.Wrap, this.textBox.GetTextLayout().FlowDirection, this.textBox.GetTextLayout().DefaultIncrementalTab);
       Typeface typeface = paragraphProperties.DefaultTextRunProperties.Typeface;
       double emSize = paragraphProperties.DefaultTextRunProperties.FontRenderingEmSize;
       Brush foreground = paragraphProperties.DefaultTextRunProperties.ForegroundBrush;
