@@ -114,8 +114,8 @@ namespace RenteTix
         /// <param name="lineToCompare"></param>
         public bool Equals(TextBoxLine lineToCompare)
         {
-            return (object)lineToCompare != null &&
-                (object)this.textLine == (object)lineToCompare.textLine &&
+            return lineToCompare != null &&
+                this.textLine == lineToCompare.textLine &&
                 this.lineIndex == lineToCompare.lineIndex &&
                 this.foldingLineType == lineToCompare.foldingLineType &&
                 this.top == lineToCompare.top &&

@@ -46,7 +46,7 @@ namespace UndoSupport
 
         internal void CloseBlock(IUndoOperation block)
         {
-            if ((object)block == (object)this.openedBlock)
+            if (block == this.openedBlock)
             {
                 this.activeBlock = null;
                 this.lastOperation = null;
