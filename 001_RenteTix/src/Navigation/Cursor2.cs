@@ -28,8 +28,8 @@ namespace Navigation {
         /// </summary>
         internal Folding3.CaretAffinity Direction() { return direction; }
 
-        internal void Advance(int offset) {
-            this.offset += offset;
+        internal void Advance(int delta) {
+            this.offset += delta;
         }
 
         #region ICloneable Members

@@ -149,11 +149,11 @@ namespace RenteTix.Formatting
                 {
                     textDecorations.Add(item.CloneCurrentValue());
                 }
-                foreach (TextDecoration item2 in textDecorations)
+                foreach (TextDecoration decorationCopy in textDecorations)
                 {
-                    if (item2.CanFreeze)
+                    if (decorationCopy.CanFreeze)
                     {
-                        item2.Freeze();
+                        decorationCopy.Freeze();
                     }
                 }
             }
