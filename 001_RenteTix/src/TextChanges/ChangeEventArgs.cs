@@ -14,8 +14,6 @@ namespace TextChanges
         public ChangeEventArgs(int offset, int length, string editText, DocumentLine changedTextLine)
             : this(offset, length, editText, changedTextLine, null)
         {
-            this.EditText = editText;
-            this.ChangedLine = changedTextLine;
         }
 
         public ChangeEventArgs(int offset, int length, string editText,
