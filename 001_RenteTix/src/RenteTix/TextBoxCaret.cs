@@ -257,7 +257,7 @@ namespace RenteTix
 
    internal void MoveCaretToPageStart(CaretMoveKind kind)
     {
-          OffsetRange target = new OffsetRange(presenter.GetCaretPosition () ,desiredColumn);
+          OffsetRange target = new OffsetRange(presenter.GetViewportStart () ,desiredColumn);
           if(target != null)
          {
                 SetCaretPosition(presenter.ToOffset(target));

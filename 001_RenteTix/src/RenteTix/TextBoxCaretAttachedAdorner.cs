@@ -56,11 +56,11 @@ namespace RenteTix
             Navigation.Cursor2 currentOffset = startOffset;
             List<Point> topLefts = new List<Point>();
             List<Point> bottomRights = new List<Point>();
-            if (startLocation.Position <= textView.GetViewportEnd() && endLocation.Position >= textView.GetCaretPosition())
+            if (startLocation.Position <= textView.GetViewportEnd() && endLocation.Position >= textView.GetViewportStart())
             {
-                if (startLocation.Position < textView.GetCaretPosition())
+                if (startLocation.Position < textView.GetViewportStart())
                 {
-                    startLocation = new TextPositions.OffsetRange(textView.GetCaretPosition(), 0);
+                    startLocation = new TextPositions.OffsetRange(textView.GetViewportStart(), 0);
                     startOffset = textView.ToOffset(startLocation);
                     current = startLocation;
                     currentOffset = startOffset;
@@ -72,7 +72,7 @@ namespace RenteTix
                 }
                 while (current.Position <= endLocation.Position)
                 {
-                    if (current.Position >= textView.GetCaretPosition() && current.Position <= textView.GetViewportEnd())
+                    if (current.Position >= textView.GetViewportStart() && current.Position <= textView.GetViewportEnd())
                     {
                         Document.DocumentLine line = textView.Document().GetLines()[current.Position.LogicalIndex];
                         Point topLeft = textView.GetPointFromOffset(currentOffset);
@@ -189,7 +189,7 @@ namespace RenteTix
                     {
                         TextPositions.OffsetRange caretLocation = textView.ToTextLocation(textView.Caret().GetCaretPosition());
                         Point caretPoint = textView.GetPointFromOffset(textView.Caret().GetCaretPosition());
-                        if (caretPoint.X >= 0 && caretLocation.Position >= textView.GetCaretPosition() && caretLocation.Position <= textView.GetViewportEnd())
+                        if (caretPoint.X >= 0 && caretLocation.Position >= textView.GetViewportStart() && caretLocation.Position <= textView.GetViewportEnd())
                         {
                             drawingContext.DrawRectangle(
                                     CurrentLineBackground, null,

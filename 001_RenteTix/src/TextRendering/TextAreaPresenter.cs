@@ -597,7 +597,7 @@ namespace TextRendering {
       }
     }
 
-    internal TextPositions.TextPosition2 GetCaretPosition() {
+    internal TextPositions.TextPosition2 GetViewportStart() {
       return
         firstVisiblePosition;
     }
@@ -1242,12 +1242,12 @@ namespace TextRendering {
       bool checkBottom = false;
 
       while (true) {
-        if (position.Position < GetCaretPosition()) {
+        if (position.Position < GetViewportStart()) {
           firstVisiblePosition = position.Position;
           UpdateScrollPosition();
           break;
-        } else if (position.Position.LogicalIndex == GetViewportEnd().LogicalIndex && GetCaretPosition() < GetViewportEnd()) {
-          if (!(GetPositionY(position.Position) + GetSegmentHeight(position.Position) - GetPositionY(GetCaretPosition()) > ViewportHeight)) {
+        } else if (position.Position.LogicalIndex == GetViewportEnd().LogicalIndex && GetViewportStart() < GetViewportEnd()) {
+          if (!(GetPositionY(position.Position) + GetSegmentHeight(position.Position) - GetPositionY(GetViewportStart()) > ViewportHeight)) {
             break;
           }
 
