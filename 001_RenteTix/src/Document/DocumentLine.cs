@@ -90,11 +90,11 @@ namespace Document
             return textLines[textLines.Count - 1].NewlineLength > 0;
         }
 
-        internal bool GetIsCached() => isSaved;
+        internal bool GetIsSaved() => isSaved;
 
-        internal bool HasNestingDepth() => modifiedLength != 0;
+        internal bool HasModifiedLength() => modifiedLength != 0;
 
-        internal int GetNestingDepth() => modifiedLength;
+        internal int GetModifiedLength() => modifiedLength;
 
         internal FormattedText GetFormattedText() => formattedText;
 
@@ -257,22 +257,22 @@ namespace Document
             return textLines[visualIndex].Length - textLines[visualIndex].NewlineLength;
         }
 
-        internal void SetIsCached(bool value)
+        internal void SetIsSaved(bool value)
         {
             isSaved = value;
         }
 
-        internal void SetNestingDepth(int value)
+        internal void SetModifiedLength(int value)
         {
             modifiedLength = value;
         }
 
-        internal void IncreaseNestingDepth(int amount)
+        internal void IncreaseModifiedLength(int amount)
         {
             modifiedLength += amount;
         }
 
-        internal void DecreaseNestingDepth(int amount)
+        internal void DecreaseModifiedLength(int amount)
         {
             modifiedLength -= amount;
         }

@@ -102,14 +102,14 @@ namespace RenteTix
         /// </summary>
         public bool IsEdited
         {
-            get { return textLine.HasNestingDepth(); }
+            get { return textLine.HasModifiedLength(); }
         }
         /// <summary>
         /// 内容是否已经保存
         /// </summary>
         public bool IsSaved
         {
-            get { return textLine.GetIsCached(); }
+            get { return textLine.GetIsSaved(); }
         }
         /// <param name="lineToCompare"></param>
         public bool Equals(TextBoxLine lineToCompare)

@@ -270,17 +270,17 @@ namespace TextEditing
             DocumentLine newLine = GetLine(curLineNum > 0 ? lines[curLineNum - 1] : null, curLineNum < lines.Count - 1 ? lines[curLineNum + 1] : null, lines[curLineNum].GetOffset());
             lines[curLineNum] = newLine;
             newLine.CopyMarkersFrom(curLine);
-            newLine.SetNestingDepth(curLine.GetNestingDepth());
-            newLine.SetIsCached(curLine.GetIsCached());
+            newLine.SetModifiedLength(curLine.GetModifiedLength());
+            newLine.SetIsSaved(curLine.GetIsSaved());
 
             if ((parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
             {
-                newLine.DecreaseNestingDepth(textLength);
+                newLine.DecreaseModifiedLength(textLength);
                 SubtractModifiedLength(textLength);
             }
             else
             {
-                newLine.IncreaseNestingDepth(textLength);
+                newLine.IncreaseModifiedLength(textLength);
                 AddModifiedLength(textLength);
             }
             // ----------------------------------------------------------------------
@@ -297,7 +297,7 @@ namespace TextEditing
                 if (!(parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
                 {
                     DocumentLine addedLine = lines[i];
-                    addedLine.SetNestingDepth(addedLine.GetNestingDepth() + 1);
+                    addedLine.SetModifiedLength(addedLine.GetModifiedLength() + 1);
                 }
             }
 
@@ -372,17 +372,17 @@ namespace TextEditing
             DocumentLine newLine = GetLine(curLineNum > 0 ? lines[curLineNum - 1] : null, curLineNum < lines.Count - 1 ? lines[curLineNum + 1] : null, lines[curLineNum].GetOffset());
             lines[curLineNum] = newLine;
             newLine.CopyMarkersFrom(curLine);
-            newLine.SetNestingDepth(curLine.GetNestingDepth());
-            newLine.SetIsCached(curLine.GetIsCached());
+            newLine.SetModifiedLength(curLine.GetModifiedLength());
+            newLine.SetIsSaved(curLine.GetIsSaved());
 
             if ((parent.UndoManager as UndoSupport.IUndoManager2).IsUndoing())
             {
-                newLine.DecreaseNestingDepth(length);
+                newLine.DecreaseModifiedLength(length);
                 SubtractModifiedLength(length);
             }
             else
             {
-                newLine.IncreaseNestingDepth(length);
+                newLine.IncreaseModifiedLength(length);
                 AddModifiedLength(length);
             }
             return new TextChanges.ChangeEventArgs(offset, -length, deleted, curLine, removedLines);
@@ -1061,10 +1061,10 @@ namespace TextEditing
         {
             for (DocumentLine line = GetFirstLine(); line != null; line = line.GetNextLine())
             {
-                if (line.HasNestingDepth() || line.GetIsCached())
+                if (line.HasModifiedLength() || line.GetIsSaved())
                 {
-                    line.SetNestingDepth(0);
-                    line.SetIsCached(false);
+                    line.SetModifiedLength(0);
+                    line.SetIsSaved(false);
                 }
             }
             if (modifiedLength != 0)
@@ -1080,10 +1080,10 @@ namespace TextEditing
         {
             for (DocumentLine line = GetFirstLine(); line != null; line = line.GetNextLine())
             {
-                if (line.HasNestingDepth())
+                if (line.HasModifiedLength())
                 {
-                    line.SetNestingDepth(0);
-                    line.SetIsCached(true);
+                    line.SetModifiedLength(0);
+                    line.SetIsSaved(true);
                 }
             }
             if (modifiedLength != 0)
