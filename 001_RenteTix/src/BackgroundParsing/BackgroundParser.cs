@@ -19,7 +19,7 @@ namespace BackgroundParsing
         /// <summary>
         /// Schedules the work on the dispatcher, once.
         /// </summary>
-        internal void ParseForFoldedSpan(Dispatcher dispatcher)
+        internal void ScheduleParse(Dispatcher dispatcher)
         {
             if (isRunning)
             {

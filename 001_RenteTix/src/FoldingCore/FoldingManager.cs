@@ -124,7 +124,7 @@ namespace FoldingCore
             if (startLineSpan != null)
             {
                 startSpan = startLineSpan;
-                if (startLineSpan.GetActive())
+                if (startLineSpan.IsCollapsed())
                 {
                     return FoldingLineType.StartClosed;
                 }
@@ -169,7 +169,7 @@ namespace FoldingCore
                     openBlock = span as FoldingSection;
                     if (openBlock != null)
                     {
-                        if (openBlock.GetActive() && openBlock.GetOffset() <= offset && 
+                        if (openBlock.IsCollapsed() && openBlock.GetOffset() <= offset && 
                             openBlock.GetOffset() + openBlock.DistanceToClosingMarker() > offset)
                         {
                             length = openBlock.GetOffset() + openBlock.DistanceToClosingMarker() - offset;
@@ -258,7 +258,7 @@ namespace FoldingCore
             ClearLineMarkers();
             firstSegment = null;
             _LastSpan = null;
-            ParseForFoldedSpan(editor.Dispatcher);
+            ScheduleParse(editor.Dispatcher);
             ResetFoldingBrushes();
         }
 
@@ -324,7 +324,7 @@ namespace FoldingCore
                         }
 
                         RemoveOpSpan(curSpan);
-                        if (removedBlock != null && removedBlock.GetActive())
+                        if (removedBlock != null && removedBlock.IsCollapsed())
                         {
                             int blockOffset = ReferenceEquals(removedBlock, curSpan) ? curSpan.GetOffset() - e.Length : removedBlock.GetOffset();
                             removedBlock.ReleaseFoldedLines();
@@ -350,7 +350,7 @@ namespace FoldingCore
             {
                 if (e.EditText == null || e.EditText.IndexOfAny(foldingCharacters) > -1)
                 {
-                    ParseForFoldedSpan(editor.Dispatcher);
+                    ScheduleParse(editor.Dispatcher);
                 }
             }
         }
@@ -374,10 +374,10 @@ namespace FoldingCore
                     {
                         if (_CollapsedBlocks.ContainsKey(curSpan.GetOffset()))
                         {
-                            curBlock.SetActive(true);
+                            curBlock.SetCollapsed(true);
                             newCollapsedBlocks.Add(curBlock.GetOffset(), curBlock);
                         }
-                        else if (curBlock.GetActive() && !_CollapsedBlocks.ContainsKey(curBlock.GetOffset()))
+                        else if (curBlock.IsCollapsed() && !_CollapsedBlocks.ContainsKey(curBlock.GetOffset()))
                         {
                             newCollapsedBlocks.Add(curBlock.GetOffset(), curBlock);
                         }
@@ -446,9 +446,9 @@ namespace FoldingCore
         {
             for (LinkedMarker span = firstSegment; span != null; span = span.GetNextMarker())
             {
-                if (span is FoldingSection && !span.GetActive())
+                if (span is FoldingSection && !span.IsCollapsed())
                 {
-                    span.SetActive(true);
+                    span.SetCollapsed(true);
                     _CollapsedBlocks.Add(span.GetOffset(), span as FoldingSection);
                 }
             }// foreach span node in the foldings
@@ -470,7 +470,7 @@ namespace FoldingCore
             foreach (KeyValuePair<int, FoldingSection> kv in _CollapsedBlocks)
             {
                 FoldingSection curBlock = kv.Value;
-                curBlock.SetActive(false);
+                curBlock.SetCollapsed(false);
             }// foreach span node in the foldings
             _CollapsedBlocks.Clear();
             ClearLineMarkers();
@@ -529,7 +529,7 @@ namespace FoldingCore
             FoldingSection selectedCollapsible = GetNestedBlockAtPosition(offset);
             if (selectedCollapsible != null && GetTextView() != null)
             {
-                if (!selectedCollapsible.GetActive())
+                if (!selectedCollapsible.IsCollapsed())
                 {
                     selectedCollapsible.Collapse();
                 }
@@ -546,7 +546,7 @@ namespace FoldingCore
             TryGetFoldingAt(offset, out selectedCollapsible, out foldedLength);
             if (selectedCollapsible != null && GetTextView() != null)
             {
-                if (selectedCollapsible.GetActive())
+                if (selectedCollapsible.IsCollapsed())
                 {
                     selectedCollapsible.Expand();
                 }
@@ -564,9 +564,9 @@ namespace FoldingCore
             {
                 if (span is FoldingSection)
                 {
-                    if (curLevel >= level && !span.GetActive())
+                    if (curLevel >= level && !span.IsCollapsed())
                     {
-                        span.SetActive(true);
+                        span.SetCollapsed(true);
                         _CollapsedBlocks.Add(span.GetOffset(), span as FoldingSection);
                     }
                     curLevel++;

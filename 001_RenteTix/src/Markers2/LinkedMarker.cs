@@ -20,11 +20,11 @@ namespace Markers2 {
         internal void MoveOffset(int delta) {
             this.offset += delta;
         }
-        internal bool GetActive() {
-            return IsActive;
+        internal bool IsCollapsed() {
+            return collapsed;
         }
-        internal void SetActive(bool active) {
-            IsActive = active;
+        internal void SetCollapsed(bool collapsed) {
+            this.collapsed = collapsed;
         }
         protected FoldingCore.FoldingManager engine;
         internal LinkedMarker GetPreviousMarker() {
@@ -40,7 +40,7 @@ namespace Markers2 {
             this.nextMarker = nextMarker;
         }
         internal string Tag;
-        protected bool IsActive;
+        protected bool collapsed;
         private LinkedMarker previousMarker;
         private LinkedMarker nextMarker;
     }

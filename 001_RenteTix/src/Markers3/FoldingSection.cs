@@ -38,19 +38,19 @@ namespace Markers3
 
         public void Expand()
         {
-            IsActive = false;
+            collapsed = false;
             engine.RemoveFolding(this);
         }
 
         public void Collapse()
         {
-            IsActive = true;
+            collapsed = true;
             engine.AddFolding(this);
         }
 
         internal void Toggle()
         {
-            if (IsActive)
+            if (collapsed)
             {
                 Expand();
             }

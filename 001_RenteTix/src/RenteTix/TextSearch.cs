@@ -345,7 +345,7 @@ namespace RenteTix
                 while (folding.TryGetFoldingAt(offset, out section, out length))
                 {
                     folding.ExpandAt(offset);
-                    if (section.GetActive())
+                    if (section.IsCollapsed())
                     {
                         break;
                     }

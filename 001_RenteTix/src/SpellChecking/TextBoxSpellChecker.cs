@@ -415,7 +415,7 @@ namespace SpellChecking
                 if (this.parsedLineIndex > 1000 && line != null)
                 {
                     this.pendingRange = ruleRange;
-                    this.ParseForFoldedSpan(this.textBox.Dispatcher);
+                    this.ScheduleParse(this.textBox.Dispatcher);
                     break;
                 }
             }
